@@ -1,11 +1,11 @@
 using Rg.Plugins.Popup.Pages;
 using System;
+using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace PopupApp
 {
-    [XamlFilePath("Views\\Playground\\PlaygroundPopupView.xaml")]
-    public partial class PlaygroundPopupView : PopupPage
+        public partial class PlaygroundPopupView : PopupPage
     {
         /// <summary>
         /// Builds the 24-hazard grid, which is six rows by four checkbox/label column pairs.

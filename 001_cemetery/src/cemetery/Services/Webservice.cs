@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Xml;
 using Cemetery.Services;
-using Cemetery.Utility;
 using LoggingManager;
 using StorageManager;
 using System.Xml.Linq;
@@ -33,7 +32,7 @@ namespace Cemetery.Services
         public string LastError = "";
 
         //Webservice URL
-        private string WebserviceUrl = "https://webservice.example/";
+        private string WebserviceUrl = System.Environment.GetEnvironmentVariable("CEMETERY_WEBSERVICE_URL") ?? "https://webservice.example/";
 
         /// <summary>
         /// Activates the device with the given serial number and product key; true only if the

@@ -1,12 +1,9 @@
 using System;
 using System.ComponentModel;
 using Android.Content;
-using Android.Provider;
-using Android.Widget;
 using Cemetery.ViewModels;
 using Cemetery.Services;
 using System.IO;
-using Android.Media;
 using Cemetery.Models;
 using System.Windows.Input;
 using Xamarin.Essentials;

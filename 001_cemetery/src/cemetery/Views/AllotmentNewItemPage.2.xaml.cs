@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using cemetery;
-using cemetery.Controls;
-using Cemetery.Controls;
 using Cemetery.Models;
 using Cemetery.Services;
 using Cemetery.ViewModels;
@@ -18,7 +16,6 @@ using Plugin.Permissions.Abstractions;
 using Rg.Plugins.Popup.Services;
 using StorageManager;
 using Xamarin.Forms;
-using static Xamarin.Essentials.Permissions;
 
 namespace Cemetery.Views
 {

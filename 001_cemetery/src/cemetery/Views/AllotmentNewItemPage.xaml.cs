@@ -274,7 +274,7 @@ namespace Cemetery.Views
             if (String.IsNullOrEmpty(Item.Inspector))
             {
                 AppPreferences appPreferences = new AppPreferences(Android.App.Application.Context);
-                Inspector.SelectedItem = appPreferences.getKey(("LastInspector" + clsHelper.Site1.ToString()));
+                Inspector.SelectedItem = appPreferences.getKey(("LastInspector" + ((int)StorageManager.Products.Allotments).ToString()));
             }
             else
             {

@@ -79,7 +79,7 @@ namespace Cemetery.Views
 
         async void AddItem_Clicked(object sender, EventArgs e)
         {
-            await Navigation.PushModalAsync(new NavigationPage(new AssetNewItemPage()),false);
+            await Navigation.PushModalAsync(new NavigationPage(new AssetNewItemPage(null)),false);
         }
 
         protected void OnDelete(object sender, EventArgs e)
@@ -160,7 +160,7 @@ namespace Cemetery.Views
                 // Result codes: 0 is failure, 1 is success, and any other value shows LastError as
                 // the whole message. On success LastError holds the uploaded count, so the message
                 // reads like "12 items uploaded to the server successfully".
-                int iReturn = await web.AsyncUploadSites(Plugin.ExternalStorage.StorageType.About);
+                int iReturn = await web.AsyncUploadSites((int)StorageManager.Products.AssetManagement);
 				// The overlay is hidden before the result is examined, so it is cleared whatever
 				// code comes back; an exception from the upload would leave it visible.
 				aiLayout.IsVisible = false;
@@ -199,7 +199,7 @@ namespace Cemetery.Views
             if (await DisplayAlert("Download", errMsg, "Ok", "Cancel"))
             {
                 Webservice web = new Webservice();
-                int iReturn = await web.AsyncDownloadSites(Plugin.ExternalStorage.StorageType.About);
+                int iReturn = await web.AsyncDownloadSites((int)StorageManager.Products.AssetManagement);
                 switch (iReturn)
                 {
                     case 0:
@@ -232,7 +232,7 @@ namespace Cemetery.Views
             {
                 // Only top-level .jpg files are removed; other files and subfolders in the picture
                 // directory remain.
-                string[] files = Directory.GetFiles(downloader.GetExternalPictureDirectory(Plugin.ExternalStorage.StorageType.About), "*.jpg", System.IO.SearchOption.TopDirectoryOnly);
+                string[] files = Directory.GetFiles(downloader.GetExternalPictureDirectory((int)StorageManager.Products.AssetManagement), "*.jpg", System.IO.SearchOption.TopDirectoryOnly);
                 foreach (string file in files)
                 {
                     //
@@ -253,7 +253,7 @@ namespace Cemetery.Views
                 //
                 // delete csv file
                 //
-                string csvFilename = downloader.StorageFile(Plugin.ExternalStorage.StorageType.About);
+                string csvFilename = downloader.StorageFile((int)StorageManager.Products.AssetManagement);
                 //
                 // attempt to remove file
                 //

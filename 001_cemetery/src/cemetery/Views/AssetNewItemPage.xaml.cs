@@ -10,7 +10,6 @@ using System.IO;
 using Cemetery.Models;
 using Cemetery.Services;
 using Cemetery.ViewModels;
-using Cemetery.Helpers;
 
 namespace Cemetery.Views
 {
@@ -224,7 +223,7 @@ namespace Cemetery.Views
         {
             var myServices = DependencyService.Get<StorageManager.IStorage>();
 
-            XElement x = myServices.GetControlsFile(4);
+            XDocument x = myServices.GetControlsFile(4);
             var children = x.Elements("root").Elements("control");
 
             // Sorts controls by id, then value, as strings. Picker order follows this, so "10"

@@ -1,7 +1,6 @@
 using Cemetery.Models;
 using Cemetery.Services;
 using Cemetery.ViewModels;
-using Cemetery.Helpers;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Plugin.Connectivity;

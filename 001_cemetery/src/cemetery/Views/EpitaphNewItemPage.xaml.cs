@@ -1,14 +1,11 @@
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Cemetery.Helpers;
 using cemetery;
 using Android.Content;
 using Android;
 using Android.App;
-using Android.Content.PM;
 using Android.Runtime;
-using Android.Views;
 using Android.OS;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -20,7 +17,6 @@ using Cemetery.Services;
 using Plugin.Geolocator;
 using PopupApp;
 using Newtonsoft.Json;
-using Cemetery.DependencyInterface;
 using System.Drawing;
 
 

@@ -150,22 +150,22 @@ namespace Cemetery.Views
             {
                 // The licence flag is stored as text and counts only when it equals "true",
                 // ignoring case.
-                if (pref.getKey("CM").ToLower() == "true") Login(CemeteryLogin.Products.Cemeteries);
+                if (pref.getKey("CM").ToLower() == "true") Login(StorageManager.Products.Cemetery);
                 else DisplayAlert("Cemeteries Program unavailable", "You do not have the licence to run this program.\n\nPlease contact Northwind Software.", "OK");
             }
             else if (Parameter.Parameter.ToString().ToLower() == "tab2")
             {
-                if (pref.getKey("AL").ToLower() == "true") Login(CemeteryLogin.Products.Allotments);
+                if (pref.getKey("AL").ToLower() == "true") Login(StorageManager.Products.Allotments);
                 else DisplayAlert("Allotments Program unavailable", "You do not have the licence to run this program.\n\nPlease contact Northwind Software.", "OK");
             }
             else if (Parameter.Parameter.ToString().ToLower() == "tab3")
             {
-                if (pref.getKey("AS").ToLower() == "true") Login(CemeteryLogin.Products.Assets);
+                if (pref.getKey("AS").ToLower() == "true") Login(StorageManager.Products.AssetManagement);
                 else DisplayAlert("Assets Program unavailable", "You do not have the licence to run this program.\n\nPlease contact Northwind Software.", "OK");
             }
             else if (Parameter.Parameter.ToString().ToLower() == "tab4")
             {
-                if (pref.getKey("PL").ToLower() == "true") Login(CemeteryLogin.Products.Playgrounds);
+                if (pref.getKey("PL").ToLower() == "true") Login(StorageManager.Products.Playgrounds);
                 else DisplayAlert("Playgrounds Program unavailable", "You do not have the licence to run this program.\n\nPlease contact Northwind Software.", "OK");
             }
             else if (Parameter.Parameter.ToString().ToLower() == "tab5")
@@ -175,12 +175,12 @@ namespace Cemetery.Views
             }
             else if (Parameter.Parameter.ToString().ToLower() == "tab6")
             {
-                if (pref.getKey("EP").ToLower() == "true") Login(CemeteryLogin.Products.Epitaph);
+                if (pref.getKey("EP").ToLower() == "true") Login(StorageManager.Products.Epitaph);
                 else DisplayAlert("EPITAPH Program unavailable", "You do not have the licence to run this program.\n\nPlease contact Northwind Software.", "OK");
             }
         }
 
-        private void Login(CemeteryLogin.Products ProductId)
+        private void Login(StorageManager.Products ProductId)
         {
             AppPreferences pref = new AppPreferences(mContext);
 
@@ -194,7 +194,7 @@ namespace Cemetery.Views
 
             // The login popup is shown when the product's controls file lists passwords under
             // control id 3; Cemeteries always asks for a login.
-            if (xml.SelectNodes("//root/control[id='3']/password").Count > 0 || ProductId == CemeteryLogin.Products.Cemeteries)
+            if (xml.SelectNodes("//root/control[id='3']/password").Count > 0 || ProductId == StorageManager.Products.Cemetery)
             {
                 // The inspector list and picker are rebuilt on each call so names from another
                 // product never remain.
@@ -205,7 +205,7 @@ namespace Cemetery.Views
                 // the page to open.
                 popupLogin.txtProductId.Text = ((int)ProductId).ToString();
 
-                if (ProductId == CemeteryLogin.Products.Cemeteries)
+                if (ProductId == StorageManager.Products.Cemetery)
                 {
                     inspectors.Add("Inspector1", "INSPECTOR1_PASSWORD_HASH_PLACEHOLDER");
                     popupLogin.pckInspector.Items.Add("Inspector1");
@@ -240,19 +240,19 @@ namespace Cemetery.Views
 
                 switch (ProductId)
                 {
-                    case CemeteryLogin.Products.Cemeteries:
+                    case StorageManager.Products.Cemetery:
                         Navigation.PushModalAsync(new NavigationPage(new ItemsPage()));
                         break;
-                    case CemeteryLogin.Products.Allotments:
+                    case StorageManager.Products.Allotments:
                         Navigation.PushModalAsync(new NavigationPage(new AllotmentItemsPage()));
                         break;
-                    case CemeteryLogin.Products.Assets:
+                    case StorageManager.Products.AssetManagement:
                         Navigation.PushModalAsync(new NavigationPage(new AssetItemsPage()));
                         break;
-                    case CemeteryLogin.Products.Epitaph:
+                    case StorageManager.Products.Epitaph:
                         Navigation.PushModalAsync(new NavigationPage(new EpitaphItemsPage()));
                         break;
-                    case CemeteryLogin.Products.Playgrounds:
+                    case StorageManager.Products.Playgrounds:
                         Navigation.PushModalAsync(new NavigationPage(new PlaygroundItemsPage()));
                         break;
                 }
@@ -286,19 +286,19 @@ namespace Cemetery.Views
 
                     switch (productId)
                     {
-                        case (int)CemeteryLogin.Products.Cemeteries:
+                        case (int)StorageManager.Products.Cemetery:
                             Navigation.PushModalAsync(new NavigationPage(new ItemsPage()));
                             break;
-                        case (int)CemeteryLogin.Products.Allotments:
+                        case (int)StorageManager.Products.Allotments:
                             Navigation.PushModalAsync(new NavigationPage(new AllotmentItemsPage()));
                             break;
-                        case (int)CemeteryLogin.Products.Assets:
+                        case (int)StorageManager.Products.AssetManagement:
                             Navigation.PushModalAsync(new NavigationPage(new AssetItemsPage()));
                             break;
-                        case (int)CemeteryLogin.Products.Epitaph:
+                        case (int)StorageManager.Products.Epitaph:
                             Navigation.PushModalAsync(new NavigationPage(new EpitaphItemsPage()));
                             break;
-                        case (int)CemeteryLogin.Products.Playgrounds:
+                        case (int)StorageManager.Products.Playgrounds:
                             Navigation.PushModalAsync(new NavigationPage(new PlaygroundItemsPage()));
                             break;
                     }

@@ -6,7 +6,6 @@ using Xamarin.Forms;
 using Plugin.Geolocator;
 using Plugin.Media;
 
-using Cemetery.Helpers;
 
 using Rg.Plugins.Popup.Services;
 
@@ -14,7 +13,6 @@ using Xamarin.Essentials;
 
 namespace Cemetery.Views
 {
-    [DesignTimeVisible(false)]
     public partial class PlaygroundNewItemPage : ContentPage
     {
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using Xamarin.Forms;
 using Cemetery.Models;
+using System.Xml.Linq;
 using Cemetery.Views;
 using Cemetery.ViewModels;
 using System.Collections.Generic;
