@@ -81,7 +81,7 @@ namespace Cemetery.Views
 
         protected void OnDelete(object sender, EventArgs e)
         {
-            var item = (Item)((MenuItem)sender).CommandParameter;
+            var item = (EpitaphItem)((MenuItem)sender).CommandParameter;
             if (item == null)
                 return;
             // Deletion is carried out by whoever subscribes to "DeleteItem"; this page only sends
@@ -115,9 +115,9 @@ namespace Cemetery.Views
             {
                 // Only URLs starting with "http" (any case) are opened. A null URL or a browser
                 // failure ends in the empty catch, so the tap does nothing.
-                if (item.ZenviRaUrl.ToLower().StartsWith("http"))
+                if (item.HeritEDGEUrl.ToLower().StartsWith("http"))
                 {
-                    await Xamarin.Essentials.Browser.OpenAsync(item.ZenviRaUrl, BrowserLaunchMode.SystemPreferred);
+                    await Xamarin.Essentials.Browser.OpenAsync(item.HeritEDGEUrl, BrowserLaunchMode.SystemPreferred);
                 }
             }
             catch (Exception)

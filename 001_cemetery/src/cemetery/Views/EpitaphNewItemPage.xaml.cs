@@ -17,7 +17,6 @@ using Cemetery.Services;
 using Plugin.Geolocator;
 using PopupApp;
 using Newtonsoft.Json;
-using System.Drawing;
 
 
 namespace Cemetery.Views
