@@ -137,6 +137,7 @@ namespace StorageManager.Droid
         }
         public async Task AsyncUploadData(int ProductId)
         {
+            _zippedFile = null;
             await Task.Run(() =>
             {
                 var filename = StorageFile(ProductData(ProductId));
