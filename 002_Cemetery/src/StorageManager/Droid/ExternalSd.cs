@@ -68,7 +68,7 @@ namespace StorageManager.Droid.ExternalSd.StorageClasses
 
         static bool IsCard(string[] mount)
         {
-            return (mount[1].StartsWith("/storage/") || mount[1].StartsWith("/mnt/media_rw/")) && (mount[2] == "vfat" || mount[2] == "exfat" || mount[2] == "sdcardfs");
+            return (mount[1].StartsWith("/storage/") || mount[1].StartsWith("/mnt/media_rw/")) && (mount[2] == "vfat" || mount[2] == "exfat");
         }
 
         static string FindCard()
