@@ -111,15 +111,13 @@ namespace Cemetery.Views
 		//***************************************************
 		protected void OnDelete(object sender, EventArgs e)
 		{
-			// The cast is to Item, so a CommandParameter of any other type throws here rather than
-			// reaching the null check.
-			var photo = (Item)((MenuItem)sender).CommandParameter;
+			var photo = (PlaygroundItem)((MenuItem)sender).CommandParameter;
 			if (photo == null)
 				return;
 				
 			// The delete itself is done by whoever handles "DeleteItem"; the page only sends the
 			// message.
-			MessagingCenter.Send<PlaygroundItemsPage, Item>(this, "DeleteItem", photo);
+			MessagingCenter.Send<PlaygroundItemsPage, PlaygroundItem>(this, "DeleteItem", photo);
 
 			// Runs straight after the send, so it sees whatever Items holds once the message
 			// handlers have run.
@@ -153,7 +151,7 @@ namespace Cemetery.Views
 		//***************************************************
 		async void ViewItem(object sender, EventArgs args)
 		{
-			var photo = (Item)((Button)sender).CommandParameter;
+			var photo = (PlaygroundItem)((Button)sender).CommandParameter;
 			if (photo == null)
 				return;
 
@@ -165,7 +163,7 @@ namespace Cemetery.Views
 			if (!double.TryParse(photo.Long, out dLong))
 				return;
 
-			MapLaunchOptions navigationOption = new MapLaunchOptions { Name = photo.NameOnGrave, NavigationMode = NavigationMode.None };
+			MapLaunchOptions navigationOption = new MapLaunchOptions { Name = photo.Name, NavigationMode = NavigationMode.None };
 
 			await Map.OpenAsync(dLat, dLong, navigationOption);
 		}

@@ -132,6 +132,10 @@ namespace Cemetery.Views
             clearItem.Clicked += Clear_Clicked;
             ToolbarItems.Add(clearItem);
 
+            var newItem = new ToolbarItem { Text = "   NEW" };
+            newItem.Clicked += New_Clicked;
+            ToolbarItems.Add(newItem);
+
             controlGrid = new Grid
             {
                 Padding = new Thickness(20, 10, 20, 100),
@@ -311,9 +315,9 @@ namespace Cemetery.Views
             CopyGPS.Clicked += CopyGPS_Clicked;
             Place(CopyGPS, 10, 3);
 
-            Place(Caption("Saved GPS Position"), 12, 0);
+            Place(Caption("Saved GPS Position"), 11, 0);
             SavedLatLong2 = new Label { HorizontalOptions = LayoutOptions.Start, VerticalOptions = LayoutOptions.Center, FontSize = mediumSize };
-            Place(SavedLatLong2, 12, 1, 2);
+            Place(SavedLatLong2, 11, 1, 2);
 
             imgImage1 = PhotoImage();
             Place(imgImage1, 12, 0);
@@ -372,6 +376,10 @@ namespace Cemetery.Views
             Place(notesButton, 15, 0);
             lblInspectionNotes = ActionLabel("Item.Notes");
             Place(lblInspectionNotes, 15, 1, 3);
+
+            var hazardsButton = ActionButton("Hazards");
+            hazardsButton.Clicked += ShowHazardsPopup;
+            Place(hazardsButton, 16, 0);
 
             Place(new Label { Text = "Current GPS Position", HorizontalOptions = LayoutOptions.FillAndExpand, IsVisible = false }, 6, 0);
             CurrentLat = new Label { HorizontalOptions = LayoutOptions.Start, VerticalOptions = LayoutOptions.Start, FontSize = mediumSize, IsVisible = false };

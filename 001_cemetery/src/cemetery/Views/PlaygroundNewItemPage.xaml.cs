@@ -29,11 +29,9 @@ namespace Cemetery.Views
         Dictionary<string, string> controlItem = new Dictionary<string, string>();
         PlaygroundPopupNotes popupNotes = new PlaygroundPopupNotes();
 
-        public PlaygroundNewItemPage(PlaygroundItemDetailViewModel viewModel)
+        public PlaygroundNewItemPage(PlaygroundItemDetailViewModel viewModel) : this()
 
         {
-            InitializeComponent();
-
             if (viewModel!=null)
                 Item = viewModel.Item;
             else
