@@ -50,6 +50,8 @@ namespace Cemetery.Services
         protected virtual T ToItem(XElement node)
         {
             T item = new T();
+            foreach (PropertyInfo property in typeof(T).GetProperties().Where(p => p.CanWrite && p.PropertyType == typeof(string)))
+                property.SetValue(item, "");
             Set(item, "Id", (string)node.Attribute("Id"));
             Set(item, "Uploaded", (string)node.Attribute("uploaded") == "1");
             foreach (XElement field in node.Elements())

@@ -79,12 +79,12 @@ namespace Cemetery.Views
         protected void OnDelete(object sender, EventArgs e)
         {
             var mi = ((MenuItem)sender);
-            var item = (Item)mi.CommandParameter;
+            var item = (AllotmentItem)mi.CommandParameter;
 
             if (item == null)
                 return;
 
-            MessagingCenter.Send<AllotmentItemsPage, Item>(this, "DeleteItem", item);
+            MessagingCenter.Send<AllotmentItemsPage, AllotmentItem>(this, "DeleteItem", item);
 
             CheckHasRecords();
         }
@@ -106,7 +106,7 @@ namespace Cemetery.Views
 
         async void ViewItem(object sender, EventArgs args) {
             var b = ((Button)sender);
-            var item = (Item)b.CommandParameter;
+            var item = (AllotmentItem)b.CommandParameter;
 
             if (item == null)
                 return;
@@ -121,7 +121,7 @@ namespace Cemetery.Views
 
             await Map.OpenAsync(x1,y1,new MapLaunchOptions
             {
-                Name = item.NameOnGrave,
+                Name = item.Name,
                 NavigationMode = NavigationMode.None
             });
 
