@@ -97,7 +97,9 @@ namespace Cemetery.Services
             XElement node = document.Root.Elements("Item").FirstOrDefault(i => (string)i.Attribute("Id") == id);
             if (node == null)
             {
-                node = new XElement("Item", new XAttribute("Id", id ?? Guid.NewGuid().ToString()));
+                if (string.IsNullOrEmpty(id))
+                    Set(item, "Id", id = Guid.NewGuid().ToString());
+                node = new XElement("Item", new XAttribute("Id", id));
                 document.Root.Add(node);
             }
             foreach (PropertyInfo property in typeof(T).GetProperties())
