@@ -85,7 +85,7 @@ namespace Cemetery.Views
         protected void OnDelete(object sender, EventArgs e)
         {
             // get the MenuItem that was clicked
-            var _item = (Item)((MenuItem)sender).CommandParameter;
+            var _item = (AssetItem)((MenuItem)sender).CommandParameter;
 
             if (_item == null)
                 return;
@@ -93,7 +93,7 @@ namespace Cemetery.Views
             // The page does not delete the record itself; it only sends "DeleteItem" and relies on
             // a subscriber to remove it. The count checked next may still include the item if that
             // removal has not happened yet.
-            MessagingCenter.Send<AssetItemsPage, Item>(this, "DeleteItem", _item);
+            MessagingCenter.Send<AssetItemsPage, AssetItem>(this, "DeleteItem", _item);
             CheckHasRecords();
         }
 
@@ -116,7 +116,7 @@ namespace Cemetery.Views
         {
             // get the parameter sent by the CommandParameter.
             // this holds the record clicked in the grid.
-            var _item = (Item)((Button)sender).CommandParameter;
+            var _item = (AssetItem)((Button)sender).CommandParameter;
 
             //
             // don't do any processing if no item returned
@@ -137,7 +137,7 @@ namespace Cemetery.Views
 
             await Map.OpenAsync(latitude, longitude, new MapLaunchOptions
             {
-                Name = _item.NameOnGrave,
+                Name = _item.DisplayName,
                 NavigationMode = NavigationMode.None
             });
         }

@@ -221,7 +221,7 @@ namespace Cemetery.Views
                     // "4_" followed by the chosen action. A missing key stores an empty id.
                     key = "2_" + clsHelper.GetDropDownList(InspectionOutcome);
                     Item.InspectionOutcomeID = (controlItem.ContainsKey(key)) ? controlItem[key] : "";
-                    Item.InspectorID = (controlItem.ContainsKey(key)) ? controlItem[key] : "";
+                    Item.InspectorID = GetPageControl().FirstOrDefault(c => c.Id == "3" && c.Value == Inspector.Text)?.InspectorId ?? "";
                     key = "4_" + clsHelper.GetDropDownList(AssetAction);
                     Item.AssetActionID = (controlItem.ContainsKey(key)) ? controlItem[key] : "";
 
