@@ -84,10 +84,7 @@ namespace Plugin.Media
             var bytes = GreyJpeg.Encode(width, height);
             lock (FileGate)
             {
-                var stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
-                var path = Path.Combine(folder, "IMG_" + stamp + ".jpg");
-                for (var n = 1; File.Exists(path); n++)
-                    path = Path.Combine(folder, "IMG_" + stamp + "_" + n + ".jpg");
+                var path = Path.Combine(folder, "IMG_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff", CultureInfo.InvariantCulture) + ".jpg");
                 File.WriteAllBytes(path, bytes);
                 return Task.FromResult(new MediaFile(path));
             }

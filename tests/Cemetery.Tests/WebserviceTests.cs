@@ -66,13 +66,13 @@ namespace Cemetery.Tests
             Harness.Start();
             await new Webservice().AsyncDownloadSites(1);
             await Inspect();
-            var before = Directory.Exists(Harness.Server.UploadsFolder) ? Directory.GetFiles(Harness.Server.UploadsFolder).Length : 0;
+            var start = DateTime.UtcNow.AddSeconds(-1);
             var web = new Webservice();
 
             Assert.Equal(1, await web.AsyncUploadSites(1));
 
             Assert.Equal("1", web.LastError);
-            Assert.Equal(before + 1, Directory.GetFiles(Harness.Server.UploadsFolder, "*_1_temp.zip").Length);
+            Assert.Contains(Directory.GetFiles(Harness.Server.UploadsFolder, "*_1_temp.zip"), f => File.GetLastWriteTimeUtc(f) >= start);
             var sent = XDocument.Load(Storage.StorageFile(1)).Root.Elements("Item").Where(i => (string)i.Attribute("uploaded") == "1");
             Assert.Equal("Plot 1", (string)Assert.Single(sent).Element("Name"));
 

@@ -54,8 +54,6 @@ namespace Cemetery.Services
                 property.SetValue(item, "");
             Set(item, "Id", (string)node.Attribute("Id"));
             Set(item, "Uploaded", (string)node.Attribute("uploaded") == "1");
-            foreach (PropertyInfo property in typeof(T).GetProperties().Where(p => p.PropertyType == typeof(string) && p.CanWrite && !ListFields.Contains(p.Name)))
-                property.SetValue(item, "");
             foreach (XElement field in node.Elements())
             {
                 PropertyInfo property = typeof(T).GetProperty(field.Name.LocalName);
