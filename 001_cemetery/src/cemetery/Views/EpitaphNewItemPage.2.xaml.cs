@@ -38,7 +38,7 @@ namespace Cemetery.Views
         {
             InitializeComponent();
 
-            // The pickers are bound two-way to Item. Adding entries to a bound picker with nothing
+            // The pickers filled here are bound two-way to Item. Adding entries to a bound picker with nothing
             // selected clears the bound field, so they are filled before any binding context is set.
             LoadControls();
 
@@ -161,16 +161,9 @@ namespace Cemetery.Views
                 Inspector.SelectedItem = lastInspector;
             }
 
-            // The record keeps the category's number ("2"); the picker shows it as "2 Medium".
-            string risk = RiskCategory.Items.FirstOrDefault(r => r.Split(' ')[0] == Item.RiskCategory);
-            if (risk != null)
-            {
-                RiskCategory.SelectedItem = risk;
-            }
-
-            // A plot not yet inspected holds the 0001 placeholder (shown by the date picker as its
-            // 1900 minimum), so it opens with today's date.
-            dtInspectionDate.Date = Item.InspectionDate.Year <= 1900 ? DateTime.Today : Item.InspectionDate;
+            // The record keeps the category's number ("2"); the picker shows it as "2 Medium", and
+            // shows nothing for a record without one.
+            RiskCategory.SelectedItem = RiskCategory.Items.FirstOrDefault(r => r.Split(' ')[0] == Item.RiskCategory);
 
             SavedLat.Text = Item.Lat;
             SavedLong.Text = Item.Long;
@@ -183,10 +176,11 @@ namespace Cemetery.Views
 
         private void SaveData()
         {
-            // The controls are bound two-way to Item, so the form is already in it. Only the risk
-            // category is kept as SaveAsync stores it, so an unchanged record compares equal with
-            // its stored copy in Next and Prev.
+            // The other controls are bound two-way to Item, so the form is already in it. The risk
+            // category is kept as its number, so an unchanged record compares equal with its stored
+            // copy in Next and Prev; every save stamps the inspection date.
             Item.RiskCategory = cemetery.clsHelper.GetDropDownList(RiskCategory).Split(' ')[0];
+            Item.InspectionDate = DateTime.Now;
         }
 
         private void LoadControls()

@@ -258,6 +258,7 @@ namespace Cemetery.Views
             {
                 try
                 {
+                    SaveData();
                     // Current GPS is used only while no saved position exists; once SavedLat holds
                     // a value, the saved values always win, even if they are older.
                     if (string.IsNullOrEmpty(this.SavedLat.Text) && !string.IsNullOrEmpty(this.CurrentLat.Text))
