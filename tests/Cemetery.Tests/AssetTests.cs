@@ -199,7 +199,7 @@ namespace Cemetery.Tests
             var page = Open(Downloaded(), 2);
             Picker(page, "InspectionOutcome").SelectedItem = "No defects";
 
-            typeof(AssetNewItemPage).GetMethod("New_Clicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(page, new object[] { null, EventArgs.Empty });
+            Tap(page, 5);
 
             Harness.WaitFor(() => page.Item.Id == "");
             Assert.Equal("No defects", (string)Stored("BN-014").Element("InspectionOutcome"));

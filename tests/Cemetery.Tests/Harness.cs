@@ -47,15 +47,6 @@ namespace Cemetery.Tests
             return Application.Current;
         }
 
-        /// <summary>
-        /// Starts the app and shows a page as the app does once the device is registered.
-        /// </summary>
-        public static T Show<T>(T page) where T : Page
-        {
-            Start().MainPage = page;
-            return page;
-        }
-
         public static void WaitFor(Func<bool> condition, int seconds = 10)
         {
             var clock = Stopwatch.StartNew();

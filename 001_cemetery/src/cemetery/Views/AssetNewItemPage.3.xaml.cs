@@ -76,6 +76,10 @@ namespace Cemetery.Views
             clearItem.Clicked += Clear_Clicked;
             ToolbarItems.Add(clearItem);
 
+            var newItem = new ToolbarItem { Text = "   NEW" };
+            newItem.Clicked += New_Clicked;
+            ToolbarItems.Add(newItem);
+
             double mediumSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
             double largeSize = Device.GetNamedSize(NamedSize.Large, typeof(Button));
 
