@@ -92,6 +92,27 @@ namespace Cemetery.Tests
         }
 
         [Fact]
+        public void TappingTheVersionWithoutNewerVersionOffersDownloadAnyway()
+        {
+            var page = ShowMenu();
+            string data = Path.Combine(Path.GetTempPath(), "cemetery-data-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "Settings.xml"), "<root><application version=\"1.0.0\" /></root>");
+            using var server = EdgeService.Server.Start(EdgeService.Server.FreePort(), data, data);
+            Environment.SetEnvironmentVariable("CEMETERY_WEBSERVICE_URL", server.Url);
+            try
+            {
+                TapVersion(page);
+
+                Harness.WaitFor(() => Count("No new versions are available, download anyway") == 1);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CEMETERY_WEBSERVICE_URL", Harness.Server.Url);
+            }
+        }
+
+        [Fact]
         public void TileWithoutLicenceIsUnavailable()
         {
             var page = ShowMenu();
