@@ -66,6 +66,7 @@ namespace Cemetery.Tests
             string settings = Storage.StorageFile("", "Settings.xml");
 
             Assert.False(Storage.CheckNewVersion(1, version, ""));
+            Assert.NotEqual("", Storage.LastError());
 
             new Webservice().GetSettings();
             Assert.NotEqual(version, (string)XDocument.Load(settings).Root.Element("application").Attribute("version"));
@@ -73,6 +74,7 @@ namespace Cemetery.Tests
 
             new XDocument(new XElement("root", new XElement("application", new XAttribute("version", version)))).Save(settings);
             Assert.False(Storage.CheckNewVersion(1, version, ""));
+            Assert.Equal("", Storage.LastError());
         }
 
         [Fact]

@@ -227,6 +227,7 @@ namespace StorageManager.Droid
             {
                 XmlDocument doc = new XmlDocument();
                 var SettingsFile = StorageFile("", "Settings.xml");
+                lastError = "";
 
                 try { doc.Load(SettingsFile); } catch (Exception e) { lastError = e.Message; logging.LogToFile("Settings.xml Error : "+ lastError); }
                 try
