@@ -41,7 +41,9 @@ namespace Cemetery.Tests
 
         static void TapVersion(NewMenuPage page)
         {
-            var tap = (TapGestureRecognizer)page.FindByName<Label>("spnVersion").GestureRecognizers.Single();
+            var label = page.FindByName<Label>("spnVersion");
+            Harness.WaitFor(() => label.GestureRecognizers.Count == 1);
+            var tap = (TapGestureRecognizer)label.GestureRecognizers.Single();
             tap.Command.Execute(null);
         }
 
