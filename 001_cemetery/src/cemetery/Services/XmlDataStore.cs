@@ -22,7 +22,7 @@ namespace Cemetery.Services
 
         readonly int productId;
         readonly string groupField;
-        protected List<T> items = new List<T>();
+        protected List<T> items;
 
         protected XmlDataStore(int productId, string groupField)
         {
@@ -47,7 +47,7 @@ namespace Cemetery.Services
             return document == null ? new List<T>() : document.Root.Elements("Item").Select(ToItem).ToList();
         }
 
-        protected virtual T ToItem(XElement node)
+        protected T ToItem(XElement node)
         {
             T item = new T();
             foreach (PropertyInfo property in typeof(T).GetProperties().Where(p => p.PropertyType == typeof(string) && p.CanWrite))
