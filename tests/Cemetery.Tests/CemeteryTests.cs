@@ -67,19 +67,29 @@ namespace Cemetery.Tests
         }
 
         [Fact]
-        public void SelectedItemIsEditedInPlace()
+        public void SelectedItemIsEditedInPlaceOnlyBySave()
         {
             var page = Open(new Item { Id = "1", Cemetery = "St Mary", NameOnGrave = "John Smith" });
+            var store = DependencyService.Get<IDataStore<Item>>();
 
             page.FindByName<ListView>("ItemsListView").SelectedItem = Model(page).Items[0];
             var editor = Editor();
+            Field(editor, "NameOnGrave").Text = "Jane Smith";
+            ((IMenuItemController)editor.ToolbarItems.Single(t => t.Text == "Cancel")).Activate();
+
+            Harness.WaitFor(() => Application.Current.MainPage.Navigation.ModalStack.Count == 0);
+            Assert.Equal("John Smith", Model(page).Items.Single().NameOnGrave);
+            Assert.Equal("John Smith", store.GetItemsAsync().Result.Single().NameOnGrave);
+
+            page.FindByName<ListView>("ItemsListView").SelectedItem = Model(page).Items[0];
+            editor = Editor();
             Assert.Equal("John Smith", Field(editor, "NameOnGrave").Text);
             Field(editor, "NameOnGrave").Text = "Jane Smith";
             Save(editor);
 
             Harness.WaitFor(() => Application.Current.MainPage.Navigation.ModalStack.Count == 0);
             Assert.Equal("Jane Smith", Model(page).Items.Single().NameOnGrave);
-            Assert.Single(DependencyService.Get<IDataStore<Item>>().GetItemsAsync().Result);
+            Assert.Equal(("1", "Jane Smith"), (store.GetItemsAsync().Result.Single().Id, store.GetItemsAsync().Result.Single().NameOnGrave));
         }
 
         [Fact]

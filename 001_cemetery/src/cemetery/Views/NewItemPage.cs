@@ -1,12 +1,14 @@
 using System;
 using Cemetery.Models;
 using Cemetery.ViewModels;
+using Newtonsoft.Json;
 using Xamarin.Forms;
 
 namespace Cemetery.Views
 {
     /// <summary>
-    /// Adds or edits a cemetery item: one field per property of Item, bound to it.
+    /// Adds or edits a cemetery item: one field per property of Item, bound to a copy of it that
+    /// only Save sends to the store.
     /// </summary>
     public class NewItemPage : ContentPage
     {
@@ -14,7 +16,7 @@ namespace Cemetery.Views
 
         public NewItemPage(ItemDetailViewModel viewModel)
         {
-            Item = viewModel?.Item ?? new Item { Id = "", CreatedDate = DateTime.Now, InspectionDate = DateTime.Now };
+            Item = viewModel?.Item != null ? JsonConvert.DeserializeObject<Item>(JsonConvert.SerializeObject(viewModel.Item)) : new Item { Id = "", CreatedDate = DateTime.Now, InspectionDate = DateTime.Now };
             Title = "Item";
 
             var fields = new StackLayout { Padding = 15 };
