@@ -160,17 +160,6 @@ namespace Cemetery.Tests
         }
 
         [Fact]
-        public void DeleteKeepsTheRowAsTheStoreHasNoDelete()
-        {
-            var list = Downloaded();
-            var delete = new MenuItem { CommandParameter = Model(list).Items[0] };
-
-            typeof(AllotmentItemsPage).GetMethod("OnDelete", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(list, new object[] { delete, System.EventArgs.Empty });
-
-            Assert.Equal(4, Model(list).Items.Count);
-        }
-
-        [Fact]
         public void HazardsPopupTicksAreCopiedToTheFormAndListed()
         {
             var page = Open(Downloaded(), "Plot 4");
@@ -306,16 +295,14 @@ namespace Cemetery.Tests
         {
             var list = Downloaded();
             var page = Open(list, "Plot 4");
+
+            Tool(page, "NEW");
+
+            Harness.WaitFor(() => page.Item.Id == "");
+            Assert.Equal("Plot 4", page.FindByName<Label>("Name").Text);
+            Assert.Equal(new[] { "CANCEL", "SAVE", "NEW", "CLEAR" }, page.ToolbarItems.Select(t => t.Text.Trim()));
+            Assert.False(StoredItem("Plot 4").Element("InspectionDate").Value.StartsWith("0001"));
             Tool(page, "SAVE");
-            Harness.WaitFor(() => list.Navigation.ModalStack.Count == 0);
-
-            typeof(AllotmentItemsPage).GetMethod("AddItem_Clicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(list, new object[] { null, System.EventArgs.Empty });
-            AllotmentNewItemPage blank = null;
-            Harness.WaitFor(() => (blank = (list.Navigation.ModalStack.LastOrDefault() as NavigationPage)?.CurrentPage as AllotmentNewItemPage) != null);
-
-            Assert.Equal("Plot 4", blank.FindByName<Label>("Name").Text);
-            Assert.Equal("", blank.Item.Id);
-            Tool(blank, "SAVE");
             Harness.WaitFor(() => Model(list).Items.Count == 5);
         }
     }

@@ -177,16 +177,16 @@ namespace Cemetery.Tests
             var assetNo = Field<Label>(page, "AssetNo");
             Picker(page, "InspectionOutcome").SelectedItem = "Unsafe";
 
-            Tap(page, 3);
+            Tap(page, 4);
             Harness.WaitFor(() => assetNo.Text == "BE-031");
             Assert.Equal("Unsafe", (string)Stored("BE-007").Element("InspectionOutcome"));
             Assert.Equal(-1, Picker(page, "InspectionOutcome").SelectedIndex);
-            Tap(page, 2);
+            Tap(page, 3);
             Harness.WaitFor(() => assetNo.Text == "BE-007");
             Assert.Equal("Unsafe", Picker(page, "InspectionOutcome").SelectedItem);
             Assert.Equal("0001-01-01 00:00:00", (string)Stored("BE-031").Element("InspectionDate"));
 
-            Tap(page, 4);
+            Tap(page, 5);
             Assert.Equal(-1, Picker(page, "InspectionOutcome").SelectedIndex);
             Tap(page, 1);
             Harness.WaitFor(() => Application.Current.MainPage.Navigation.ModalStack.Count == 0);
@@ -199,11 +199,12 @@ namespace Cemetery.Tests
             var page = Open(Downloaded(), 2);
             Picker(page, "InspectionOutcome").SelectedItem = "No defects";
 
-            Tap(page, 5);
+            Tap(page, 2);
 
             Harness.WaitFor(() => page.Item.Id == "");
             Assert.Equal("No defects", (string)Stored("BN-014").Element("InspectionOutcome"));
             Assert.Equal(("Litter bin", "BN-014"), (Field<Label>(page, "AssetType").Text, Field<Label>(page, "AssetNo").Text));
+            Assert.Equal(new[] { "CANCEL", "SAVE", "NEW", "CLEAR" }, page.ToolbarItems.Select(t => t.Text.Trim()));
             Tap(page, 1);
             Harness.WaitFor(() => XDocument.Load(StorageFile).Root.Elements("Item").Count() == 5);
         }

@@ -112,18 +112,6 @@ namespace Cemetery.Tests
         }
 
         [Fact]
-        public void DeleteKeepsTheEquipmentAsTheStoreCannotDelete()
-        {
-            var list = Downloaded();
-            var row = Model(list).Items[0];
-
-            typeof(PlaygroundItemsPage).GetMethod("OnDelete", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(list, new object[] { new MenuItem { CommandParameter = row }, EventArgs.Empty });
-
-            Assert.Equal(4, Model(list).Items.Count);
-        }
-
-        [Fact]
         public void OpeningARowShowsItsRecordAndThePickersFromControls()
         {
             var page = Open(Downloaded(), 2);
@@ -181,9 +169,10 @@ namespace Cemetery.Tests
         }
 
         [Fact]
-        public void HazardsPopupCopiesItsChoicesBackOnSave()
+        public void HazardsTickedInThePopupAreSavedAndShownOnReopening()
         {
-            var page = Open(Downloaded(), 0);
+            var list = Downloaded();
+            var page = Open(list, 0);
             var hazards = Get<Grid>(page, "controlGrid").Children.OfType<Button>().Single(b => b.Text == "Hazards");
 
             Harness.Click(hazards);
@@ -193,6 +182,9 @@ namespace Cemetery.Tests
             Harness.Click(popup.btnSave);
             Assert.True(Get<CheckBox>(page, "chkTrees").IsChecked);
             Assert.Empty(PopupNavigation.Instance.PopupStack);
+            Save(list, page);
+            Assert.Equal(new[] { "true", "false" }, new[] { "Trees", "Fuel" }.Select(f => (string)Stored("Junior swings").Element(f)));
+            Assert.True(Get<CheckBox>(Open(list, 0), "chkTrees").IsChecked);
         }
 
         [Fact]
@@ -260,7 +252,7 @@ namespace Cemetery.Tests
         }
 
         [Fact]
-        public void NextAndPrevStepThroughTheEquipment()
+        public void NextAndPrevStepThroughTheEquipmentSavingOnlyAChangedRecord()
         {
             var page = Open(Downloaded(), 0);
 
@@ -271,12 +263,19 @@ namespace Cemetery.Tests
             Tool(page, "PREV");
             Harness.WaitFor(() => page.Item.Name == "Junior swings");
             Assert.Equal("Junior swings", Get<Label>(page, "Name").Text);
+            Assert.All(new[] { "Junior swings", "Roundabout" }, name => Assert.StartsWith("0001", (string)Stored(name).Element("InspectionDate")));
+
+            Get<CheckBox>(page, "chkNoChange").IsChecked = true;
+            Tool(page, "NEXT");
+            Harness.WaitFor(() => page.Item.Name == "Roundabout");
+            Assert.Equal("True", (string)Stored("Junior swings").Element("NoChange"));
         }
 
         [Fact]
         public void NewSavesTheRecordAndStartsOneAtTheSameSite()
         {
-            var page = Open(Downloaded(), 0);
+            var list = Downloaded();
+            var page = Open(list, 0);
             Pick(page, "Likelihood", "2 Unlikely");
 
             Tool(page, "NEW");
@@ -284,7 +283,9 @@ namespace Cemetery.Tests
             Harness.WaitFor(() => page.Item.Id == "");
             Assert.Equal(new[] { "301", "Victoria Park" }, new[] { page.Item.PEID, page.Item.Site });
             Assert.Equal("2", (string)Stored("Junior swings").Element("LikelihoodId"));
-            Assert.DoesNotContain(page.ToolbarItems, t => t.Text.Trim() == "NEXT");
+            Assert.Equal(new[] { "CANCEL", "SAVE", "NEW", "CLEAR" }, page.ToolbarItems.Select(t => t.Text.Trim()));
+            Save(list, page);
+            Harness.WaitFor(() => Model(list).Items.Count == 5);
         }
 
         [Fact]

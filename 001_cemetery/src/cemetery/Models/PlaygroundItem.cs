@@ -62,6 +62,32 @@ namespace Cemetery.Models
         public string DisplayInspectionDate { get; set; }
 
 
+        public bool Asbestos { get; set; }
+        public bool Bonfires { get; set; }
+        public bool Boundary { get; set; }
+        public bool Carpets { get; set; }
+        public bool CompostBins { get; set; }
+        public bool Fencing { get; set; }
+        public bool Fertiliser { get; set; }
+        public bool FirePrevention { get; set; }
+        public bool Fixtures { get; set; }
+        public bool Fuel { get; set; }
+        public bool Gates { get; set; }
+        public bool Glass { get; set; }
+        public bool Hedging { get; set; }
+        public bool Paths { get; set; }
+        public bool Ponds { get; set; }
+        public bool Refuse { get; set; }
+        public bool Signs { get; set; }
+        public bool Structures { get; set; }
+        public bool Trees { get; set; }
+        public bool TripHazards { get; set; }
+        public bool Vermin { get; set; }
+        public bool WaterSupply { get; set; }
+        public bool WaterStorage { get; set; }
+        public bool Other { get; set; }
+
+
         /// <summary>
         /// A DateTime defaults to DateTime.MinValue when unset.
         /// </summary>

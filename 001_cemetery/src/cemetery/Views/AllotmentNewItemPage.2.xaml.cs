@@ -364,10 +364,11 @@ namespace Cemetery.Views
             imgImage4.Source = "";
             Item = NewItem();
             BindingContext = new AllotmentItemDetailViewModel(Item);
-            // With more than five toolbar items, the item at index 3 is removed when a new record
-            // is started.
+            // With more than five toolbar items, PREV and NEXT (indexes 3 and 4) are removed when a
+            // new record is started; RemoveAt(4) runs first so the index 3 removal is not shifted.
             if (ToolbarItems.Count > 5)
             {
+                ToolbarItems.RemoveAt(4);
                 ToolbarItems.RemoveAt(3);
             }
 

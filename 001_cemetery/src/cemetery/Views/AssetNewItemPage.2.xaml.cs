@@ -162,9 +162,11 @@ namespace Cemetery.Views
             Item = NewItem();
            
             BindingContext = new AssetItemDetailViewModel(Item);
-            // Toolbar item 3 is removed only while more than five items are present.
+            // PREV and NEXT (toolbar items 3 and 4) are removed only while more than five items are
+            // present; RemoveAt(4) runs first so the index 3 removal is not shifted.
             if (ToolbarItems.Count > 5)
             {
+                ToolbarItems.RemoveAt(4);
                 ToolbarItems.RemoveAt(3);
             }
         }

@@ -243,6 +243,11 @@ namespace Cemetery.Views
                 {
                     ItemCurrent.Inspector = Item.Inspector;
                 }
+                // A downloaded record holds no NoChange; the form writes the unticked box as "False".
+                if (ItemCurrent.NoChange == "")
+                {
+                    ItemCurrent.NoChange = "False";
+                }
 
                 // Both records are serialized with the same settings, so equal JSON means no field
                 // differs. Saving only on a difference avoids a write, and a RefreshData message,
@@ -312,6 +317,11 @@ namespace Cemetery.Views
                 if (ItemCurrent.Inspector == "")
                 {
                     ItemCurrent.Inspector = Item.Inspector;
+                }
+                // A downloaded record holds no NoChange; the form writes the unticked box as "False".
+                if (ItemCurrent.NoChange == "")
+                {
+                    ItemCurrent.NoChange = "False";
                 }
 
                 string jsonCurrent = JsonConvert.SerializeObject(ItemCurrent);
@@ -407,10 +417,11 @@ namespace Cemetery.Views
 
             BindingContext = new PlaygroundItemDetailViewModel(Item);
 
-            // Index 3 is removed only while more than five toolbar items exist, so calling this
-            // repeatedly removes at most one item per call and stops once five remain.
+            // PREV and NEXT (indexes 3 and 4) are removed only while more than five toolbar items
+            // exist; RemoveAt(4) runs first so the index 3 removal is not shifted.
             if (ToolbarItems.Count > 5)
             {
+                ToolbarItems.RemoveAt(4);
                 ToolbarItems.RemoveAt(3);
             }
         }

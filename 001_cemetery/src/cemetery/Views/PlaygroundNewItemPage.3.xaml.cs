@@ -120,6 +120,10 @@ namespace Cemetery.Views
             saveItem.Clicked += Save_Clicked;
             ToolbarItems.Add(saveItem);
 
+            var newItem = new ToolbarItem { Text = "   NEW   " };
+            newItem.Clicked += New_Clicked;
+            ToolbarItems.Add(newItem);
+
             var prevItem = new ToolbarItem { Text = "   PREV   " };
             prevItem.Clicked += Prev_Clicked;
             ToolbarItems.Add(prevItem);
@@ -131,10 +135,6 @@ namespace Cemetery.Views
             var clearItem = new ToolbarItem { Text = "   CLEAR" };
             clearItem.Clicked += Clear_Clicked;
             ToolbarItems.Add(clearItem);
-
-            var newItem = new ToolbarItem { Text = "   NEW" };
-            newItem.Clicked += New_Clicked;
-            ToolbarItems.Add(newItem);
 
             controlGrid = new Grid
             {
