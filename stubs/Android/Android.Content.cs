@@ -71,12 +71,6 @@ namespace Android.Content
             return this;
         }
 
-        public Intent AddFlags(ActivityFlags flags)
-        {
-            Flags |= flags;
-            return this;
-        }
-
         public Intent SetDataAndType(Android.Net.Uri data, string type)
         {
             Data = data;
@@ -119,11 +113,7 @@ namespace Android.Content
     {
         ISharedPreferencesEditor PutString(string key, string value);
 
-        ISharedPreferencesEditor Remove(string key);
-
         bool Commit();
-
-        void Apply();
     }
 
     // <root>/shared_prefs/<name>.xml as <map><string name="key">value</string></map>.
@@ -152,18 +142,12 @@ namespace Android.Content
             return this;
         }
 
-        // A null change means the key is removed.
-        public ISharedPreferencesEditor Remove(string key)
-        {
-            _changes[key] = null;
-            return this;
-        }
-
         public bool Commit()
         {
             lock (FileLock)
             {
                 var values = Read();
+                // A null value, as Android has it, removes the key.
                 foreach (var change in _changes)
                 {
                     if (change.Value == null)
@@ -176,8 +160,6 @@ namespace Android.Content
             }
             return true;
         }
-
-        public void Apply() => Commit();
 
         private Dictionary<string, string> Read()
         {

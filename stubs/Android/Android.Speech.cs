@@ -8,7 +8,6 @@ namespace Android.Speech
         public const string ExtraLanguageModel = "android.speech.extra.LANGUAGE_MODEL";
         public const string LanguageModelFreeForm = "free_form";
         public const string ExtraPrompt = "android.speech.extra.PROMPT";
-        public const string ExtraLanguage = "android.speech.extra.LANGUAGE";
         public const string ExtraMaxResults = "android.speech.extra.MAX_RESULTS";
         public const string ExtraResults = "android.speech.extras.RESULTS";
     }

@@ -1,7 +1,7 @@
 // Stand-in for the phone's screen and the apps behind it, for tests and tries: what Xamarin.Forms'
-// Android platform would have shown (alerts, action sheets, prompts) and the activities started.
-// Each alert is recorded, printed and answered: with the next queued answer if any (a bool for an
-// alert, a string for an action sheet or prompt), otherwise by accepting it.
+// Android platform would have shown (alerts) and the activities started.
+// Each alert is recorded, printed and answered: with the next queued answer if any (a bool),
+// otherwise by accepting it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +11,7 @@ using Xamarin.Forms.Internals;
 
 namespace Xamarin.Forms.Platform.Android
 {
-    public record Alert(string Title, string Message, string Accept, string Cancel, string[] Buttons, object Answer);
+    public record Alert(string Title, string Message, string Accept, string Cancel, object Answer);
 
     public static class Shown
     {
@@ -39,30 +39,19 @@ namespace Xamarin.Forms.Platform.Android
             {
                 // With only a cancel button ("OK"), pressing it is the answer: false.
                 bool byDefault = args.Accept != null || args.Cancel == null;
-                object answer = Record(args.Title, args.Message, args.Accept, args.Cancel, null, byDefault);
+                object answer = Record(args.Title, args.Message, args.Accept, args.Cancel, byDefault);
                 Task.Run(() => args.SetResult(answer is bool accepted ? accepted : byDefault));
-            });
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(Subscriber, Page.ActionSheetSignalName, (page, args) =>
-            {
-                string[] buttons = args.Buttons?.Where(b => b != null).ToArray() ?? Array.Empty<string>();
-                object answer = Record(args.Title, null, args.Destruction, args.Cancel, buttons, buttons.FirstOrDefault() ?? args.Destruction ?? args.Cancel);
-                Task.Run(() => args.SetResult(answer as string));
-            });
-            MessagingCenter.Subscribe<Page, PromptArguments>(Subscriber, Page.PromptSignalName, (page, args) =>
-            {
-                object answer = Record(args.Title, args.Message, args.Accept, args.Cancel, null, args.InitialValue ?? "");
-                Task.Run(() => args.SetResult(answer as string));
             });
         }
 
-        private static object Record(string title, string message, string accept, string cancel, string[] buttons, object byDefault)
+        private static object Record(string title, string message, string accept, string cancel, object byDefault)
         {
             object answer;
             lock (Answers)
                 answer = Answers.Count > 0 ? Answers.Dequeue() : byDefault;
             lock (Alerts)
-                Alerts.Add(new Alert(title, message, accept, cancel, buttons, answer));
-            string choices = string.Join("/", new[] { accept, cancel }.Concat(buttons ?? Array.Empty<string>()).Where(c => c != null));
+                Alerts.Add(new Alert(title, message, accept, cancel, answer));
+            string choices = string.Join("/", new[] { accept, cancel }.Where(c => c != null));
             Console.WriteLine($"ALERT: {title} | {message} | [{choices}] -> {answer}");
             return answer;
         }

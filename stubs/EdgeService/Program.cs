@@ -1,7 +1,7 @@
 // Stands in for the inspection web service (EdgeController.asmx): starts the SOAP 1.2 stand-in.
 // Usage: EdgeService <port> [dataFolder] [uploadsFolder]
 //   dataFolder defaults to the data folder shipped beside the assembly;
-//   uploadsFolder defaults to $EDGESERVICE_UPLOADS, else <dataFolder>/uploads.
+//   uploadsFolder defaults to <dataFolder>/uploads.
 using System;
 using System.Threading;
 
@@ -17,7 +17,7 @@ namespace EdgeService
                 return 2;
             }
             string data = args.Length > 1 ? args[1] : Server.DefaultDataFolder;
-            string uploads = args.Length > 2 ? args[2] : Environment.GetEnvironmentVariable("EDGESERVICE_UPLOADS");
+            string uploads = args.Length > 2 ? args[2] : null;
 
             using var server = Server.Start(port, data, uploads);
             Console.WriteLine($"EdgeService listening on {server.Url}EdgeController.asmx");

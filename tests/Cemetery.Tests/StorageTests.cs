@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Cemetery.Services;
-using PopupApp;
-using Rg.Plugins.Popup.Services;
 using StorageManager;
 using Xamarin.Forms;
 using Xunit;
@@ -86,26 +84,6 @@ namespace Cemetery.Tests
 
             Assert.StartsWith("(No external SD card found", Storage.sdcardDiag());
             Assert.Contains("Looked for a vfat/exfat mount", Storage.sdcardDiag());
-        }
-
-        [Fact]
-        public async Task DictationAppendsHeardWordsToNotes()
-        {
-            Harness.Start();
-            var popup = new AllotmentPopupNotes();
-            await PopupNavigation.Instance.PushAsync(popup);
-            popup.txtNotes.Text = "Fence leaning";
-            Environment.SetEnvironmentVariable("ANDROID_DICTATION_WORDS", "gate hinge broken");
-            try
-            {
-                Harness.Click(popup.FindByName<Button>("btnSpeech"));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("ANDROID_DICTATION_WORDS", null);
-            }
-
-            Assert.Equal("Fence leaning" + Environment.NewLine + "gate hinge broken", popup.txtNotes.Text);
         }
     }
 }

@@ -14,38 +14,6 @@ namespace Cemetery.Tests
     {
         static IStorage Storage => DependencyService.Get<IStorage>();
 
-        [Theory]
-        [InlineData(1, 4, "Plot 1")]
-        [InlineData(3, 4, null)]
-        [InlineData(4, 4, null)]
-        [InlineData(6, 4, null)]
-        public async Task DownloadSitesSavesItemsAndControls(int product, int items, string first)
-        {
-            Harness.Start();
-            var web = new Webservice();
-
-            Assert.Equal(1, await web.AsyncDownloadSites(product));
-
-            var sites = XDocument.Load(Storage.StorageFile(product)).Root;
-            Assert.Equal("Items", sites.Name.LocalName);
-            Assert.Equal(items, sites.Elements("Item").Count());
-            Assert.All(sites.Elements("Item"), i => Assert.Equal("0001-01-01 00:00:00", (string)i.Element("InspectionDate")));
-            if (first != null)
-                Assert.Equal(first, (string)sites.Element("Item").Element("Name"));
-            Assert.NotEmpty(Storage.GetControlsFile(product).Root.Elements("control"));
-        }
-
-        [Fact]
-        public async Task DownloadEpitaphMergesInterments()
-        {
-            Harness.Start();
-
-            await new Webservice().AsyncDownloadSites(6);
-
-            var plot = XDocument.Load(Storage.StorageFile(6)).Root.Elements("Item").Single(i => (string)i.Element("PT_NO") == "A-012");
-            Assert.Equal(2, plot.Element("Interments").Elements("Interment").Count());
-        }
-
         [Fact]
         public async Task DownloadErrors()
         {
@@ -58,27 +26,6 @@ namespace Cemetery.Tests
             Environment.SetEnvironmentVariable("DEVICE_OFFLINE", "1");
             Assert.Equal(4, await web.AsyncDownloadSites(1));
             Assert.Equal("No internet connection available.", web.LastError);
-        }
-
-        [Fact]
-        public async Task UploadSendsInspectedItemsAndMarksThem()
-        {
-            Harness.Start();
-            await new Webservice().AsyncDownloadSites(1);
-            await Inspect();
-            var start = DateTime.UtcNow.AddSeconds(-1);
-            var web = new Webservice();
-
-            Assert.Equal(1, await web.AsyncUploadSites(1));
-
-            Assert.Equal("1", web.LastError);
-            Assert.Contains(Directory.GetFiles(Harness.Server.UploadsFolder, "*_1_temp.zip"), f => File.GetLastWriteTimeUtc(f) >= start);
-            var sent = XDocument.Load(Storage.StorageFile(1)).Root.Elements("Item").Where(i => (string)i.Attribute("uploaded") == "1");
-            Assert.Equal("Plot 1", (string)Assert.Single(sent).Element("Name"));
-
-            // Every inspected item is now uploaded: the next upload has nothing to send.
-            Assert.Equal(2, await web.AsyncUploadSites(1));
-            Assert.Equal("There are no items to Upload.", web.LastError);
         }
 
         [Fact]

@@ -5,7 +5,7 @@ using Xamarin.Forms.Xaml;
 
 namespace PopupApp
 {
-        public partial class PlaygroundPopupView : PopupPage
+    public partial class PlaygroundPopupView : PopupPage
     {
         /// <summary>
         /// Builds the 24-hazard grid, which is six rows by four checkbox/label column pairs.

@@ -269,8 +269,8 @@ namespace Cemetery.Views
             Condition.SelectedItem = Item.Condition;
             Cultivation.SelectedItem = Item.Cultivation;
 
-            // A record with no inspector falls back to the last inspector saved for the current
-            // site, keyed by "LastInspector" plus the site value.
+            // A record with no inspector falls back to the last inspector saved for allotments,
+            // keyed by "LastInspector" plus the allotment product id, as NewMenuPage stores it.
             if (String.IsNullOrEmpty(Item.Inspector))
             {
                 AppPreferences appPreferences = new AppPreferences(Android.App.Application.Context);
