@@ -163,8 +163,13 @@ namespace Cemetery.Tests
         public void HazardsPopupTicksAreCopiedToTheFormAndListed()
         {
             var page = Open(Downloaded(), "Plot 4");
+            // A popup beneath shows whether closing one pops more than itself.
+            var beneath = new Rg.Plugins.Popup.Pages.PopupPage();
+            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(beneath);
             Harness.Click(Button(page, "Hazards"));
             var popup = (PopupApp.AllotmentPopupView)Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.Last();
+            Harness.Click(popup.btnCancel);
+            Harness.Click(Button(page, "Hazards"));
             popup.chkAsbestos.IsChecked = true;
             popup.chkPonds.IsChecked = true;
 
@@ -172,7 +177,7 @@ namespace Cemetery.Tests
 
             Assert.True(page.FindByName<CheckBox>("chkPonds").IsChecked);
             Assert.Equal("Asbestos, Ponds", page.FindByName<Label>("lblHazards").Text);
-            Assert.Empty(Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack);
+            Assert.Same(beneath, Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.Single());
         }
 
         [Fact]
@@ -180,6 +185,9 @@ namespace Cemetery.Tests
         {
             System.Environment.SetEnvironmentVariable("ANDROID_DICTATION_WORDS", "gate left open");
             var page = Open(Downloaded(), "Plot 4");
+            // A popup beneath shows whether closing one pops more than itself.
+            var beneath = new Rg.Plugins.Popup.Pages.PopupPage();
+            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(beneath);
             foreach (var (button, label) in new[] { ("Notes", "lblInspectionNotes"), ("Action Taken", "lblActionTaken"), ("Action Required", "lblActionRequired") })
             {
                 Harness.Click(Button(page, button));
@@ -191,6 +199,7 @@ namespace Cemetery.Tests
 
                 Assert.Equal("gate left open", page.FindByName<Label>(label).Text);
             }
+            Assert.Same(beneath, Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.Single());
             System.Environment.SetEnvironmentVariable("ANDROID_DICTATION_WORDS", null);
         }
 
@@ -252,6 +261,7 @@ namespace Cemetery.Tests
 
             Harness.WaitFor(() => page.FindByName<Label>("Name").Text == names[1]);
             Assert.Equal("Good", StoredItem(names[0]).Element("Condition").Value);
+            Assert.IsType<AllotmentItemDetailViewModel>(page.BindingContext);
 
             Tool(page, "PREV");
 
@@ -295,6 +305,7 @@ namespace Cemetery.Tests
         {
             var list = Downloaded();
             var page = Open(list, "Plot 4");
+            Harness.SaveFails(page, DependencyService.Get<StorageManager.IStorage>().StorageFile(1), () => Tool(page, "NEW"));
 
             Tool(page, "NEW");
 

@@ -180,6 +180,7 @@ namespace Cemetery.Tests
             Tap(page, 4);
             Harness.WaitFor(() => assetNo.Text == "BE-031");
             Assert.Equal("Unsafe", (string)Stored("BE-007").Element("InspectionOutcome"));
+            Assert.IsType<AssetItemDetailViewModel>(page.BindingContext);
             Assert.Equal(-1, Picker(page, "InspectionOutcome").SelectedIndex);
             Tap(page, 3);
             Harness.WaitFor(() => assetNo.Text == "BE-007");
@@ -198,6 +199,7 @@ namespace Cemetery.Tests
         {
             var page = Open(Downloaded(), 2);
             Picker(page, "InspectionOutcome").SelectedItem = "No defects";
+            Harness.SaveFails(page, StorageFile, () => Tap(page, 2));
 
             Tap(page, 2);
 

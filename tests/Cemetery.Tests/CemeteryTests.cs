@@ -115,6 +115,13 @@ namespace Cemetery.Tests
 
             lock (Xamarin.Essentials.Opened.Addresses)
                 Assert.Equal(new[] { "geo:52.6309,-1.1398?q=John%20Smith" }, Xamarin.Essentials.Opened.Addresses);
+
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { Harness.Click(((Grid)Cell(page, 0).View).Children.OfType<Button>().Single()); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            lock (Xamarin.Essentials.Opened.Addresses)
+                Assert.Equal("geo:52.6309,-1.1398?q=John%20Smith", Xamarin.Essentials.Opened.Addresses.Last());
         }
     }
 }

@@ -67,6 +67,26 @@ namespace Cemetery.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task DownloadKeepsTheSamePlotNumberInTwoCemeteriesApart()
+        {
+            Harness.Start();
+            string data = Path.Combine(Path.GetTempPath(), "cemetery-data-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "6"));
+            File.WriteAllText(Path.Combine(data, "6", "Sites.xml"), File.ReadAllText(Path.Combine(EdgeService.Server.DefaultDataFolder, "6", "Sites.xml")).Replace("C-003", "A-012"));
+            string url = Environment.GetEnvironmentVariable("CEMETERY_WEBSERVICE_URL");
+            using (var server = EdgeService.Server.Start(EdgeService.Server.FreePort(), data))
+            {
+                Environment.SetEnvironmentVariable("CEMETERY_WEBSERVICE_URL", server.Url);
+                try { Assert.Equal(1, await new Cemetery.Services.Webservice().AsyncDownloadSites(6)); }
+                finally { Environment.SetEnvironmentVariable("CEMETERY_WEBSERVICE_URL", url); }
+            }
+
+            var plots = XDocument.Load(StorageFile).Root.Elements("Item").Where(i => (string)i.Element("PT_NO") == "A-012").ToList();
+            Assert.Equal(new[] { "Northfield Cemetery", "St Mary's Churchyard" }, plots.Select(i => (string)i.Element("Cemetery")));
+            Assert.Equal(new[] { 2, 1 }, plots.Select(i => i.Element("Interments").Elements().Count()));
+        }
+
+        [Fact]
         public void FilterShowsTheChosenCemeteryOnly()
         {
             var list = Downloaded();
@@ -136,19 +156,27 @@ namespace Cemetery.Tests
         public void DeceasedPopupListsThePlotsInterments()
         {
             var page = Open(Downloaded(), "A-012");
+            // A popup beneath shows whether closing one pops more than itself.
+            var beneath = new Rg.Plugins.Popup.Pages.PopupPage();
+            PopupNavigation.Instance.PushAsync(beneath);
 
             Harness.Click(Button(page, "Deceased"));
 
             var popup = Assert.IsType<EpitaphPopupView>(PopupNavigation.Instance.PopupStack.Last());
             Assert.Equal(new[] { "Edith Mary Hollis", "Frederick George Hollis" }, popup.ItemsListView.ItemsSource.Cast<EpitaphInterment>().Select(i => i.DisplayName));
             Harness.Click(popup.btnCancel);
-            Harness.WaitFor(() => PopupNavigation.Instance.PopupStack.Count == 0);
+            Harness.Click(Button(page, "Deceased"));
+            Harness.Click(popup.btnCancel);
+            Assert.Same(beneath, PopupNavigation.Instance.PopupStack.Single());
         }
 
         [Fact]
         public void FailureForceAndCommentPopupsCopyBackOnlyOnSave()
         {
             var page = Open(Downloaded(), "A-007");
+            // A popup beneath shows whether closing one pops more than itself.
+            var beneath = new Rg.Plugins.Popup.Pages.PopupPage();
+            PopupNavigation.Instance.PushAsync(beneath);
 
             Harness.Click(Button(page, "Failure Force"));
             var ff = (EpitaphPopupFF)PopupNavigation.Instance.PopupStack.Last();
@@ -161,12 +189,14 @@ namespace Cemetery.Tests
 
             Harness.Click(Button(page, "Comment"));
             var com = (EpitaphPopupCom)PopupNavigation.Instance.PopupStack.Last();
+            Harness.Click(com.btnCancel);
+            Harness.Click(Button(page, "Comment"));
             com.Comment.Text = "Leaning headstone";
             Harness.Click(com.btnSave);
 
             Assert.Equal("45", page.Item.FailureForce);
             Assert.Equal("Leaning headstone", page.Item.Comment);
-            Harness.WaitFor(() => PopupNavigation.Instance.PopupStack.Count == 0);
+            Assert.Same(beneath, PopupNavigation.Instance.PopupStack.Single());
         }
 
         [Fact]
@@ -259,6 +289,7 @@ namespace Cemetery.Tests
 
             Harness.WaitFor(() => page.Item.PT_NO == "A-012");
             Assert.Equal("1 High", Picker(page, "RiskCategory").SelectedItem);
+            Assert.IsType<EpitaphItemDetailViewModel>(page.BindingContext);
             Assert.Equal("3", (string)Stored("A-007").Element("RiskCategory"));
 
             Tool(page, "PREV");
@@ -273,10 +304,18 @@ namespace Cemetery.Tests
         {
             var page = Open(Downloaded(), "A-007");
             Picker(page, "PrimaryMaterial").SelectedItem = "Granite";
+            foreach (var slot in new[] { "Image1", "Image2", "Image3" })
+            {
+                Harness.Click(page.FindByName<Button>(slot + "PhotoAdd"));
+                Harness.WaitFor(() => page.FindByName<Button>(slot + "PhotoDelete").IsVisible);
+                System.Threading.Thread.Sleep(5); // the camera names its photos by the millisecond
+            }
+            Harness.SaveFails(page, StorageFile, () => Tool(page, "NEW"));
 
             Tool(page, "NEW");
 
             Harness.WaitFor(() => page.Item.Id == "");
+            Assert.False(page.FindByName<Button>("Image3PhotoDelete").IsVisible);
             Assert.Equal("Granite", (string)Stored("A-007").Element("PrimaryMaterial"));
             Assert.Equal(new[] { "CANCEL", "SAVE", "NEW", "CLEAR" }, page.ToolbarItems.Select(t => t.Text.Trim()));
             Assert.Equal("Northfield Cemetery", Picker(page, "Cemetery").SelectedItem);

@@ -70,6 +70,20 @@ namespace Cemetery.Tests
             ((IButtonController)button).SendClicked();
         }
 
+        /// <summary>
+        /// Runs a press that saves while the product's storage file can't be read, waits for the
+        /// save to be refused, and puts the file back.
+        /// </summary>
+        public static void SaveFails(Page page, string file, Action press)
+        {
+            string stored = File.ReadAllText(file);
+            File.WriteAllText(file, "");
+            press();
+            WaitForAlert("Save Error");
+            WaitFor(() => !page.IsBusy);
+            File.WriteAllText(file, stored);
+        }
+
         public static Cemetery.Services.AppPreferences Preferences => new Cemetery.Services.AppPreferences(Android.App.Application.Context);
     }
 }

@@ -259,6 +259,7 @@ namespace Cemetery.Tests
             Tool(page, "NEXT");
             Harness.WaitFor(() => page.Item.Name == "Roundabout");
             Assert.Equal("Roundabout", Get<Label>(page, "Name").Text);
+            Assert.IsType<PlaygroundItemDetailViewModel>(page.BindingContext);
 
             Tool(page, "PREV");
             Harness.WaitFor(() => page.Item.Name == "Junior swings");
@@ -277,6 +278,7 @@ namespace Cemetery.Tests
             var list = Downloaded();
             var page = Open(list, 0);
             Pick(page, "Likelihood", "2 Unlikely");
+            Harness.SaveFails(page, DependencyService.Get<StorageManager.IStorage>().StorageFile(3), () => Tool(page, "NEW"));
 
             Tool(page, "NEW");
 

@@ -147,8 +147,10 @@ namespace PopupApp
                 }
                 catch (Exception ex)
                 {
-                    // A failure to start dictation is appended to the notes themselves.
+                    // A failure to start dictation is appended to the notes themselves, and Record
+                    // stays enabled.
                     ctrlNotes.Text = ctrlNotes.Text + Environment.NewLine + ex.Message;
+                    return;
                 }
                 // On iOS, Record stays disabled until the "Final" message turns it back on.
                 if (Device.RuntimePlatform == Device.iOS)

@@ -105,6 +105,7 @@ namespace PopupApp {
                     _speechRecongnitionInstance.StartSpeechToText();
                 } catch (Exception Ex) {
                     ctrlNotes.Text += Environment.NewLine + Ex.Message;
+                    return;
                 }
 
                 // On iOS the Record button stays disabled until the "Final" message arrives and

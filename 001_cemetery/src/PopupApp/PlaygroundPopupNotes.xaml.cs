@@ -157,8 +157,9 @@ namespace PopupApp
                 catch (Exception ex)
                 {
                     // A failure to start dictation is written into the notes on a new line rather
-                    // than shown in an alert.
+                    // than shown in an alert, and the button stays enabled.
                     ctrlNotes.Text = ctrlNotes.Text + Environment.NewLine + ex.Message;
+                    return;
                 }
 
                 //Disable IOS btnSpeech button until speech to text comes back. When app comes back, then enable btnSpeech

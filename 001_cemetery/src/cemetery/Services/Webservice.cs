@@ -494,13 +494,13 @@ namespace Cemetery.Services
                                         StorageInterface.SaveFile(ProductId, 1, XmlSitesData.ToString());
                                         break;
 
-                                    // Epitaph rows come one per interment; rows sharing a PT_NO
-                                    // are merged into one item whose Interments list holds every
-                                    // row, and the item's own fields are taken from the first row
-                                    // for that PT_NO after sorting.
+                                    // Epitaph rows come one per interment; rows sharing a
+                                    // Cemetery and PT_NO are merged into one item whose Interments
+                                    // list holds every row, and the item's own fields are taken
+                                    // from the first row for that plot after sorting.
                                     case 6:
                                         XmlEpitaphSites _eitem = new XmlEpitaphSites();
-                                        Dictionary<string, XmlEpitaphSites> _eplaqueDictionary = new Dictionary<string, XmlEpitaphSites>();
+                                        Dictionary<(string, string), XmlEpitaphSites> _eplaqueDictionary = new Dictionary<(string, string), XmlEpitaphSites>();
 
                                         foreach (var sitesItem in (from element in XmlSitesData.Descendants("InspectEDGE_x0020_Export_x0020_Query")
                                                                    orderby element.Descendants("Cemetery").Single().Value ascending, element.Descendants("PT_NO").Single().Value ascending
@@ -553,15 +553,15 @@ namespace Cemetery.Services
                                             // The first row for a plot becomes the item; later
                                             // rows only add their interment, and their other
                                             // fields are dropped.
-                                            if (!_eplaqueDictionary.ContainsKey(_eitem.PT_NO))
+                                            if (!_eplaqueDictionary.ContainsKey((_eitem.Cemetery, _eitem.PT_NO)))
                                             {
                                                 _eitem.Interments.Add(_iitem);
 
-                                                _eplaqueDictionary.Add(_eitem.PT_NO, _eitem);
+                                                _eplaqueDictionary.Add((_eitem.Cemetery, _eitem.PT_NO), _eitem);
                                             }
                                             else
                                             {
-                                                _eplaqueDictionary[_eitem.PT_NO].Interments.Add(_iitem);
+                                                _eplaqueDictionary[(_eitem.Cemetery, _eitem.PT_NO)].Interments.Add(_iitem);
                                             }
                                         }
                                         XmlDocument xmlDocument = new XmlDocument();
@@ -571,7 +571,7 @@ namespace Cemetery.Services
                                         // Dictionary order matches insertion order here, since
                                         // entries are only added, so items follow the Cemetery
                                         // then PT_NO sort.
-                                        foreach (KeyValuePair<string, XmlEpitaphSites> _kvp in _eplaqueDictionary)
+                                        foreach (KeyValuePair<(string, string), XmlEpitaphSites> _kvp in _eplaqueDictionary)
                                         {
                                             XmlElement itemNode = xmlDocument.CreateElement("Item");
                                             itemNode.SetAttribute("Id", Guid.NewGuid().ToString());

@@ -55,9 +55,10 @@ namespace Cemetery.ViewModels
                 var deleteItem = item as EpitaphItem;
 
                 await DataStore.DeleteItemAsync(deleteItem.Id);
-                // Only the visible list changes here. AllItems and FilterOptions keep the item
-                // until the next load.
+                // The item leaves the visible list and AllItems, so a later filter does not bring it
+                // back. FilterOptions keep its cemetery until the next load.
                 Items.Remove(item);
+                AllItems.Remove(item);
             });
 
             MessagingCenter.Subscribe<EpitaphNewItemPage, EpitaphItem>(this, "RefreshData", async (obj, item) =>
@@ -107,9 +108,9 @@ namespace Cemetery.ViewModels
                 // Filter list based on filter option
                 FilterItems();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                await Application.Current.MainPage.DisplayAlert("Load Error", ex.Message, "OK");
             }
             finally
             {

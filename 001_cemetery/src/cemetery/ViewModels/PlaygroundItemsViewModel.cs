@@ -105,9 +105,9 @@ namespace Cemetery.ViewModels
                 // Filter list based on filter option
                 FilterItems();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                await Application.Current.MainPage.DisplayAlert("Load Error", ex.Message, "OK");
             }
             finally
             {

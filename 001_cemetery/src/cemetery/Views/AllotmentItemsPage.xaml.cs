@@ -45,6 +45,7 @@ namespace Cemetery.Views
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            MessagingCenter.Unsubscribe<App>(this, "RefreshGrid");
         }
 
         void RefreshGrid() {

@@ -189,12 +189,13 @@ namespace Cemetery.Views
         private async void Next_Clicked(object sender, EventArgs e)
         {
             AllotmentDataStore ds = new AllotmentDataStore();
-            // The map from record Id to position is filled lazily on the first step; a load
-            // failure leaves it empty, and the lookup below then throws.
-            if (dicItem.Count ==0)
+            // The map from record Id to position is filled on the first step, and again whenever
+            // the record on screen is not in it; a load failure is shown and the step ends.
+            if (!dicItem.ContainsKey(Item.Id.ToString()))
             {
                 try
                 {
+                    dicItem.Clear();
                     IEnumerable<AllotmentItem> items = await ds.GetItemsAsync(true);
                     int dicKey = 0;
                     foreach (AllotmentItem item in items)
@@ -205,12 +206,11 @@ namespace Cemetery.Views
                 }
                 catch (Exception ex)
                 {
-                    string message = ex.Message;
+                    await DisplayAlert("Load Error", ex.Message, "OK");
+                    return;
                 }
             }
 
-            // The index map is built once from the store, so a record added after the first step
-            // is not in it and looking up its Id throws here.
             int currentindex = dicItem[Item.Id.ToString()];
             // Stepping forward stops on the last record; stepping back stops on the first.
             if (currentindex != dicItem.Count - 1)
@@ -247,7 +247,7 @@ namespace Cemetery.Views
                 ItemPrevious = await ds.GetItemAsync(dicItem.ElementAt(currentindex +1).Key);
                 Item = ItemPrevious;
                 SetImageButtons();
-                BindingContext = new AllotmentNewItemPage(new AllotmentItemDetailViewModel(Item));
+                BindingContext = new AllotmentItemDetailViewModel(Item);
                 LoadData();
             }
         }
@@ -255,8 +255,9 @@ namespace Cemetery.Views
         {
 
             AllotmentDataStore ds = new AllotmentDataStore();
-            if (dicItem.Count == 0)
+            if (!dicItem.ContainsKey(Item.Id.ToString()))
             {
+                dicItem.Clear();
                 IEnumerable<AllotmentItem> items = await ds.GetItemsAsync(true);
                 int dicKey = 0;
                 foreach (AllotmentItem item in items)
@@ -292,7 +293,7 @@ namespace Cemetery.Views
                 ItemPrevious = await ds.GetItemAsync(dicItem.ElementAt(currentindex - 1).Key);
                 Item = ItemPrevious;
                 SetImageButtons();
-                BindingContext = new AllotmentNewItemPage(new AllotmentItemDetailViewModel(Item));
+                BindingContext = new AllotmentItemDetailViewModel(Item);
                 LoadData();
             }
         }
@@ -300,11 +301,12 @@ namespace Cemetery.Views
 
         private async void New_Clicked(object sender, EventArgs e)
         {
-            // The current record is saved before the form is reset; PrepareNew still runs if that
-            // save is refused.
-            await SaveAsync();
-
-            PrepareNew();
+            // The current record is saved before the form is reset; a failed save keeps the form,
+            // while an uploaded record, which is never saved, still goes on to a blank one.
+            if (await SaveAsync() || Item.Uploaded)
+            {
+                PrepareNew();
+            }
   
         }
 
@@ -544,7 +546,10 @@ namespace Cemetery.Views
             intEditor = 0;
             popupNotes.lblTitle.Text = "Inspection Notes";
             popupNotes.txtNotes.Text = lblInspectionNotes.Text;
-            // The handlers are added again every time a popup opens.
+            // Each handler is removed before it is added, so it runs once however often a popup
+            // opens.
+            popupNotes.btnNotesCancel.Clicked -= btnNotesCancel_Click;
+            popupNotes.btnNotesSave.Clicked -= btnNotesSave_Click;
             popupNotes.btnNotesCancel.Clicked += btnNotesCancel_Click;
             popupNotes.btnNotesSave.Clicked += btnNotesSave_Click;
             PopupNavigation.Instance.PushAsync(popupNotes);
@@ -555,6 +560,8 @@ namespace Cemetery.Views
             intEditor = 1;
             popupNotes.lblTitle.Text = "Action Taken";
             popupNotes.txtNotes.Text = lblActionTaken.Text;
+            popupNotes.btnNotesCancel.Clicked -= btnNotesCancel_Click;
+            popupNotes.btnNotesSave.Clicked -= btnNotesSave_Click;
             popupNotes.btnNotesCancel.Clicked += btnNotesCancel_Click;
             popupNotes.btnNotesSave.Clicked += btnNotesSave_Click;
             PopupNavigation.Instance.PushAsync(popupNotes);
@@ -565,6 +572,8 @@ namespace Cemetery.Views
             intEditor = 2;
             popupNotes.lblTitle.Text = "Action Required";
             popupNotes.txtNotes.Text = lblActionRequired.Text;
+            popupNotes.btnNotesCancel.Clicked -= btnNotesCancel_Click;
+            popupNotes.btnNotesSave.Clicked -= btnNotesSave_Click;
             popupNotes.btnNotesCancel.Clicked += btnNotesCancel_Click;
             popupNotes.btnNotesSave.Clicked += btnNotesSave_Click;
             PopupNavigation.Instance.PushAsync(popupNotes);
@@ -630,6 +639,8 @@ namespace Cemetery.Views
             popupName.chkWaterSupply.IsChecked = chkWaterSupply.IsChecked;
             popupName.chkWaterStorage.IsChecked = chkWaterStorage.IsChecked;
             popupName.chkOther.IsChecked = chkOther.IsChecked;
+            popupName.btnCancel.Clicked -= btnCancel_Click;
+            popupName.btnSave.Clicked -= btnSave_Click;
             popupName.btnCancel.Clicked += btnCancel_Click;
             popupName.btnSave.Clicked += btnSave_Click;
             PopupNavigation.Instance.PushAsync(popupName);

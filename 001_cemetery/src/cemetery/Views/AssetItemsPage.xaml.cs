@@ -32,8 +32,8 @@ namespace Cemetery.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // Subscribed on every appearance and never unsubscribed in OnDisappearing, so a page
-            // shown again can receive "RefreshGrid" more than once per message.
+            // Subscribed on every appearance and unsubscribed in OnDisappearing, so a page shown
+            // again receives "RefreshGrid" once per message.
             MessagingCenter.Subscribe<App>(this, "RefreshGrid", (sender) => { RefreshGrid(); });
 
             viewModel.LoadItemsCommand.Execute(null);
@@ -51,6 +51,7 @@ namespace Cemetery.Views
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            MessagingCenter.Unsubscribe<App>(this, "RefreshGrid");
         }
 
         void RefreshGrid()

@@ -36,10 +36,11 @@ namespace Cemetery.Views
 		async void Prev_Clicked(object sender, EventArgs e)
         {
             AssetDataStore dataStore = new AssetDataStore();
-            // The id-to-position map is built once, on the first Prev press, from the full stored
-            // list, and is reused after that.
-            if (dicItem.Count == 0)
+            // The id-to-position map is built from the full stored list on the first Prev press,
+            // and again whenever the record on screen is not in it.
+            if (!dicItem.ContainsKey(Item.Id.ToString()))
             {
+                dicItem.Clear();
                 IEnumerable<AssetItem> items = await dataStore.GetItemsAsync(true);
                 int i = 0;
                 foreach (AssetItem item in items)
@@ -102,8 +103,12 @@ namespace Cemetery.Views
 
         async void New_Clicked(object sender, EventArgs e)
         {
-            await SaveAsync();
-            PrepareNew();
+            // A failed save keeps the form; an uploaded record, which is never saved, still goes
+            // on to a blank one.
+            if (await SaveAsync() || Item.Uploaded)
+            {
+                PrepareNew();
+            }
         }
 
         /// <summary>
@@ -338,6 +343,8 @@ namespace Cemetery.Views
             intEditor = 0;
             popupNotes.lblTitle.Text = "Inspection Notes";
             popupNotes.txtNotes.Text = lblInspectionNotes.Text;
+            popupNotes.btnNotesCancel.Clicked -= btnNotesCancel_Click;
+            popupNotes.btnNotesSave.Clicked -= btnNotesSave_Click;
             popupNotes.btnNotesCancel.Clicked += btnNotesCancel_Click;
             popupNotes.btnNotesSave.Clicked += btnNotesSave_Click;
             PopupNavigation.Instance.PushAsync(popupNotes, true);

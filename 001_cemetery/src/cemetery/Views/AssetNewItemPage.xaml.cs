@@ -526,13 +526,14 @@ namespace Cemetery.Views
         async void Next_Clicked(object sender, EventArgs e)
         {
             AssetDataStore ds = new AssetDataStore();
-            // The Id-to-position map is filled once per page, from the store's full item list, in
-            // enumeration order. Later Next presses reuse it. Items added to the store after the
-            // first press are not seen.
-            if (dicItem.Count == 0)
+            // The Id-to-position map is filled from the store's full item list, in enumeration
+            // order, on the first press and again whenever the record on screen is not in it.
+            // Later Next presses reuse it.
+            if (!dicItem.ContainsKey(Item.Id.ToString()))
             {
                 try
                 {
+                    dicItem.Clear();
                     IEnumerable<AssetItem> items = await ds.GetItemsAsync(true);
                     int i = 0;
                     foreach (AssetItem itms in items)
@@ -542,12 +543,13 @@ namespace Cemetery.Views
                     }
                   
                 }
-                catch (Exception)
-                { }
+                catch (Exception ex)
+                {
+                    await DisplayAlert("Load Error", ex.Message, "OK");
+                    return;
+                }
             }
-            // Looks up the current item's position in the list built above. An item whose Id is
-            // not in that list throws KeyNotFoundException here. That also happens when the load
-            // failed and left the dictionary empty.
+            // Looks up the current item's position in the list built above.
             int currentindex = dicItem[Item.Id.ToString()];
             // Does nothing on the last item, so Next neither saves nor moves there.
             if (currentindex != (dicItem.Count - 1))
@@ -598,9 +600,9 @@ namespace Cemetery.Views
                 SetImageButtons();
 
 
-                // The binding context becomes a newly built page wrapping the next item, not this
-                // page. Controls bound to the context read from that object.
-                BindingContext = new AssetNewItemPage(new AssetItemDetailViewModel(Item));
+                // The binding context becomes a view model wrapping the next item, as PrepareNew
+                // does for a new one.
+                BindingContext = new AssetItemDetailViewModel(Item);
 
                 // LoadData fills the controls from the new Item. SetImageButtons, called just
                 // before, has already refreshed the photo slots for it.

@@ -77,10 +77,13 @@ namespace Cemetery.Views
         private async void Next_Clicked(object sender, EventArgs e)
         {
             var ds = new EpitaphDataStore();
-            if (dicItem.Count == 0)
+            // The map is filled on the first step, and again whenever the record on screen is not
+            // in it.
+            if (!dicItem.ContainsKey(Item.Id.ToString()))
             {
                 try
                 {
+                    dicItem.Clear();
                     var myList = await ds.GetItemsAsync(true);
                     int a = 0;
                     foreach (var o in myList)
@@ -90,12 +93,12 @@ namespace Cemetery.Views
                     }
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    await DisplayAlert("Load Error", ex.Message, "OK");
+                    return;
                 }
             }
-            // Throws KeyNotFoundException if the current item's Id was never loaded into dicItem,
-            // for example a new item saved after the dictionary was first filled.
             var currentindex = dicItem[Item.Id.ToString()];
 
             // Only moves forward when the current record is not the last one in the stored order;
@@ -145,9 +148,9 @@ namespace Cemetery.Views
 
                 Item = (EpitaphItem)myItems;
                 SetImageButtons();
-                // The binding context is a new page object built from the view model, not the view
-                // model itself; PrepareNew binds the view model directly.
-                BindingContext = new EpitaphNewItemPage(new global::Cemetery.ViewModels.EpitaphItemDetailViewModel(this.Item));
+                // The binding context is the view model of the record now shown, as PrepareNew binds
+                // it.
+                BindingContext = new global::Cemetery.ViewModels.EpitaphItemDetailViewModel(this.Item);
                 LoadData();
             }
 
@@ -155,8 +158,9 @@ namespace Cemetery.Views
         private async void Prev_Clicked(object sender, EventArgs e)
         {
             var ds = new EpitaphDataStore();
-            if (dicItem.Count == 0)
+            if (!dicItem.ContainsKey(Item.Id.ToString()))
             {
+                dicItem.Clear();
                 var myList = await ds.GetItemsAsync(true);
                 int a = 0;
                 foreach (var o in myList)
@@ -165,8 +169,8 @@ namespace Cemetery.Views
                     a += 1;
                 }
             }
-            // Same lookup as in Next_Clicked, and it throws in the same way for an Id not in
-            // dicItem. Unlike Next_Clicked, loading the list here has no try/catch.
+            // Same lookup as in Next_Clicked. Unlike Next_Clicked, loading the list here has no
+            // try/catch.
             var currentindex = dicItem[Item.Id.ToString()];
 
             // Only moves back when the current record is not the first one.
@@ -207,16 +211,19 @@ namespace Cemetery.Views
 
                 Item = (EpitaphItem)myItems;
                 SetImageButtons();
-                 BindingContext = new EpitaphNewItemPage(new global::Cemetery.ViewModels.EpitaphItemDetailViewModel(this.Item));
+                 BindingContext = new global::Cemetery.ViewModels.EpitaphItemDetailViewModel(this.Item);
                 LoadData();
             }
 
         }
         private async void New_Clicked(object sender, EventArgs e)
         {
-            // A failed save still goes on to a blank form; SaveAsync shows its own alert.
-            await SaveAsync();
-            this.PrepareNew();
+            // A failed save keeps the form, and SaveAsync shows its own alert; an uploaded record,
+            // which is never saved, still goes on to a blank form.
+            if (await SaveAsync() || Item.Uploaded)
+            {
+                this.PrepareNew();
+            }
 
         }
 
@@ -224,12 +231,18 @@ namespace Cemetery.Views
         {
             Image1PhotoAdd.IsVisible = true;
             Image2PhotoAdd.IsVisible = false;
+            Image3PhotoAdd.IsVisible = false;
+            Image4PhotoAdd.IsVisible = false;
 
             Image1PhotoDelete.IsVisible = false;
             Image2PhotoDelete.IsVisible = false;
+            Image3PhotoDelete.IsVisible = false;
+            Image4PhotoDelete.IsVisible = false;
 
             imgImage1.Source = "";
             imgImage2.Source = "";
+            imgImage3.Source = "";
+            imgImage4.Source = "";
             Item = NewItem();
             BindingContext = new global::Cemetery.ViewModels.EpitaphItemDetailViewModel(this.Item);
             // Removes the fourth and fifth toolbar items only when there are more than five.
@@ -498,8 +511,9 @@ namespace Cemetery.Views
             }
             popupName.ItemsListView.ItemsSource = MyList;
 
-            // The cancel handler is added each time the popup is shown, so after n openings one
-            // click runs n PopAsync calls.
+            // The cancel handler is removed before it is added, so however often the popup is
+            // shown one click runs one PopAsync call.
+            popupName.btnCancel.Clicked -= btnCancel_Click;
             popupName.btnCancel.Clicked += btnCancel_Click;
 
             Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(popupName, true);
@@ -511,8 +525,9 @@ namespace Cemetery.Views
         private void ShowFFPopup(object o, EventArgs e)
         {
             popupFF.FailureForce.Text = FailureForce.Text;
-            // Handlers are added on every show; repeated openings stack the cancel and save
-            // handlers in the same way as for the deceased popup.
+            // Handlers are removed and added again on every show, as for the deceased popup.
+            popupFF.btnCancel.Clicked -= btnCancel_Click;
+            popupFF.btnSave.Clicked -= btnFFSave_Click;
             popupFF.btnCancel.Clicked += btnCancel_Click;
             popupFF.btnSave.Clicked += btnFFSave_Click;
 
@@ -524,6 +539,8 @@ namespace Cemetery.Views
         private void ShowComPopup(object o, EventArgs e)
         {
             popupCom.Comment.Text = Comment.Text;
+            popupCom.btnCancel.Clicked -= btnCancel_Click;
+            popupCom.btnSave.Clicked -= btnComSave_Click;
             popupCom.btnCancel.Clicked += btnCancel_Click;
             popupCom.btnSave.Clicked += btnComSave_Click;
 

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using Xamarin.Forms;
 using Cemetery.Models;
 using Cemetery.ViewModels;
@@ -89,15 +90,15 @@ namespace Cemetery.Views
 
             // Try double.Parse Method
             double latitude;
-            // TryParse uses the current culture, so a comma-decimal locale can reject a stored
-            // value like "51.5" and the map is then silently not opened.
-            bool canConvertLat = double.TryParse(item.Lat, out latitude);
+            // A stored value like "51.5" is read with a dot whatever the device's locale; the
+            // locale's own form is tried after it.
+            bool canConvertLat = double.TryParse(item.Lat, NumberStyles.Float, CultureInfo.InvariantCulture, out latitude) || double.TryParse(item.Lat, out latitude);
             if (!canConvertLat)
                 return;
 
             // Try double.Parse Method
             double longitude;
-            bool canConvertLong = double.TryParse(item.Long, out longitude);
+            bool canConvertLong = double.TryParse(item.Long, NumberStyles.Float, CultureInfo.InvariantCulture, out longitude) || double.TryParse(item.Long, out longitude);
             if (!canConvertLong)
                 return;
 

@@ -188,12 +188,13 @@ namespace Cemetery.Views
             var ds = new PlaygroundDataStore();
 
             // dicItem maps each record Id to its position in the order GetItemsAsync returned. It
-            // is built once, on the first Next or Prev press, and reused after that, so the order
-            // stays fixed for the life of the page.
-            if (dicItem.Count == 0)
+            // is built on the first Next or Prev press, and again whenever the record on screen is
+            // not in it; otherwise it is reused.
+            if (!dicItem.ContainsKey(Item.Id.ToString()))
             {
                 try
                 {
+                    dicItem.Clear();
                     var items = await ds.GetItemsAsync(true);
 
                     int i = 0;
@@ -207,12 +208,11 @@ namespace Cemetery.Views
                 }
                 catch (Exception ex)
                 {
-                    string err = ex.Message;
+                    await DisplayAlert("Load Error", ex.Message, "OK");
+                    return;
                 }
             }
 
-            // The current record's Id must already be in dicItem; a record added after the map was
-            // first filled is not in it, and this lookup then throws.
             int currentindex = dicItem[Item.Id.ToString()];
 
             // On the last record there is nothing further, so the button does nothing and the form
@@ -267,7 +267,7 @@ namespace Cemetery.Views
                 Item = item;
 
                 SetImageButtons();
-                BindingContext = new PlaygroundNewItemPage(new PlaygroundItemDetailViewModel(Item));
+                BindingContext = new PlaygroundItemDetailViewModel(Item);
                 LoadData();
             }
 
@@ -277,8 +277,9 @@ namespace Cemetery.Views
         {
             var ds = new PlaygroundDataStore();
 
-            if (dicItem.Count == 0)
+            if (!dicItem.ContainsKey(Item.Id.ToString()))
             {
+                dicItem.Clear();
                 var items = await ds.GetItemsAsync(true);
 
                 int i = 0;
@@ -333,13 +334,13 @@ namespace Cemetery.Views
                     await SaveAsync();
                 }
 
-                // Moves back one position in the order fixed when dicItem was filled.
+                // Moves back one position in the order of dicItem.
                 item = await ds.GetItemAsync(dicItem.ElementAt(currentindex - 1).Key);
                 Item = item;
 
                 SetImageButtons();
 
-                BindingContext = new PlaygroundNewItemPage(new PlaygroundItemDetailViewModel(Item));
+                BindingContext = new PlaygroundItemDetailViewModel(Item);
 
                 LoadData();
             }
@@ -347,10 +348,14 @@ namespace Cemetery.Views
 
         async void New_Clicked(object sender, EventArgs e)
         {
-            // The new record starts whether or not the save succeeded; the result is not checked.
+            // A failed save keeps the form; an uploaded record, which is never saved, still goes on
+            // to a blank one.
             var result = await SaveAsync();
 
-            PrepareNew();
+            if (result || Item.Uploaded)
+            {
+                PrepareNew();
+            }
         }
 
         void Clear_Clicked(object sender, EventArgs e)
@@ -616,8 +621,10 @@ namespace Cemetery.Views
             popupNotes.lblTitle.Text = "Inspection Notes";
             popupNotes.txtNotes.Text = lblInspectionNotes.Text;
 
-            // Handlers are added with += each time the popup opens, so after several opens a
-            // single tap runs the handler once per open.
+            // Handlers are removed before they are added each time the popup opens, so a single tap
+            // runs each once however often it opened.
+            popupNotes.btnNotesCancel.Clicked -= btnNotesCancel_Click;
+            popupNotes.btnNotesSave.Clicked -= btnNotesSave_Click;
             popupNotes.btnNotesCancel.Clicked += btnNotesCancel_Click;
             popupNotes.btnNotesSave.Clicked += btnNotesSave_Click;
 
@@ -632,6 +639,8 @@ namespace Cemetery.Views
             popupNotes.lblTitle.Text = "Action Taken";
             popupNotes.txtNotes.Text = lblActionTaken.Text;
 
+            popupNotes.btnNotesCancel.Clicked -= btnNotesCancel_Click;
+            popupNotes.btnNotesSave.Clicked -= btnNotesSave_Click;
             popupNotes.btnNotesCancel.Clicked += btnNotesCancel_Click;
             popupNotes.btnNotesSave.Clicked += btnNotesSave_Click;
 
@@ -645,6 +654,8 @@ namespace Cemetery.Views
             popupNotes.lblTitle.Text = "Action Required";
             popupNotes.txtNotes.Text = lblActionRequired.Text;
 
+            popupNotes.btnNotesCancel.Clicked -= btnNotesCancel_Click;
+            popupNotes.btnNotesSave.Clicked -= btnNotesSave_Click;
             popupNotes.btnNotesCancel.Clicked += btnNotesCancel_Click;
             popupNotes.btnNotesSave.Clicked += btnNotesSave_Click;
 
@@ -709,6 +720,8 @@ namespace Cemetery.Views
             popupName.chkWaterStorage.IsChecked = chkWaterStorage.IsChecked;
             popupName.chkOther.IsChecked = chkOther.IsChecked;
 
+            popupName.btnCancel.Clicked -= btnCancel_Click;
+            popupName.btnSave.Clicked -= btnSave_Click;
             popupName.btnCancel.Clicked += btnCancel_Click;
             popupName.btnSave.Clicked += btnSave_Click;
 

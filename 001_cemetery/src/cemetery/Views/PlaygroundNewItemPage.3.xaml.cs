@@ -105,8 +105,8 @@ namespace Cemetery.Views
         }
 
         /// <summary>
-        /// Every view binds to paths on the page's binding context ("Item.*", "Likelihood",
-        /// "Severity", "Assessor", "StatusColor"), so that context must expose them.
+        /// Every view binds to paths on the page's binding context ("Item.*", "OverallCondition",
+        /// "Likelihood", "Severity", "Assessor", "StatusColor"), so that context must expose them.
         /// </summary>
         private void InitializeComponent()
         {
@@ -258,7 +258,7 @@ namespace Cemetery.Views
 
             Place(Caption("Overall Condition"), 4, 0);
             OverallCondition = new Picker { Title = "Select Item", HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.Start };
-            OverallCondition.SetBinding(Picker.SelectedItemProperty, "Likelihood");
+            OverallCondition.SetBinding(Picker.SelectedItemProperty, "OverallCondition");
             Place(OverallCondition, 4, 1, 3);
 
             Place(Caption("Problem Likelihood"), 5, 0);
