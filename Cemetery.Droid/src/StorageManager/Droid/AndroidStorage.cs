@@ -186,9 +186,8 @@ namespace StorageManager.Droid
                                         }
 
                                     }
-                                    catch (Exception e)
+                                    catch (Exception)
                                     {
-                                        string error = e.Message;
                                     }
 
                                 }
@@ -211,7 +210,6 @@ namespace StorageManager.Droid
                 }
                 catch (Exception e)
                 {
-                    string error = e.Message;
                     lastError = e.Message;
                 }
             });
@@ -354,12 +352,12 @@ namespace StorageManager.Droid
         public string ProductData(int ProductId)
         {
             var map = new Dictionary<int, string>();
-            map.Add(1, "Allotment");
-            map.Add(2, "CM");
-            map.Add(3, "PL");
-            map.Add(4, "AS");
-            map.Add(5, "MK");
-            map.Add(6, "EP");
+            map.Add((int)Products.Allotments, "Allotment");
+            map.Add((int)Products.Cemetery, "CM");
+            map.Add((int)Products.Playgrounds, "PL");
+            map.Add((int)Products.AssetManagement, "AS");
+            map.Add((int)Products.Market, "MK");
+            map.Add((int)Products.Epitaph, "EP");
             return map[ProductId];
         }
         public string LastError()
@@ -370,7 +368,7 @@ namespace StorageManager.Droid
         {
             if (xmlNode != null)
             {
-                XmlNode xmlVersion = (XmlNode)xmlNode.SelectSingleNode(Xpath);
+                XmlNode xmlVersion = xmlNode.SelectSingleNode(Xpath);
                 if (xmlVersion != null)
                 {
                     if (xmlVersion.InnerText != "")
