@@ -1,603 +1,86 @@
 using System;
-using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
-using cemetery;
-using Android.Content;
-using Android;
-using Android.App;
-using Android.Runtime;
-using Android.OS;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Cemetery.Models;
-using Cemetery;
 using Cemetery.Services;
-using Plugin.Geolocator;
+using Cemetery.ViewModels;
+using Plugin.Media;
+using Plugin.Media.Abstractions;
+using Plugin.Permissions;
+using Plugin.Permissions.Abstractions;
 using PopupApp;
-using Newtonsoft.Json;
-
+using Xamarin.Forms;
 
 namespace Cemetery.Views
 {
     public partial class EpitaphNewItemPage : ContentPage
     {
-        #region Image Delete
+        public EpitaphItem Item { get; set; }
 
-        private void Image3PhotoDelete_Clicked(object sender, EventArgs e)
+        public EpitaphItem ItemCurrent { get; set; }
+
+        Android.Content.Context mContext = Android.App.Application.Context;
+        EpitaphPopupView popupName = new EpitaphPopupView();
+        EpitaphPopupFF popupFF = new EpitaphPopupFF();
+        EpitaphPopupCom popupCom = new EpitaphPopupCom();
+        Dictionary<string, int> dicItem = new Dictionary<string, int>();
+        Dictionary<string, string> controlItem = new Dictionary<string, string>();
+        System.Xml.XmlNode xmlControls;
+        ObservableCollection<EpitaphInterment> myList;
+        bool InspectorSet = false;
+        bool ItemLoaded = false;
+
+        public EpitaphNewItemPage(EpitaphItemDetailViewModel viewModel)
         {
+            InitializeComponent();
 
-            Image3.Text = "";
-            Image3PhotoAdd.IsVisible = true;
-            Image3PhotoDelete.IsVisible = false;
-            imgImage3.Source = "";
+            // The pickers filled here are bound two-way to Item. Adding entries to a bound picker with nothing
+            // selected clears the bound field, so they are filled before any binding context is set.
+            LoadControls();
 
-
-        }
-
-        private void Image4PhotoDelete_Clicked(object sender, EventArgs e)
-        {
-
-            Image4.Text = "";
-            Image4PhotoAdd.IsVisible = true;
-            Image4PhotoDelete.IsVisible = false;
-            imgImage4.Source = "";
-
-
-        }
-
-        #endregion
-
-        #region Cancel Save NextBtn PrevBtn Clicked
-
-        private async void Cancel_Clicked(object sender, EventArgs e)
-        {
-            await StopListening();
-            await Navigation.PopModalAsync();
-        }
-
-        private async void Save_Clicked(object sender, EventArgs e)
-        {
-            
-           if(await SaveAsync())
-           {
-                await StopListening();
-                try
-                {
-                    await Navigation.PopModalAsync();
-                }
-                catch (Exception)
-                {
-
-                }
-            }
-        }
-
-        private async void Next_Clicked(object sender, EventArgs e)
-        {
-            var ds = new EpitaphDataStore();
-            // The map is filled on the first step, and again whenever the record on screen is not
-            // in it.
-            if (!dicItem.ContainsKey(Item.Id.ToString()))
+            if (viewModel != null)
             {
-                try
-                {
-                    dicItem.Clear();
-                    var myList = await ds.GetItemsAsync(true);
-                    int a = 0;
-                    foreach (var o in myList)
-                    {
-                        dicItem.Add(o.Id.ToString(), a);
-                        a += 1;
-                    }
-
-                }
-                catch (Exception ex)
-                {
-                    await DisplayAlert("Load Error", ex.Message, "OK");
-                    return;
-                }
-            }
-            var currentindex = dicItem[Item.Id.ToString()];
-
-            // Only moves forward when the current record is not the last one in the stored order;
-            // on the last record the button does nothing.
-            if (currentindex != (dicItem.Count - 1))
-            {
-                SaveData();
-
-                // Re-reads the stored copy of the current record so it can be compared with the
-                // form's Item before moving away.
-                var myItems = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
-                ItemCurrent = myItems;
-
-                // The stored copy gets the form's location timestamp, date, altitude and accuracy,
-                // so these fields never cause a mismatch in the comparison below.
-                ItemCurrent.LocationTimeStamp = Item.LocationTimeStamp;
-                ItemCurrent.InspectionDate = Item.InspectionDate;
-                ItemCurrent.Alt = Item.Alt;
-                ItemCurrent.Accuracy = Item.Accuracy;
-                // A form date in year 1900 paired with a stored DateTime default (year 1) counts
-                // as unchanged.
-                if (Item.InspectionDate.Year == 1900)
-                {
-                    if (ItemCurrent.InspectionDate.Year == 1)
-                    {
-                        ItemCurrent.InspectionDate = Item.InspectionDate;
-                    }
-                }
-                if (ItemCurrent.Inspector == "")
-                {
-                    ItemCurrent.Inspector = Item.Inspector;
-                }
-                // Nulls become empty strings in both serialized forms, so a null field and an
-                // empty text box compare as equal. Only ":null," followed by a comma is replaced,
-                // so a null last property is not normalised.
-                var strSerialized1 = JsonConvert.SerializeObject(ItemCurrent).Replace(":null,", ":\"\",");
-                var strSerialized = JsonConvert.SerializeObject(Item).Replace(":null,", ":\"\",");
-
-                // Saves only when the form differs from the stored record, which avoids a save and
-                // a RefreshData message on every step.
-                if (strSerialized1 != strSerialized)
-                {
-                    await SaveAsync();
-                }
-
-                myItems = await ds.GetItemAsync(dicItem.ElementAt(currentindex + 1).Key);
-
-                Item = (EpitaphItem)myItems;
-                SetImageButtons();
-                // The binding context is the view model of the record now shown, as PrepareNew binds
-                // it.
-                BindingContext = new global::Cemetery.ViewModels.EpitaphItemDetailViewModel(this.Item);
-                LoadData();
-            }
-
-        }
-        private async void Prev_Clicked(object sender, EventArgs e)
-        {
-            var ds = new EpitaphDataStore();
-            if (!dicItem.ContainsKey(Item.Id.ToString()))
-            {
-                dicItem.Clear();
-                var myList = await ds.GetItemsAsync(true);
-                int a = 0;
-                foreach (var o in myList)
-                {
-                    dicItem.Add(o.Id.ToString(), a);
-                    a += 1;
-                }
-            }
-            // Same lookup as in Next_Clicked. Unlike Next_Clicked, loading the list here has no
-            // try/catch.
-            var currentindex = dicItem[Item.Id.ToString()];
-
-            // Only moves back when the current record is not the first one.
-            if (currentindex != 0)
-            {
-                SaveData();
-
-                var myItems = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
-                ItemCurrent = myItems;
-
-                ItemCurrent.LocationTimeStamp = Item.LocationTimeStamp;
-                ItemCurrent.InspectionDate = Item.InspectionDate;
-                ItemCurrent.Alt = Item.Alt;
-                ItemCurrent.Accuracy = Item.Accuracy;
-                if (Item.InspectionDate.Year == 1900)
-                {
-                    if (ItemCurrent.InspectionDate.Year == 1)
-                    {
-                        ItemCurrent.InspectionDate = Item.InspectionDate;
-                    }
-                }
-                if (ItemCurrent.Inspector == "")
-                {
-                    ItemCurrent.Inspector = Item.Inspector;
-                }
-                var strSerialized1 = JsonConvert.SerializeObject(ItemCurrent).Replace(":null,", ":\"\",");
-                var strSerialized = JsonConvert.SerializeObject(Item).Replace(":null,", ":\"\",");
-
-                if (strSerialized1 != strSerialized)
-                {
-                    await SaveAsync();
-                }
-
-
-                myItems = await ds.GetItemAsync(dicItem.ElementAt(currentindex - 1).Key);
-
-
-
-                Item = (EpitaphItem)myItems;
-                SetImageButtons();
-                 BindingContext = new global::Cemetery.ViewModels.EpitaphItemDetailViewModel(this.Item);
-                LoadData();
-            }
-
-        }
-        private async void New_Clicked(object sender, EventArgs e)
-        {
-            // A failed save keeps the form, and SaveAsync shows its own alert; an uploaded record,
-            // which is never saved, still goes on to a blank form.
-            if (await SaveAsync() || Item.Uploaded)
-            {
-                this.PrepareNew();
-            }
-
-        }
-
-        private void PrepareNew()
-        {
-            Image1PhotoAdd.IsVisible = true;
-            Image2PhotoAdd.IsVisible = false;
-            Image3PhotoAdd.IsVisible = false;
-            Image4PhotoAdd.IsVisible = false;
-
-            Image1PhotoDelete.IsVisible = false;
-            Image2PhotoDelete.IsVisible = false;
-            Image3PhotoDelete.IsVisible = false;
-            Image4PhotoDelete.IsVisible = false;
-
-            imgImage1.Source = "";
-            imgImage2.Source = "";
-            imgImage3.Source = "";
-            imgImage4.Source = "";
-            Item = NewItem();
-            BindingContext = new global::Cemetery.ViewModels.EpitaphItemDetailViewModel(this.Item);
-            // Removes the fourth and fifth toolbar items only when there are more than five.
-            // RemoveAt(4) runs first so the index 3 removal is not shifted.
-            if(ToolbarItems.Count > 5)
-            {
-                ToolbarItems.RemoveAt(4);
-                ToolbarItems.RemoveAt(3);
-            }
-
-        }
-
-
-        /// <summary>
-        /// Returns false when another save is already running, when the item is already uploaded,
-        /// or when an exception is caught. IsBusy is reset on every path that sets it.
-        /// </summary>
-        async Task<bool> SaveAsync()
-        {
-            if (IsBusy)
-                return false;
-
-            IsBusy = true;
-
-            if (!Item.Uploaded)
-            {
-                try
-                {
-                    SaveData();
-                    // Current GPS is used only while no saved position exists; once SavedLat holds
-                    // a value, the saved values always win, even if they are older.
-                    if (string.IsNullOrEmpty(this.SavedLat.Text) && !string.IsNullOrEmpty(this.CurrentLat.Text))
-                    {
-                        Item.Lat = this.CurrentLat.Text;
-                        Item.Long = this.CurrentLong.Text;
-
-                        Item.Alt = this.CurrentAltitude.Text;
-                        Item.Accuracy = this.CurrentAccuracy.Text;
-
-                        try
-                        {
-                            // An unparsable timestamp leaves LocationTimeStamp unchanged. The
-                            // stored format is "yyyy-MM-dd HH:mm:ss", for example 2020-03-05
-                            // 14:07:09.
-                            Item.LocationTimeStamp = string.Format("{0:yyyy-MM-dd HH:mm:ss}", Convert.ToDateTime(this.CurrentTimeStamp.Text));
-                        }
-                        catch (Exception)
-                        {
-                        }
-
-
-                    }
-                    else
-                    {
-                        Item.Lat = this.SavedLat.Text;
-                        Item.Long = this.SavedLong.Text;
-
-                        Item.Alt = this.SavedAltitude.Text;
-                        Item.Accuracy = this.SavedAccuracy.Text;
-
-                        try
-                        {
-                            Item.LocationTimeStamp = string.Format("{0:yyyy-MM-dd HH:mm:ss}", Convert.ToDateTime(this.SavedTimeStamp.Text));
-                        }
-                        catch (Exception)
-                        {
-
-
-                        }
-
-
-
-                    }
-
-                    if (PrimaryMaterial.SelectedItem != null)
-                    {
-                        // Lookup keys in controlItem take the form "2_" followed by the picker
-                        // text. An unknown text leaves PrimaryMaterialId unchanged, while no
-                        // selection clears it.
-                        string strPrimaryMaterial = "2_" + PrimaryMaterial.SelectedItem.ToString();
-                        if (controlItem.ContainsKey(strPrimaryMaterial))
-                        {
-                            Item.PrimaryMaterialId = controlItem[strPrimaryMaterial];
-                        }
-
-                    }
-                    else
-                    {
-                        Item.PrimaryMaterialId = "";
-                    }
-
-                    if (!InspectorSet && !string.IsNullOrEmpty(Item.Inspector))
-                    {
-                        global::Cemetery.Services.AppPreferences myPrefs = new Services.AppPreferences(mContext);
-
-                        // Stored under the key "LastInspector6".
-                        myPrefs.setKey("LastInspector" + 6.ToString(), Item.Inspector);
-
-                    }
-
-                    // Keeps only the text before the first space, so "2 Medium" is stored as "2".
-                    if (Item.RiskCategory != null && Item.RiskCategory.Contains(" "))
-                    {
-                        string[] strSplit = Item.RiskCategory.Split(' ');
-                        Item.RiskCategory = strSplit[0];
-                    }
-
-                    var ds = new EpitaphDataStore();
-                    // The settings below are written only after the store call returns without
-                    // throwing, so a failed save leaves the previous defaults in place.
-                    await ds.AddItemAsync(this.Item);
-
-                    cemetery.clsHelper.SetSetting("Cemetery", Item.Cemetery);
-                    cemetery.clsHelper.SetSetting("Inspector", Item.Inspector);
-
-                    cemetery.clsHelper.SetSetting("InspectionDate", Item.InspectionDate.ToString());
-
-
-                    cemetery.clsHelper.SetSetting("GroundCondition", Item.GroundCondition);
-
-
-                    MessagingCenter.Send(this, "RefreshData", Item);
-                    IsBusy = false;
-                    return true;
-                }
-                catch (Exception ex)
-                {
-                    await DisplayAlert("Save Error", ex.Message, "OK");
-                }
+                Item = viewModel.Item;
             }
             else
             {
-
-                await DisplayAlert("Save Error", "This item has already been uploaded, these changes will not be saved.", "OK");
+                Item = NewItem();
+                PrepareNew();
             }
-            IsBusy = false;
-            return false;
+
+            BindingContext = this;
+
+            Image1PhotoAdd.Clicked += async (sender, args) => await TakePhoto(imgImage1, Image1, Image1PhotoDelete, Image1PhotoAdd);
+            Image2PhotoAdd.Clicked += async (sender, args) => await TakePhoto(imgImage2, Image2, Image2PhotoDelete, Image2PhotoAdd);
+            Image3PhotoAdd.Clicked += async (sender, args) => await TakePhoto(imgImage3, Image3, Image3PhotoDelete, Image3PhotoAdd);
+            Image4PhotoAdd.Clicked += async (sender, args) => await TakePhoto(imgImage4, Image4, Image4PhotoDelete, Image4PhotoAdd);
+
+            SetImageButtons();
         }
 
-        #endregion
-
-        #region Location Async
-
-        private async void CopyGPS_Clicked(object sender, EventArgs args)
+        private EpitaphItem NewItem()
         {
-            bool booUpdateSaved = true;
-
-            // Asks before overwriting only when a saved position already exists; an empty saved
-            // position is filled at once.
-            if (!string.IsNullOrEmpty(this.SavedLat.Text))
+            // Cemetery, inspector and ground condition carry over from the last save (SaveAsync).
+            return new EpitaphItem
             {
-                var answer = await DisplayAlert("Update GPS?", "Are you sure you wish to overwrite the Saved GPS location with your current GPS location", "Yes", "No");
-
-                if (!answer)
-                {
-                    booUpdateSaved = false;
-                }
-            }
-
-            if (booUpdateSaved)
-            {
-                this.SavedLat.Text = this.CurrentLat.Text;
-                this.SavedLong.Text = this.CurrentLong.Text;
-                this.SavedAltitude.Text = this.CurrentAltitude.Text;
-                this.SavedAccuracy.Text = this.CurrentAccuracy.Text;
-                this.SavedTimeStamp.Text = this.CurrentTimeStamp.Text;
-            }
+                Id = "",
+                Cemetery = cemetery.clsHelper.GetSetting("Cemetery"),
+                Inspector = cemetery.clsHelper.GetSetting("Inspector"),
+                GroundCondition = cemetery.clsHelper.GetSetting("GroundCondition"),
+                InspectionDate = DateTime.Now
+            };
         }
 
-        public void btnViewMap_Clicked(object sender, EventArgs args)
+        private void SetImageButtons()
         {
-            try
-            {
-                // Item.CS_ID is placed directly inside the quoted XPath literal, so a value
-                // containing a single quote breaks the expression and lands in the empty catch.
-                string xpath = "//control[CS_ID = '" + Item.CS_ID + "']/HeritEDGEURL";
-
-                string web_url = clsHelper.GetXmlNode(xmlControls, xpath) + "&plotid=" + Item.PT_NO;
-
-                // The map opens only when the configured base URL starts with "http"
-                // (case-insensitive); otherwise nothing happens. OpenAsync is not awaited.
-                if (web_url.ToLower().StartsWith("http"))
-                {
-                    Xamarin.Essentials.Browser.OpenAsync(web_url, Xamarin.Essentials.BrowserLaunchMode.SystemPreferred);
-                }
-            }
-            catch (Exception)
-            {
-
-
-            }
-
-        }
-
-        #region Location
-
-        /// <summary>
-        /// The guard stops the handlers being attached twice. Updates arrive at least 5 seconds
-        /// apart and need at least 1 unit of movement, with background updates on.
-        /// </summary>
-        async Task StartListening()
-        {
-            if (CrossGeolocator.Current.IsListening)
-                return;
-
-            await CrossGeolocator.Current.StartListeningAsync(TimeSpan.FromSeconds(5), 1, true);
-
-            CrossGeolocator.Current.PositionChanged += PositionChanged;
-            CrossGeolocator.Current.PositionError += PositionError;
-        }
-
-        void PositionChanged(object sender, Plugin.Geolocator.Abstractions.PositionEventArgs e)
-        {
-            var position = e.Position;
-            CurrentLat.Text = position.Latitude.ToString();
-            CurrentLong.Text = position.Longitude.ToString();
-
-            CurrentAltitude.Text = position.Altitude.ToString();
-            CurrentAccuracy.Text = position.Accuracy.ToString();
-            CurrentTimeStamp.Text = position.Timestamp.ToString();
-
-        }
-
-        void PositionError(object sender, Plugin.Geolocator.Abstractions.PositionErrorEventArgs e)
-        {
-
-        }
-
-        /// <summary>
-        /// Handlers are detached only when the geolocator reports it is listening; the IsListening
-        /// check covers both the stop call and the detach.
-        /// </summary>
-        async Task StopListening()
-        {
-            if (!CrossGeolocator.Current.IsListening)
-                return;
-
-            await CrossGeolocator.Current.StopListeningAsync();
-
-            CrossGeolocator.Current.PositionChanged -= PositionChanged;
-            CrossGeolocator.Current.PositionError -= PositionError;
-
-        }
-
-        #endregion
-        #endregion
-
-        #region Popups
-        private void ShowPopupDeceased(object o, EventArgs e)
-        {
-            var ds = new EpitaphDataStore();
-            MyList = new ObservableCollection<EpitaphInterment>();
-            var intermentList = ds.GetIntermentAsync(Item.Id);
-            foreach (var o1 in intermentList)
-            {
-                MyList.Add(new EpitaphInterment()
-                {
-                    Intermentno = o1.Intermentno,
-                    Forenames = o1.Forenames,
-                    Surname = o1.Surname,
-                    DisplayName = o1.Forenames + " " + o1.Surname
-                });
-
-
-
-            }
-            popupName.ItemsListView.ItemsSource = MyList;
-
-            // The cancel handler is removed before it is added, so however often the popup is
-            // shown one click runs one PopAsync call.
-            popupName.btnCancel.Clicked -= btnCancel_Click;
-            popupName.btnCancel.Clicked += btnCancel_Click;
-
-            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(popupName, true);
-            
-
-
-        }
-
-        private void ShowFFPopup(object o, EventArgs e)
-        {
-            popupFF.FailureForce.Text = FailureForce.Text;
-            // Handlers are removed and added again on every show, as for the deceased popup.
-            popupFF.btnCancel.Clicked -= btnCancel_Click;
-            popupFF.btnSave.Clicked -= btnFFSave_Click;
-            popupFF.btnCancel.Clicked += btnCancel_Click;
-            popupFF.btnSave.Clicked += btnFFSave_Click;
-
-            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(popupFF, true);
-
-
-        }
-
-        private void ShowComPopup(object o, EventArgs e)
-        {
-            popupCom.Comment.Text = Comment.Text;
-            popupCom.btnCancel.Clicked -= btnCancel_Click;
-            popupCom.btnSave.Clicked -= btnComSave_Click;
-            popupCom.btnCancel.Clicked += btnCancel_Click;
-            popupCom.btnSave.Clicked += btnComSave_Click;
-
-            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(popupCom, true);
-
-
-        }
-
-
-        private void btnCancel_Click(object sender, EventArgs e)
-        {
-            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync(true);
-
-        }
-
-        private void btnSave_Click(object sender, EventArgs e)
-        {
-            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync(true);
-
-           
-
-        }
-
-
-
-        private void btnFFSave_Click(object sender, EventArgs e)
-        {
-            // Copies the text back only on save; cancel leaves FailureForce unchanged.
-            this.FailureForce.Text = this.popupFF.FailureForce.Text;
-
-            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync(true);
-
-
-
-        }
-
-
-        private void btnComSave_Click(object sender, EventArgs e)
-        {
-            this.Comment.Text = this.popupCom.Comment.Text;
-            Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync(true);
-
-
-
-        }
-        #endregion
-
-
-
-        private void Clear_Clicked(object sender, EventArgs e)
-        {
-            // The second to fourth add buttons are hidden, so photos can only be added starting
-            // again from the first slot.
             Image1PhotoAdd.IsVisible = true;
-            Image2PhotoAdd.IsVisible = false;
-            Image3PhotoAdd.IsVisible = false;
-            Image4PhotoAdd.IsVisible = false;
+            Image2PhotoAdd.IsVisible = true;
+            Image3PhotoAdd.IsVisible = true;
+            Image4PhotoAdd.IsVisible = true;
 
             Image1PhotoDelete.IsVisible = false;
             Image2PhotoDelete.IsVisible = false;
@@ -609,31 +92,220 @@ namespace Cemetery.Views
             imgImage3.Source = "";
             imgImage4.Source = "";
 
-            Item.Image1 = "";
-            Item.Image2 = "";
-            Item.Image3 = "";
-            Item.Image4 = "";
-            // Clears the item's position fields and images; the other fields are reset through the
-            // controls in the first child grid of the scroll view.
-            Item.Lat = "";
-            Item.Long = "";
+            if (!string.IsNullOrEmpty(Item.Image1) && File.Exists(Item.Image1))
+            {
+                imgImage1.Source = Item.Image1;
+                Image1PhotoAdd.IsVisible = false;
+                Image1PhotoDelete.IsVisible = true;
+            }
+            if (!string.IsNullOrEmpty(Item.Image2) && File.Exists(Item.Image2))
+            {
+                imgImage2.Source = Item.Image2;
+                Image2PhotoAdd.IsVisible = false;
+                Image2PhotoDelete.IsVisible = true;
+            }
+            if (!string.IsNullOrEmpty(Item.Image3) && File.Exists(Item.Image3))
+            {
+                imgImage3.Source = Item.Image3;
+                Image3PhotoAdd.IsVisible = false;
+                Image3PhotoDelete.IsVisible = true;
+            }
+            if (!string.IsNullOrEmpty(Item.Image4) && File.Exists(Item.Image4))
+            {
+                imgImage4.Source = Item.Image4;
+                Image4PhotoAdd.IsVisible = false;
+                Image4PhotoDelete.IsVisible = true;
+            }
 
-           
-            // Assumes the page content is a ScrollView whose first child is a Grid; any other
-            // layout throws InvalidCastException.
-            cemetery.clsHelper.ClearControls((Grid)(((ScrollView)this.Content).Children[0]));
+            // Only the first empty slot shows its add button, so photos fill slots 1 to 4 in order.
+            if (Image1PhotoAdd.IsVisible)
+            {
+                Image2PhotoAdd.IsVisible = false;
+                Image3PhotoAdd.IsVisible = false;
+                Image4PhotoAdd.IsVisible = false;
+            }
+            else if (Image2PhotoAdd.IsVisible)
+            {
+                Image3PhotoAdd.IsVisible = false;
+                Image4PhotoAdd.IsVisible = false;
+            }
+            else if (Image3PhotoAdd.IsVisible)
+            {
+                Image4PhotoAdd.IsVisible = false;
+            }
         }
 
-
-
-        public ObservableCollection<EpitaphInterment> MyList
+        protected override async void OnAppearing()
         {
-            get => myList;
-            set
-            {
+            await StartListening();
 
-                myList = value;
+            // The record is loaded on the first appearance only. OnAppearing runs again when the
+            // page returns from a popup or the camera, and that must not reload Item over edits.
+            if (!ItemLoaded)
+            {
+                ItemLoaded = true;
+                LoadData();
             }
+        }
+
+        private void LoadData()
+        {
+            AppPreferences appPreferences = new AppPreferences(Android.App.Application.Context);
+            string lastInspector = appPreferences.getKey("LastInspector" + 6.ToString());
+
+            // An inspector chosen at login is kept; SaveAsync stores the picked one only when
+            // there was none.
+            InspectorSet = !string.IsNullOrEmpty(lastInspector);
+            if (string.IsNullOrEmpty(Item.Inspector))
+            {
+                Inspector.SelectedItem = lastInspector;
+            }
+
+            // The record keeps the category's number ("2"); the picker shows it as "2 Medium", and
+            // shows nothing for a record without one.
+            RiskCategory.SelectedItem = RiskCategory.Items.FirstOrDefault(r => r.Split(' ')[0] == Item.RiskCategory);
+
+            SavedLat.Text = Item.Lat;
+            SavedLong.Text = Item.Long;
+            SavedAltitude.Text = Item.Alt;
+            SavedAccuracy.Text = Item.Accuracy;
+            SavedTimeStamp.Text = Item.LocationTimeStamp;
+
+            controlGrid.BackgroundColor = Item.StatusColor;
+        }
+
+        private void SaveData()
+        {
+            // The other controls are bound two-way to Item, so the form is already in it. The risk
+            // category is kept as its number, so an unchanged record compares equal with its stored
+            // copy in Next and Prev; every save stamps the inspection date.
+            Item.RiskCategory = cemetery.clsHelper.GetDropDownList(RiskCategory).Split(' ')[0];
+            Item.InspectionDate = DateTime.Now;
+        }
+
+        private void LoadControls()
+        {
+            XDocument xdoc = DependencyService.Get<StorageManager.IStorage>().GetControlsFile(6);
+
+            // btnViewMap_Clicked looks the cemetery's HeritEDGE address up in this copy by XPath.
+            if (xdoc.Root != null)
+            {
+                xmlControls = cemetery.clsHelper.ConvertToXmlDocument(xdoc);
+            }
+
+            // Ids "1" to "4" are cemetery, material, inspector and action. Sorting is by id, then
+            // value, as strings.
+            var controls = from xml in xdoc.Elements("root").Elements("control")
+                                          .OrderBy(element => element.Descendants("id").Single().Value)
+                                          .ThenBy(element => element.Descendants("value").Single().Value)
+                           select new EpitaphControls
+                           {
+                               Id = cemetery.clsHelper.GetElement(xml, "id"),
+                               Value = cemetery.clsHelper.GetElement(xml, "value"),
+                               ControlId = cemetery.clsHelper.GetElement(xml, "ControlId")
+                           };
+
+            foreach (EpitaphControls C in controls)
+            {
+                switch (C.Id)
+                {
+                    case "1":
+                        Cemetery.Items.Add(C.Value);
+                        break;
+                    case "2":
+                        PrimaryMaterial.Items.Add(C.Value);
+                        // SaveAsync maps the picked material to its id through this key.
+                        if (!controlItem.ContainsKey(C.Id + "_" + C.Value))
+                        {
+                            controlItem.Add(C.Id + "_" + C.Value, C.ControlId);
+                        }
+                        break;
+                    case "3":
+                        Inspector.Items.Add(C.Value);
+                        break;
+                    case "4":
+                        Action.Items.Add(C.Value);
+                        break;
+                }
+            }
+        }
+
+        private async Task<bool> TakePhoto(Image image, Entry txtimage, Button btnDelete, Button btnAdd)
+        {
+            try
+            {
+                if (!CrossMedia.Current.IsCameraAvailable || !CrossMedia.Current.IsTakePhotoSupported)
+                {
+                    await DisplayAlert("Ops", "No camera detected. :(", "OK");
+                    return false;
+                }
+
+                var cameraStatus = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Camera);
+                var storageStatus = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Storage);
+
+                if (cameraStatus != PermissionStatus.Granted || storageStatus != PermissionStatus.Granted)
+                {
+                    var results = await CrossPermissions.Current.RequestPermissionsAsync(new[] { Permission.Camera, Permission.Storage });
+                    cameraStatus = results[Permission.Camera];
+                    storageStatus = results[Permission.Storage];
+                }
+
+                if (cameraStatus == PermissionStatus.Granted && storageStatus == PermissionStatus.Granted)
+                {
+                    var file = await CrossMedia.Current.TakePhotoAsync(new StoreCameraMediaOptions
+                    {
+                        SaveToAlbum = true,
+                        PhotoSize = PhotoSize.MaxWidthHeight,
+                        MaxWidthHeight = 400
+                    });
+
+                    if (file == null)
+                    {
+                        return false;
+                    }
+
+                    var path = DependencyService.Get<StorageManager.IStorage>().GetExternalPictureDirectory(6) + Path.GetFileName(file.Path);
+                    if (file.Path != path)
+                    {
+                        File.Move(file.Path, path);
+                    }
+                    file.Dispose();
+
+                    // The entry is bound to Item, so SetImageButtons sees the new path.
+                    txtimage.Text = path;
+                    image.Source = path;
+                    btnAdd.IsVisible = false;
+                    btnDelete.IsVisible = true;
+                    SetImageButtons();
+                    return true;
+                }
+                else
+                {
+                    await DisplayAlert("Permissions Denied", "Unable to take photos.", "OK");
+                }
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Unable to take photos", ex.Message, "OK");
+            }
+
+            return false;
+        }
+
+        private void Image1PhotoDelete_Clicked(object sender, EventArgs e)
+        {
+            Image1.Text = "";
+            Image1PhotoAdd.IsVisible = true;
+            Image1PhotoDelete.IsVisible = false;
+            imgImage1.Source = "";
+        }
+
+        private void Image2PhotoDelete_Clicked(object sender, EventArgs e)
+        {
+            Image2.Text = "";
+            Image2PhotoAdd.IsVisible = true;
+            Image2PhotoDelete.IsVisible = false;
+            imgImage2.Source = "";
         }
     }
 }

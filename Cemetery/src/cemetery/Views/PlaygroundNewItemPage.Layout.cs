@@ -94,8 +94,8 @@ namespace Cemetery.Views
         private CheckBox chkOther;
 
         /// <summary>
-        /// Builds the whole layout in code; the XAML side of this partial class is not used,
-        /// because InitializeComponent is defined here.
+        /// Builds the whole layout in code, as the page has no XAML; InitializeComponent is
+        /// defined here.
         /// </summary>
         public PlaygroundNewItemPage()
         {
