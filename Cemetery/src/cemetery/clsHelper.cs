@@ -30,9 +30,9 @@ namespace cemetery
 
 
         /// <summary>
-        /// GetElemen element.
+        /// GetElement the value of the named child element, or "" when it is missing.
         /// </summary>
-        /// <param name="xml">XelementXelement.</param>
+        /// <param name="xml">Xelement.</param>
         /// <param name="ele">Element.</param>
         /// <returns>returns value.</returns>
         public static string GetElement(XElement xml, string ele)
@@ -275,12 +275,12 @@ namespace cemetery
 
 
         /// <summary>
-        /// IsInteger the string.
+        /// ToInteger the string.
         /// </summary>
         /// <param name="text">Text.</param>
         /// <param name="defaultValue">Default Value.</param>
         /// <returns>Returns the parsed integer or the default value.</returns>
-        public static int IsInteger(this string text,int defaultValue)
+        public static int ToInteger(this string text,int defaultValue)
         {
             int test;
 

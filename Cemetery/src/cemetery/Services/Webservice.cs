@@ -91,21 +91,21 @@ namespace Cemetery.Services
                             // The device node is copied into preferences and then removed, so
                             // Settings.xml as saved never holds it; a missing node leaves the
                             // preferences unchanged.
-                            XmlNode RootNode = XmlAppSettings.SelectSingleNode("//root/device");
-                            if (RootNode != null)
+                            XmlNode DeviceNode = XmlAppSettings.SelectSingleNode("//root/device");
+                            if (DeviceNode != null)
                             {
                                 AppPreferences _preference = new AppPreferences(global::Android.App.Application.Context);
                                 // A missing child element is stored as an empty string, since this
                                 // overload of GetXmlNode defaults to "".
-                                _preference.setKey("AL", GetXmlNode(RootNode, "allotments", null));
-                                _preference.setKey("CM", GetXmlNode(RootNode, "cemetery", null));
-                                _preference.setKey("PL", GetXmlNode(RootNode, "playground", null));
-                                _preference.setKey("AS", GetXmlNode(RootNode, "assets", null));
-                                _preference.setKey("MK", GetXmlNode(RootNode, "market", null));
-                                _preference.setKey("EP", GetXmlNode(RootNode, "epitaph", null));
+                                _preference.setKey("AL", GetXmlNode(DeviceNode, "allotments", null));
+                                _preference.setKey("CM", GetXmlNode(DeviceNode, "cemetery", null));
+                                _preference.setKey("PL", GetXmlNode(DeviceNode, "playground", null));
+                                _preference.setKey("AS", GetXmlNode(DeviceNode, "assets", null));
+                                _preference.setKey("MK", GetXmlNode(DeviceNode, "market", null));
+                                _preference.setKey("EP", GetXmlNode(DeviceNode, "epitaph", null));
                                 // Removal must follow the reads above, as they take their values
                                 // from this node.
-                                RootNode.ParentNode.RemoveChild(RootNode);
+                                DeviceNode.ParentNode.RemoveChild(DeviceNode);
                             }
 
                             XmlAppSettings.Save(SettingsFile);
@@ -160,14 +160,14 @@ namespace Cemetery.Services
                 stream.Write(SoapByte, 0, SoapByte.Length);
                 stream.Close();
 
-                WebResponse ResponseHeaders = request.GetResponse();
+                WebResponse response = request.GetResponse();
 
                 XmlDocument XmlResponse = new XmlDocument();
                 // A null resolver stops the parser from fetching external DTDs or entities named
                 // in the response.
                 XmlResponse.XmlResolver = null;
-                XmlResponse.Load(ResponseHeaders.GetResponseStream());
-                ResponseHeaders.Close();                
+                XmlResponse.Load(response.GetResponseStream());
+                response.Close();                
 
                 XmlNamespaceManager nsMgr = new XmlNamespaceManager(XmlResponse.NameTable);
                 nsMgr.AddNamespace("ns", "https://www.vendor.example/");
@@ -321,7 +321,7 @@ namespace Cemetery.Services
 
                                 switch (ProductId)
                                 {
-                                    case 1:
+                                    case (int)Products.Allotments:
                                         List<XmlAllotmentSites> _allotmentSitesItems = new List<XmlAllotmentSites>();
                                         XmlAllotmentSites _item = new XmlAllotmentSites();
                                         // Single() throws if an export record has no Site or Name
@@ -359,19 +359,19 @@ namespace Cemetery.Services
                                                     new XAttribute("SerialNumber", "1.0"),
                                                     new XAttribute("AppVersion", "xx"),
                                                     new XAttribute("version", xmlSitesVersion),
-                                                    from emp in _allotmentSitesItems
+                                                    from site in _allotmentSitesItems
                                                     select new XElement("Item",
                                                         new XAttribute("Id", Guid.NewGuid().ToString()),
-                                                        new XElement("CreatedDate", String.Format("{0:yyyy-MM-dd HH:mm:ss}", emp.CreatedDate)),
+                                                        new XElement("CreatedDate", String.Format("{0:yyyy-MM-dd HH:mm:ss}", site.CreatedDate)),
                                                         new XElement("InspectionDate", "0001-01-01 00:00:00"),
-                                                        new XElement("ALOTID", emp.ALOTID),
-                                                        new XElement("Name", emp.Name),
-                                                        new XElement("Site", emp.Site)
+                                                        new XElement("ALOTID", site.ALOTID),
+                                                        new XElement("Name", site.Name),
+                                                        new XElement("Site", site.Site)
                         )));
                                         StorageInterface.SaveFile(ProductId, 1, XmlSitesData.ToString());
                                         break;
 
-                                    case 3:
+                                    case (int)Products.Playgrounds:
                                         List<XmlPlaygroundSites> _playgroundSitesItems = new List<XmlPlaygroundSites>();
                                         XmlPlaygroundSites _pitem = new XmlPlaygroundSites();
                                         // Playground records are kept in the server's order;
@@ -410,20 +410,20 @@ namespace Cemetery.Services
                                                     new XAttribute("SerialNumber", "1.0"),
                                                     new XAttribute("AppVersion", "xx"),
                                                     new XAttribute("version", xmlSitesVersion),
-                                                    from emp in _playgroundSitesItems
+                                                    from site in _playgroundSitesItems
                                                     select new XElement("Item",
                                                         new XAttribute("Id", Guid.NewGuid().ToString()),
-                                                        new XElement("CreatedDate", String.Format("{0:yyyy-MM-dd HH:mm:ss}", emp.CreatedDate)),
+                                                        new XElement("CreatedDate", String.Format("{0:yyyy-MM-dd HH:mm:ss}", site.CreatedDate)),
                                                         new XElement("InspectionDate", "0001-01-01 00:00:00"),
-                                                        new XElement("PEID", emp.PEID),
-                                                        new XElement("Name", emp.Name),
-                                                        new XElement("Site", emp.Site),
-                                                        new XElement("Description", emp.Description)
+                                                        new XElement("PEID", site.PEID),
+                                                        new XElement("Name", site.Name),
+                                                        new XElement("Site", site.Site),
+                                                        new XElement("Description", site.Description)
                         )));
                                         StorageInterface.SaveFile(ProductId, 1, XmlSitesData.ToString());
                                         break;
 
-                                    case 4:
+                                    case (int)Products.AssetManagement:
                                         List<XmlAssetSites> _assetSitesItems = new List<XmlAssetSites>();
                                         XmlAssetSites _aitem = new XmlAssetSites();
                                         foreach (var sitesItem in (from element in XmlSitesData.Descendants("InspectEDGE_x0020_Export_x0020_Query")
@@ -477,19 +477,19 @@ namespace Cemetery.Services
                                                     new XAttribute("SerialNumber", "1.0"),
                                                     new XAttribute("AppVersion", "xx"),
                                                     new XAttribute("version", xmlSitesVersion),
-                                                    from emp in _assetSitesItems
+                                                    from site in _assetSitesItems
                                                     select new XElement("Item",
                                                         new XAttribute("Id", Guid.NewGuid().ToString()),
-                                                        new XElement("CreatedDate", String.Format("{0:yyyy-MM-dd HH:mm:ss}", emp.CreatedDate)),
+                                                        new XElement("CreatedDate", String.Format("{0:yyyy-MM-dd HH:mm:ss}", site.CreatedDate)),
                                                         new XElement("InspectionDate", "0001-01-01 00:00:00"),
-                                                        new XElement("WorkInspectID", emp.WorkInspectID),
-                                                        new XElement("ACatID", emp.ACatID),
-                                                        new XElement("AssetType", emp.AssetType),
-                                                        new XElement("AssetNo", emp.AssetNo),
-                                                        new XElement("AssetID", emp.AssetID),
-                                                        new XElement("Description", emp.Description),
-                                                        new XElement("Location", emp.Location),
-                                                        new XElement("Type", emp.Type)
+                                                        new XElement("WorkInspectID", site.WorkInspectID),
+                                                        new XElement("ACatID", site.ACatID),
+                                                        new XElement("AssetType", site.AssetType),
+                                                        new XElement("AssetNo", site.AssetNo),
+                                                        new XElement("AssetID", site.AssetID),
+                                                        new XElement("Description", site.Description),
+                                                        new XElement("Location", site.Location),
+                                                        new XElement("Type", site.Type)
                         )));
                                         StorageInterface.SaveFile(ProductId, 1, XmlSitesData.ToString());
                                         break;
@@ -498,7 +498,7 @@ namespace Cemetery.Services
                                     // Cemetery and PT_NO are merged into one item whose Interments
                                     // list holds every row, and the item's own fields are taken
                                     // from the first row for that plot after sorting.
-                                    case 6:
+                                    case (int)Products.Epitaph:
                                         XmlEpitaphSites _eitem = new XmlEpitaphSites();
                                         Dictionary<(string, string), XmlEpitaphSites> _eplaqueDictionary = new Dictionary<(string, string), XmlEpitaphSites>();
 
@@ -620,21 +620,21 @@ namespace Cemetery.Services
 
                                             foreach (var interment in _kvp.Value.Interments)
                                             {
-                                                XmlElement iintermentNode = xmlDocument.CreateElement("Interment");
+                                                XmlElement intermentNode = xmlDocument.CreateElement("Interment");
 
                                                 xmlElem = xmlDocument.CreateElement("Intermentno");
                                                 xmlElem.InnerText = interment.Intermentno;
-                                                iintermentNode.AppendChild(xmlElem);
+                                                intermentNode.AppendChild(xmlElem);
 
                                                 xmlElem = xmlDocument.CreateElement("Forenames");
                                                 xmlElem.InnerText = interment.Forenames;
-                                                iintermentNode.AppendChild(xmlElem);
+                                                intermentNode.AppendChild(xmlElem);
 
                                                 xmlElem = xmlDocument.CreateElement("Surname");
                                                 xmlElem.InnerText = interment.Surname;
-                                                iintermentNode.AppendChild(xmlElem);
+                                                intermentNode.AppendChild(xmlElem);
 
-                                                intermentsNode.AppendChild(iintermentNode);
+                                                intermentsNode.AppendChild(intermentNode);
                                             }
                                             itemNode.AppendChild(intermentsNode);
 
@@ -732,7 +732,7 @@ namespace Cemetery.Services
                     {
                         switch (ProductId)
                         {
-                            case 1:
+                            case (int)Products.Allotments:
                                 foreach (XmlNode node in ControlsNode.ChildNodes)
                                 {
                                     // The kind of each row is read from its first child element's
@@ -791,7 +791,7 @@ namespace Cemetery.Services
                                     }
                                 }
                                 break;
-                            case 3:                          
+                            case (int)Products.Playgrounds:                          
                                 foreach (XmlNode node in ControlsNode.ChildNodes)
                                 {
                                     if (node.FirstChild != null)
@@ -949,7 +949,7 @@ namespace Cemetery.Services
                                         }
                                 }
                                 break;
-                            case 4:
+                            case (int)Products.AssetManagement:
                                 foreach (XmlNode node in ControlsNode.ChildNodes)
                                 {
                                     if (node.FirstChild != null)
@@ -1079,7 +1079,7 @@ namespace Cemetery.Services
                                         }
                                 }
                                 break;
-                            case 6:
+                            case (int)Products.Epitaph:
                                 foreach (XmlNode node in ControlsNode.ChildNodes)
                                 {
                                     if (node.FirstChild != null)
@@ -1258,13 +1258,13 @@ namespace Cemetery.Services
                                 // starts with the "0001" placeholder written at download) and are
                                 // not yet flagged; items that already carry uploaded="1" are
                                 // skipped, so running this twice adds no duplicate flags.
-                                XmlNodeList selectit = thefile.SelectNodes("//Item[not(starts-with(InspectionDate, '0001')) and (@uploaded != '1' or not(@uploaded))]");
+                                XmlNodeList itemsToMark = thefile.SelectNodes("//Item[not(starts-with(InspectionDate, '0001')) and (@uploaded != '1' or not(@uploaded))]");
 
                                 // LastError carries the count of items marked here even on
                                 // success, so callers reading it after a return of 1 get a number,
                                 // not an error text.
-                                LastError = selectit.Count.ToString();
-                                foreach (XmlNode node in selectit)
+                                LastError = itemsToMark.Count.ToString();
+                                foreach (XmlNode node in itemsToMark)
                                 {
                                     XmlAttribute attr = thefile.CreateAttribute("uploaded");
                                     attr.Value = "1";
@@ -1356,10 +1356,10 @@ namespace Cemetery.Services
                     newStream.Write(SoapByte, 0, SoapByte.Length);
                 }
 
-                HttpWebResponse WebResponse = (HttpWebResponse)await request.GetResponseAsync();
+                WebResponse response = await request.GetResponseAsync();
                 string ResponseXml = "";
 
-                using (Stream ResponseStream = WebResponse.GetResponseStream())
+                using (Stream ResponseStream = response.GetResponseStream())
                 {
                     ResponseXml = new StreamReader(ResponseStream).ReadToEnd();
 

@@ -37,24 +37,21 @@ namespace Cemetery.ViewModels
             // from the playground page never reaches this view model.
             MessagingCenter.Subscribe<EpitaphNewItemPage, EpitaphItem>(this, "AddItem", async (obj, item) =>
             {
-                var newItem = item as EpitaphItem;
                 // Only an item with an empty Id gets a fresh Guid and is shown at once. The reload
                 // below then rebuilds Items from the store.
-                if (newItem.Id == "")
+                if (item.Id == "")
                 {
-                    newItem.Id = Guid.NewGuid().ToString();
-                    Items.Add(newItem);
+                    item.Id = Guid.NewGuid().ToString();
+                    Items.Add(item);
                 }
-                await DataStore.AddItemAsync(newItem);
+                await DataStore.AddItemAsync(item);
 
                 await ExecuteLoadItemsCommand();
             });
 
             MessagingCenter.Subscribe<EpitaphItemsPage, EpitaphItem>(this, "DeleteItem", async (obj, item) =>
             {
-                var deleteItem = item as EpitaphItem;
-
-                await DataStore.DeleteItemAsync(deleteItem.Id);
+                await DataStore.DeleteItemAsync(item.Id);
                 // The item leaves the visible list and AllItems, so a later filter does not bring it
                 // back. FilterOptions keep its cemetery until the next load.
                 Items.Remove(item);

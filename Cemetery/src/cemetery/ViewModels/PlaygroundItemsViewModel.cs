@@ -35,15 +35,14 @@ namespace Cemetery.ViewModels
             // the epitaph page's "AddItem".
             MessagingCenter.Subscribe<PlaygroundNewItemPage, PlaygroundItem>(this, "AddItem", async (obj, item) =>
             {
-                var newItem = item as PlaygroundItem;
                 // Only an item with an empty Id gets a fresh Guid and is shown at once. The reload
                 // below then rebuilds Items from the store.
-                if (newItem.Id == "")
+                if (item.Id == "")
                 {
-                    newItem.Id = Guid.NewGuid().ToString();
-                    Items.Add(newItem);
+                    item.Id = Guid.NewGuid().ToString();
+                    Items.Add(item);
                 }
-                await DataStore.AddItemAsync(newItem);
+                await DataStore.AddItemAsync(item);
 
                 await ExecuteLoadItemsCommand();
             });

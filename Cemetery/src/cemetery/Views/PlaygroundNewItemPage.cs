@@ -328,9 +328,9 @@ namespace Cemetery.Views
                 // Risk score is likelihood times severity, e.g. Value 3 and Value 4 give 12. An
                 // entry with no key, or a Value that is not a positive integer, yields 0 and
                 // leaves the score blank.
-                int L = cemetery.clsHelper.IsInteger(controlItem.ContainsKey(ltag) ? controlItem[ltag] : "", 0);
+                int L = cemetery.clsHelper.ToInteger(controlItem.ContainsKey(ltag) ? controlItem[ltag] : "", 0);
                 string stag = "2_" + cemetery.clsHelper.GetDropDownList(Severity);
-                int S = cemetery.clsHelper.IsInteger(controlItem.ContainsKey(stag) ? controlItem[stag] : "", 0);
+                int S = cemetery.clsHelper.ToInteger(controlItem.ContainsKey(stag) ? controlItem[stag] : "", 0);
                 if (L > 0 && S > 0)
                 {
                     intR = L * S;
