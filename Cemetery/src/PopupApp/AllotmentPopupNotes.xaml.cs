@@ -9,7 +9,7 @@ namespace PopupApp
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AllotmentPopupNotes : PopupPage
     {
-        ISpeechToText _speechRecongnitionInstance;
+        ISpeechToText _speechRecognitionInstance;
         string SpeechError = "";
 
         public AllotmentPopupNotes()
@@ -20,7 +20,7 @@ namespace PopupApp
             CloseWhenBackgroundIsClicked = false;
             try
             {
-                _speechRecongnitionInstance = DependencyService.Get<ISpeechToText>();
+                _speechRecognitionInstance = DependencyService.Get<ISpeechToText>();
             }
             catch (Exception ex)
             {
@@ -32,7 +32,7 @@ namespace PopupApp
             MessagingCenter.Subscribe<ISpeechToText, string>(this, "STT",
             delegate (ISpeechToText sender, string args)
             {
-                SpeechToTextFinalResultRecieved(args);
+                SpeechToTextFinalResultReceived(args);
             });
             MessagingCenter.Subscribe<ISpeechToText>(this, "Final",
             delegate (ISpeechToText sender)
@@ -42,7 +42,7 @@ namespace PopupApp
             MessagingCenter.Subscribe<IMessageSender, string>(this, "STT",
             delegate (IMessageSender sender, string args)
             {
-                SpeechToTextFinalResultRecieved(args);
+                SpeechToTextFinalResultReceived(args);
             });
         }
 
@@ -109,7 +109,7 @@ namespace PopupApp
             UpdateCharCount();
         }
 
-        void SpeechToTextFinalResultRecieved(string args)
+        void SpeechToTextFinalResultReceived(string args)
         {
             // The first dictated piece goes in as is. Later pieces start on a new line.
             if (string.IsNullOrEmpty(ctrlNotes.Text))
@@ -143,7 +143,7 @@ namespace PopupApp
             {
                 try
                 {
-                    _speechRecongnitionInstance.StartSpeechToText();
+                    _speechRecognitionInstance.StartSpeechToText();
                 }
                 catch (Exception ex)
                 {

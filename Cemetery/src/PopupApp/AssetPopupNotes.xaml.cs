@@ -9,7 +9,7 @@ using Xamarin.Forms.Xaml;
 namespace PopupApp {
         [XamlCompilation(XamlCompilationOptions.Compile)]
         public partial class AssetPopupNotes : PopupPage {
-        ISpeechToText _speechRecongnitionInstance;
+        ISpeechToText _speechRecognitionInstance;
         string SpeechError = "";
 
         public AssetPopupNotes() {
@@ -19,14 +19,14 @@ namespace PopupApp {
             this.CloseWhenBackgroundIsClicked = false;
 
             try {
-                _speechRecongnitionInstance = DependencyService.Get<ISpeechToText>();
+                _speechRecognitionInstance = DependencyService.Get<ISpeechToText>();
             } catch (Exception Ex) {
                 SpeechError = Ex.Message;
             }
 
-            //Speach recognition#
+            //Speech recognition
             MessagingCenter.Subscribe<ISpeechToText, string>(this, "STT", (sender, args) => {
-                SpeechToTextFinalResultRecieved(args);
+                SpeechToTextFinalResultReceived(args);
             });
 
             // This is the only place that re-enables btnSpeech after an iOS dictation.
@@ -37,7 +37,7 @@ namespace PopupApp {
             // Results published under "STT" by an IMessageSender go to the same append as those
             // from ISpeechToText.
             MessagingCenter.Subscribe<IMessageSender, string>(this, "STT", (sender, args) => {
-                SpeechToTextFinalResultRecieved(args);
+                SpeechToTextFinalResultReceived(args);
             });
         }
 
@@ -73,7 +73,7 @@ namespace PopupApp {
 
         }
 
-        private void SpeechToTextFinalResultRecieved(string args) {
+        private void SpeechToTextFinalResultReceived(string args) {
             // An empty note takes the dictated text as is, so it never starts with a blank line.
             if (string.IsNullOrEmpty(ctrlNotes.Text)) {  //set based on the current text in comments
                 ctrlNotes.Text += args;
@@ -102,7 +102,7 @@ namespace PopupApp {
             if (SpeechError == "") {
 
                 try {
-                    _speechRecongnitionInstance.StartSpeechToText();
+                    _speechRecognitionInstance.StartSpeechToText();
                 } catch (Exception Ex) {
                     ctrlNotes.Text += Environment.NewLine + Ex.Message;
                     return;
@@ -110,7 +110,7 @@ namespace PopupApp {
 
                 // On iOS the Record button stays disabled until the "Final" message arrives and
                 // re-enables it, so only one dictation runs at a time.
-                if (Device.RuntimePlatform == "iOS") {
+                if (Device.RuntimePlatform == Device.iOS) {
                     btnSpeech.IsEnabled = false;
                 }
 

@@ -14,7 +14,7 @@ namespace PopupApp
     public partial class PlaygroundPopupNotes : PopupPage
     {
 
-        private ISpeechToText _speechRecongnitionInstance;
+        private ISpeechToText _speechRecognitionInstance;
         private string SpeechError = "";
 
         public PlaygroundPopupNotes()
@@ -30,7 +30,7 @@ namespace PopupApp
             try
             {
                 //  Instance of the platform specific SpeechToText class
-                _speechRecongnitionInstance = DependencyService.Get<ISpeechToText>();
+                _speechRecognitionInstance = DependencyService.Get<ISpeechToText>();
             }
             catch (Exception ex)
             {
@@ -41,7 +41,7 @@ namespace PopupApp
 
             MessagingCenter.Subscribe<ISpeechToText, string>(this, "STT", (sender, args) =>
             {
-                SpeechToTextFinalResultRecieved(args);
+                SpeechToTextFinalResultReceived(args);
             });
 
             // "Final" is the only message shown here that re-enables btnSpeech, which the Record
@@ -55,7 +55,7 @@ namespace PopupApp
             // IMessageSender, so results arrive whichever sender type posts them.
             MessagingCenter.Subscribe<IMessageSender, string>(this, "STT", (sender, args) =>
             {
-                SpeechToTextFinalResultRecieved(args);
+                SpeechToTextFinalResultReceived(args);
             });
 
             #endregion
@@ -116,7 +116,7 @@ namespace PopupApp
         /// added, so the first result does not start with a blank line; later results each go on
         /// their own line.
         /// </summary>
-        private void SpeechToTextFinalResultRecieved(string args)
+        private void SpeechToTextFinalResultReceived(string args)
         {
             //  Append speech to text
             if (string.IsNullOrEmpty(ctrlNotes.Text))
@@ -152,7 +152,7 @@ namespace PopupApp
             {
                 try
                 {
-                    _speechRecongnitionInstance.StartSpeechToText();
+                    _speechRecognitionInstance.StartSpeechToText();
                 }
                 catch (Exception ex)
                 {
