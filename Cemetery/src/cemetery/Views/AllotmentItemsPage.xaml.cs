@@ -141,7 +141,7 @@ namespace Cemetery.Views
                 ai.IsRunning = true;
                 aiLayout.IsVisible = true;
 
-                result = await web.AsyncUploadSites(1);
+                result = await web.AsyncUploadSites((int)StorageManager.Products.Allotments);
 
                 aiLayout.IsVisible = false;
                 ai.IsRunning = false;
@@ -177,7 +177,7 @@ namespace Cemetery.Views
             {
                 var web = new Webservice();
 
-                switch (await web.AsyncDownloadSites(1))
+                switch (await web.AsyncDownloadSites((int)StorageManager.Products.Allotments))
                 {
                     case 0: // failure
                         await DisplayAlert("Download", "Download unavailable, please try again later.", "Ok");
@@ -202,7 +202,7 @@ namespace Cemetery.Views
             if (await DisplayAlert("Reset", "Reset Data?", "Ok", "Cancel"))
             {
 
-                string[] jpgFiles = Directory.GetFiles(downloader.GetExternalPictureDirectory(1), "*.jpg",
+                string[] jpgFiles = Directory.GetFiles(downloader.GetExternalPictureDirectory((int)StorageManager.Products.Allotments), "*.jpg",
                     SearchOption.TopDirectoryOnly);
                 foreach (string jpgFile in jpgFiles)
                 {
@@ -217,7 +217,7 @@ namespace Cemetery.Views
                 }
 
 
-                var cFile = downloader.StorageFile(1);
+                var cFile = downloader.StorageFile((int)StorageManager.Products.Allotments);
 
                 try
                 {

@@ -71,7 +71,7 @@ namespace Cemetery.Views
                     // Photos are moved into the external picture directory under their original
                     // file name, so a later photo with the same name in that directory would
                     // collide at File.Move.
-                    var path = DependencyService.Get<StorageManager.IStorage>().GetExternalPictureDirectory(1)+ System.IO.Path.GetFileName(file.Path);
+                    var path = DependencyService.Get<StorageManager.IStorage>().GetExternalPictureDirectory((int)StorageManager.Products.Allotments)+ System.IO.Path.GetFileName(file.Path);
                     // The move only runs when the camera's path differs from the target, since
                     // moving a file onto its own path would fail.
                     if (file.Path != path)

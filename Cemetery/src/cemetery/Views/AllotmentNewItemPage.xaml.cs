@@ -402,9 +402,9 @@ namespace Cemetery.Views
         // Get control for page
         private List<AllotmentControls> GetPageControl()
         {
-            // The page's lists come from controls file 1, read through the platform storage
+            // The page's lists come from the allotment controls file, read through the platform storage
             // service.
-            XDocument xdoc = DependencyService.Get<IStorage>().GetControlsFile(1);
+            XDocument xdoc = DependencyService.Get<IStorage>().GetControlsFile((int)StorageManager.Products.Allotments);
             IEnumerable<XElement> docRoot = xdoc.Elements("root");
 
             // Each control element must contain exactly one id and one value descendant, or Single

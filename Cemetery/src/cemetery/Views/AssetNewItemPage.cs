@@ -154,8 +154,8 @@ namespace Cemetery.Views
             {
                 var appPrefs = new Cemetery.Services.AppPreferences(Android.App.Application.Context);
                 // With no inspector on the item, falls back to the last inspector saved in
-                // preferences under a key suffixed with 4.
-                this.Inspector.Text = appPrefs.getKey("LastInspector" + 4.ToString());
+                // preferences under a key suffixed with the asset product id.
+                this.Inspector.Text = appPrefs.getKey("LastInspector" + ((int)StorageManager.Products.AssetManagement).ToString());
             }
             else
             {
@@ -223,7 +223,7 @@ namespace Cemetery.Views
         {
             var myServices = DependencyService.Get<StorageManager.IStorage>();
 
-            XDocument x = myServices.GetControlsFile(4);
+            XDocument x = myServices.GetControlsFile((int)StorageManager.Products.AssetManagement);
             var children = x.Elements("root").Elements("control");
 
             // Sorts controls by id, then value, as strings. Picker order follows this, so "10"
@@ -426,7 +426,7 @@ namespace Cemetery.Views
                     // The file is moved into the app's picture directory under its original name.
                     // The move is skipped when it is already there. File.Move throws if a file
                     // with that name already exists, and the catch below reports that.
-                    var path = myServices.GetExternalPictureDirectory(4) + fileName;
+                    var path = myServices.GetExternalPictureDirectory((int)StorageManager.Products.AssetManagement) + fileName;
 
                     if (file.Path != path)
                     {

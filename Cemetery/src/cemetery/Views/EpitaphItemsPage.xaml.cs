@@ -138,7 +138,7 @@ namespace Cemetery.Views
                 Webservice web = new Webservice();
                 // AsyncUploadSites returns 0 for failure and 1 for success; any other value is
                 // reported by showing web.LastError as it stands.
-                int result = await web.AsyncUploadSites(6);
+                int result = await web.AsyncUploadSites((int)StorageManager.Products.Epitaph);
                 aiLayout.IsVisible = false;
                 ai.IsRunning = false;
                 switch (result)
@@ -174,7 +174,7 @@ namespace Cemetery.Views
                 Webservice web = new Webservice();
                 // The result codes follow the upload rule: 0 means unavailable, 1 means success,
                 // and anything else shows web.LastError.
-                switch (await web.AsyncDownloadSites(6))
+                switch (await web.AsyncDownloadSites((int)StorageManager.Products.Epitaph))
                 {
                     case 0:
                         await DisplayAlert("Download", "Download unavailable, please try again later.", "Ok");

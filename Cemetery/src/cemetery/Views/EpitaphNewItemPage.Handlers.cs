@@ -339,7 +339,7 @@ namespace Cemetery.Views
                         global::Cemetery.Services.AppPreferences myPrefs = new Services.AppPreferences(mContext);
 
                         // Stored under the key "LastInspector6".
-                        myPrefs.setKey("LastInspector" + 6.ToString(), Item.Inspector);
+                        myPrefs.setKey("LastInspector" + ((int)StorageManager.Products.Epitaph).ToString(), Item.Inspector);
 
                     }
 

@@ -151,7 +151,7 @@ namespace Cemetery.Views
         private void LoadData()
         {
             AppPreferences appPreferences = new AppPreferences(Android.App.Application.Context);
-            string lastInspector = appPreferences.getKey("LastInspector" + 6.ToString());
+            string lastInspector = appPreferences.getKey("LastInspector" + ((int)StorageManager.Products.Epitaph).ToString());
 
             // An inspector chosen at login is kept; SaveAsync stores the picked one only when
             // there was none.
@@ -185,7 +185,7 @@ namespace Cemetery.Views
 
         private void LoadControls()
         {
-            XDocument xdoc = DependencyService.Get<StorageManager.IStorage>().GetControlsFile(6);
+            XDocument xdoc = DependencyService.Get<StorageManager.IStorage>().GetControlsFile((int)StorageManager.Products.Epitaph);
 
             // btnViewMap_Clicked looks the cemetery's HeritEDGE address up in this copy by XPath.
             if (xdoc.Root != null)
@@ -264,7 +264,7 @@ namespace Cemetery.Views
                         return false;
                     }
 
-                    var path = DependencyService.Get<StorageManager.IStorage>().GetExternalPictureDirectory(6) + Path.GetFileName(file.Path);
+                    var path = DependencyService.Get<StorageManager.IStorage>().GetExternalPictureDirectory((int)StorageManager.Products.Epitaph) + Path.GetFileName(file.Path);
                     if (file.Path != path)
                     {
                         File.Move(file.Path, path);

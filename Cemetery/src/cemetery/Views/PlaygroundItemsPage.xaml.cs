@@ -191,8 +191,8 @@ namespace Cemetery.Views
 			aiLayout.IsVisible = true;
 
 			Webservice web = new Webservice();
-			// The 3 passed here is the same value given to the storage calls in ResetData_Clicked.
-			var result = await web.AsyncUploadSites(3);
+			// The product id passed here is the same value given to the storage calls in ResetData_Clicked.
+			var result = await web.AsyncUploadSites((int)StorageManager.Products.Playgrounds);
 			
 			aiLayout.IsVisible = false;
 			ai.IsRunning = false;
@@ -234,7 +234,7 @@ namespace Cemetery.Views
 				return;
 
 			Webservice web = new Webservice();
-			var result = await web.AsyncDownloadSites(3);
+			var result = await web.AsyncDownloadSites((int)StorageManager.Products.Playgrounds);
 			switch (result)
 			{
 				case 0: // Error
@@ -267,7 +267,7 @@ namespace Cemetery.Views
 				return;
 
 			// Delete all Picture files
-			string[] jpgFiles = System.IO.Directory.GetFiles(downloader.GetExternalPictureDirectory(3), "*.jpg", SearchOption.TopDirectoryOnly);
+			string[] jpgFiles = System.IO.Directory.GetFiles(downloader.GetExternalPictureDirectory((int)StorageManager.Products.Playgrounds), "*.jpg", SearchOption.TopDirectoryOnly);
 			foreach (string jpgFile in jpgFiles)
 			{
 				try
@@ -278,7 +278,7 @@ namespace Cemetery.Views
 			}
 
 			// Delete the root file
-			var sFile = downloader.StorageFile(3);
+			var sFile = downloader.StorageFile((int)StorageManager.Products.Playgrounds);
 			try 
 			{
 				// File.Delete does not throw when the file is absent, so a reset with no stored

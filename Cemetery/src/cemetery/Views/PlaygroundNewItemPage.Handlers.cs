@@ -63,7 +63,7 @@ namespace Cemetery.Views
                     // Photos are moved into the external picture directory so the saved path
                     // outlives the plugin's temporary file. The directory string is expected to
                     // end with a separator, since it is joined by plain concatenation.
-                    var documentFolder = DependencyService.Get<IStorage>().GetExternalPictureDirectory(3);
+                    var documentFolder = DependencyService.Get<IStorage>().GetExternalPictureDirectory((int)StorageManager.Products.Playgrounds);
                     var path = documentFolder + Path.GetFileName(file.Path);
                     // File.Move throws when the source and destination are the same, so the move
                     // is skipped when the photo is already in place.

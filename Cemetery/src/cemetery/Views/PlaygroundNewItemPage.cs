@@ -261,16 +261,16 @@ namespace Cemetery.Views
 
             // The assessor picker is shown only when no last inspector is stored. Otherwise the
             // stored name is shown as a label in its place.
-            Assessor.IsVisible = appPreferences.getKey("LastInspector" + 3.ToString()) == "";
+            Assessor.IsVisible = appPreferences.getKey("LastInspector" + ((int)StorageManager.Products.Playgrounds).ToString()) == "";
             lblAssessor.IsVisible = !Assessor.IsVisible;
 
-            Assessor.SelectedItem = appPreferences.getKey("LastInspector" + 3.ToString());
+            Assessor.SelectedItem = appPreferences.getKey("LastInspector" + ((int)StorageManager.Products.Playgrounds).ToString());
             UpdateRiskScore();
 
             if (string.IsNullOrEmpty(Item.Assessor))
-            { Assessor.SelectedItem = appPreferences.getKey("LastInspector" + 3.ToString()); }
+            { Assessor.SelectedItem = appPreferences.getKey("LastInspector" + ((int)StorageManager.Products.Playgrounds).ToString()); }
             else { Assessor.SelectedItem = Item.Assessor; }
-            if (lblAssessor.IsVisible) { lblAssessor.Text = appPreferences.getKey("LastInspector" + 3.ToString()); }
+            if (lblAssessor.IsVisible) { lblAssessor.Text = appPreferences.getKey("LastInspector" + ((int)StorageManager.Products.Playgrounds).ToString()); }
 
 
             dtNextInspectionDate.Date = Item.NextInspectionDate;
@@ -429,10 +429,10 @@ namespace Cemetery.Views
 
         private List<PlaygroundControls> GetPageControl()
         {
-            // Controls come from stored controls file 3 and are sorted by id and then value, both
+            // Controls come from the stored playground controls file and are sorted by id and then value, both
             // compared as strings, so value "10" sorts before "2". Single() throws if a control
             // lacks an id or value element, or has more than one.
-            return Xamarin.Forms.DependencyService.Get<StorageManager.IStorage>().GetControlsFile(3)
+            return Xamarin.Forms.DependencyService.Get<StorageManager.IStorage>().GetControlsFile((int)StorageManager.Products.Playgrounds)
                             .Elements("root")
                             .Elements("control")
                             .OrderBy(element => element.Descendants("id").Single().Value)
