@@ -112,15 +112,15 @@ namespace Cemetery.Views
             if (item == null)
                 return;
 
-            double x1;
-            if (!double.TryParse(item.Lat, out x1))
+            double latitude;
+            if (!double.TryParse(item.Lat, out latitude))
                 return;
 
-            double y1;
-            if (!double.TryParse(item.Long, out y1))
+            double longitude;
+            if (!double.TryParse(item.Long, out longitude))
                 return;
 
-            await Map.OpenAsync(x1,y1,new MapLaunchOptions
+            await Map.OpenAsync(latitude,longitude,new MapLaunchOptions
             {
                 Name = item.Name,
                 NavigationMode = NavigationMode.None
@@ -210,22 +210,22 @@ namespace Cemetery.Views
                     {
                         File.Delete(jpgFile);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        string s = ex.Message; // do nothing
+                        // do nothing
                     }
                 }
 
 
-                var cFile = downloader.StorageFile((int)StorageManager.Products.Allotments);
+                var storageFile = downloader.StorageFile((int)StorageManager.Products.Allotments);
 
                 try
                 {
-                    File.Delete(cFile);
+                    File.Delete(storageFile);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string s = ex.Message; // do nothing
+                    // do nothing
                 }
 
 

@@ -191,13 +191,13 @@ namespace Cemetery.Views
 
         async void DownloadData_Clicked(object sender, EventArgs e)
         {
-            string errMsg ="Download latest sites data?";
+            string msg ="Download latest sites data?";
             // The extra warning appears only when records exist locally, because a download
             // replaces them.
             if (viewModel.Items.Count > 0)
-                errMsg += "  This will overwrite all your current data!";
+                msg += "  This will overwrite all your current data!";
 
-            if (await DisplayAlert("Download", errMsg, "Ok", "Cancel"))
+            if (await DisplayAlert("Download", msg, "Ok", "Cancel"))
             {
                 Webservice web = new Webservice();
                 int iReturn = await web.AsyncDownloadSites((int)StorageManager.Products.AssetManagement);
@@ -243,28 +243,26 @@ namespace Cemetery.Views
                     {
                         File.Delete(file);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         // Failures are swallowed so one locked or missing file does not stop the
                         // rest of the reset.
-                        string err = ex.Message;
                     }
                 }
 
                 //
-                // delete csv file
+                // delete the storage file
                 //
-                string csvFilename = downloader.StorageFile((int)StorageManager.Products.AssetManagement);
+                string storageFile = downloader.StorageFile((int)StorageManager.Products.AssetManagement);
                 //
                 // attempt to remove file
                 //
                 try
                 {
-                    File.Delete(csvFilename);
+                    File.Delete(storageFile);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string err = ex.Message;
                 }
 
                 //

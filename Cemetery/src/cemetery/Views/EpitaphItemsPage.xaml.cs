@@ -206,19 +206,17 @@ namespace Cemetery.Views
                         // not stop the rest.
                         System.IO.File.Delete(path);
                     }
-                    catch (Exception e1)
+                    catch (Exception)
                     {
-                        string err = e1.Message;
                     }
                 }
-                string s = downloader.StorageFile("EP");
+                string storageFile = downloader.StorageFile("EP");
                 try
                 {
-                    System.IO.File.Delete(s);
+                    System.IO.File.Delete(storageFile);
                 }
-                catch (Exception e1)
+                catch (Exception)
                 {
-                    string err = e1.Message;
                 }
                 // The store is reset only after the photos and the "EP" storage file have been
                 // deleted.

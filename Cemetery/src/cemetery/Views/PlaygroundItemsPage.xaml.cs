@@ -112,13 +112,13 @@ namespace Cemetery.Views
 		//***************************************************
 		protected void OnDelete(object sender, EventArgs e)
 		{
-			var photo = (PlaygroundItem)((MenuItem)sender).CommandParameter;
-			if (photo == null)
+			var item = (PlaygroundItem)((MenuItem)sender).CommandParameter;
+			if (item == null)
 				return;
 				
 			// The delete itself is done by whoever handles "DeleteItem"; the page only sends the
 			// message.
-			MessagingCenter.Send<PlaygroundItemsPage, PlaygroundItem>(this, "DeleteItem", photo);
+			MessagingCenter.Send<PlaygroundItemsPage, PlaygroundItem>(this, "DeleteItem", item);
 
 			// Runs straight after the send, so it sees whatever Items holds once the message
 			// handlers have run.
@@ -152,19 +152,19 @@ namespace Cemetery.Views
 		//***************************************************
 		async void ViewItem(object sender, EventArgs args)
 		{
-			var photo = (PlaygroundItem)((Button)sender).CommandParameter;
-			if (photo == null)
+			var item = (PlaygroundItem)((Button)sender).CommandParameter;
+			if (item == null)
 				return;
 
 			double dLat, dLong;
 			// Coordinates are stored as strings; a value that does not parse leaves the map
 			// unopened without telling the user.
-			if (!double.TryParse(photo.Lat, out dLat))
+			if (!double.TryParse(item.Lat, out dLat))
 				return;
-			if (!double.TryParse(photo.Long, out dLong))
+			if (!double.TryParse(item.Long, out dLong))
 				return;
 
-			MapLaunchOptions navigationOption = new MapLaunchOptions { Name = photo.Name, NavigationMode = NavigationMode.None };
+			MapLaunchOptions navigationOption = new MapLaunchOptions { Name = item.Name, NavigationMode = NavigationMode.None };
 
 			await Map.OpenAsync(dLat, dLong, navigationOption);
 		}
@@ -274,18 +274,18 @@ namespace Cemetery.Views
 				{
 					System.IO.File.Delete(jpgFile);
 				}
-				catch (Exception ex) { var x = ex.Message; }
+				catch (Exception) { }
 			}
 
 			// Delete the root file
-			var sFile = downloader.StorageFile((int)StorageManager.Products.Playgrounds);
+			var storageFile = downloader.StorageFile((int)StorageManager.Products.Playgrounds);
 			try 
 			{
 				// File.Delete does not throw when the file is absent, so a reset with no stored
 				// file still continues.
-				System.IO.File.Delete(sFile);
+				System.IO.File.Delete(storageFile);
 			}
-			catch (Exception ex) { var x = ex.Message; }
+			catch (Exception) { }
 
 			await DataStore.ResetData();
 			
