@@ -34,7 +34,7 @@ namespace Cemetery.Views
                 appversion = appversion.Substring(0, appversion.Length - 2);
             spnVersion.Text = appversion;
 
-            //seect AppLabel for debugging 
+            //select AppLabel for debugging 
             AppLabel.GestureRecognizers.Add(new TapGestureRecognizer()
             {
                 Command = new Command(() =>
@@ -80,7 +80,6 @@ namespace Cemetery.Views
 
                 IStorage storage = DependencyService.Get<IStorage>();
                 StorageFile = storage.StorageFile();
-                AppPreferences pref = new AppPreferences(mContext);
                 InfoLabel.Text = "Storage File: " + StorageFile;
 
                 InfoLabel.Text = InfoLabel.Text + Environment.NewLine + Environment.NewLine + storage.sdcardDiag();
@@ -143,9 +142,8 @@ namespace Cemetery.Views
                         {
                             File.Delete(file);
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
-                            var err = ex.Message;
                         }
                     }
 
@@ -155,9 +153,8 @@ namespace Cemetery.Views
                     {
                         File.Delete(xmlfile);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var err = ex.Message;
                     }
 
                     try
@@ -166,9 +163,8 @@ namespace Cemetery.Views
                         // it; a failure here is also swallowed.
                         Directory.Delete(Path.GetDirectoryName(xmlfile), true);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var err = ex.Message;
                     }
                 }
             }

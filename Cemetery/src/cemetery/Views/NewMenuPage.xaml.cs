@@ -45,11 +45,11 @@ namespace Cemetery.Views
             await CheckNewVersion(true, false, false);
 
             Licencing lic = new Licencing();
-            string cv = lic.GetAppVersion();
+            string currentVersion = lic.GetAppVersion();
             // Trims one trailing ".0" for display only, so "2.3.0" shows as "Update 2.3"; the log
             // line below still records the full version string.
-            if (cv.EndsWith(".0")) cv = cv.Substring(0, cv.Length - 2);
-            spnVersion.Text = "Update " + cv;
+            if (currentVersion.EndsWith(".0")) currentVersion = currentVersion.Substring(0, currentVersion.Length - 2);
+            spnVersion.Text = "Update " + currentVersion;
 
             // OnAppearing runs every time the page is shown again, so the tap recognizers are
             // added only on the first appearance; adding them again would stack handlers and run
@@ -58,28 +58,26 @@ namespace Cemetery.Views
             {
                 spnVersion.GestureRecognizers.Add(new TapGestureRecognizer() { Command = new Command(async () =>
                 {
-                    await ExecuteLoadItemsCommand();
+                    await ConfirmCheckForUpdate();
                 })});
                 spnAbout.GestureRecognizers.Add(new TapGestureRecognizer() { Command = new Command(async () =>
                 {
-                    await AboutPage();
+                    await ShowAboutPage();
                 })});
             }
             hasAppeared = true;
             logging.LogToFile("Current Version: " + lic.GetAppVersion());
         }
 
-        async Task ExecuteLoadItemsCommand()
+        async Task ConfirmCheckForUpdate()
         {
-            bool b = await DisplayAlert("Check for Update", $"Check for any new updates?", "Ok", "Cancel");
-
-            if (b)
+            if (await DisplayAlert("Check for Update", $"Check for any new updates?", "Ok", "Cancel"))
             {
                 await CheckNewVersion(false, true, true);
             }
         }
 
-        async Task AboutPage()
+        async Task ShowAboutPage()
         {
             await Navigation.PushModalAsync(new NavigationPage(new AboutPage()));
         }
@@ -263,8 +261,8 @@ namespace Cemetery.Views
         {
             popupLogin.lblMessage.IsVisible = false;
 
-            string s = popupLogin.pckInspector.SelectedItem?.ToString() ?? "";
-            string p = popupLogin.txtPassword.Text;
+            string inspector = popupLogin.pckInspector.SelectedItem?.ToString() ?? "";
+            string password = popupLogin.txtPassword.Text;
 
             // The popup's product id field is set in Login, so it holds a whole number by the time
             // this runs.
@@ -272,14 +270,14 @@ namespace Cemetery.Views
 
             // With no inspector selected the key is "", which matches no entry, so nothing happens
             // and no message is shown.
-            if (inspectors.ContainsKey(s))
+            if (inspectors.ContainsKey(inspector))
             {
                 // The typed password is passed through PasswordEncrypt and compared with the
                 // stored value, never with plain text.
-                if (cemetery.clsHelper.PasswordEncrypt(p) == inspectors[s])
+                if (cemetery.clsHelper.PasswordEncrypt(password) == inspectors[inspector])
                 {
                     AppPreferences pref = new AppPreferences(mContext);
-                    pref.setKey("LastInspector" + productId.ToString(), s);
+                    pref.setKey("LastInspector" + productId.ToString(), inspector);
 
                     // The popup is closed before the product page is pushed modally.
                     PopupNavigation.Instance.PopAsync();
