@@ -106,7 +106,6 @@ namespace Cemetery.Views
         {
 
             {
-                string filename = Image1.Text;
                 Image1.Text = "";
                 imgImage1.Source = "";
                 Image1PhotoAdd.IsVisible = true;
@@ -118,7 +117,6 @@ namespace Cemetery.Views
         private void Image2PhotoDelete_Clicked(object sender, EventArgs e)
         {
             {
-                string filename = Image2.Text;
                 Image2.Text = "";
                 Image2PhotoAdd.IsVisible = true;
                 Image2PhotoDelete.IsVisible = false;
@@ -131,7 +129,6 @@ namespace Cemetery.Views
         {
 
             {
-                string filename = Image3.Text;
                 Image3.Text = "";
                 Image3PhotoAdd.IsVisible = true;
                 Image3PhotoDelete.IsVisible = false;
@@ -146,7 +143,6 @@ namespace Cemetery.Views
         {
 
             {
-                string filename = Image4.Text;
                 Image4.Text = "";
                 Image4PhotoAdd.IsVisible = true;
                 Image4PhotoDelete.IsVisible = false;
@@ -218,12 +214,10 @@ namespace Cemetery.Views
                 SaveData();
                 // The dictionary's insertion order is relied on for ElementAt to match the stored
                 // index, so ElementAt(currentindex) is the record now on screen.
-                string previmgkey = dicItem.ElementAt(currentindex).Key;
-                AllotmentItem ItemPrevious = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
+                ItemCurrent = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
                 // The stored copy of the current record takes the on-screen location timestamp,
                 // inspection date, altitude and accuracy, so those fields alone do not make it
                 // look changed.
-                ItemCurrent = ItemPrevious;
                 ItemCurrent.LocationTimeStamp = Item.LocationTimeStamp;
                 ItemCurrent.InspectionDate = Item.InspectionDate;
                 ItemCurrent.Alt = Item.Alt;
@@ -244,8 +238,7 @@ namespace Cemetery.Views
                 }
                 // After the save the neighbouring record is loaded by its key, replacing Item
                 // before the buttons and bindings are rebuilt.
-                ItemPrevious = await ds.GetItemAsync(dicItem.ElementAt(currentindex +1).Key);
-                Item = ItemPrevious;
+                Item = await ds.GetItemAsync(dicItem.ElementAt(currentindex +1).Key);
                 SetImageButtons();
                 BindingContext = new AllotmentItemDetailViewModel(Item);
                 LoadData();
@@ -272,11 +265,9 @@ namespace Cemetery.Views
             if (currentindex != 0)
             {
                 SaveData();
-                string previmgkey = dicItem.ElementAt(currentindex).Key;
                 // Same comparison as in Next_Clicked: the stored copy of the current record is
                 // aligned on the fields that always differ before the JSON check.
-                AllotmentItem ItemPrevious = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
-                ItemCurrent = ItemPrevious;
+                ItemCurrent = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
                 ItemCurrent.LocationTimeStamp = Item.LocationTimeStamp;
                 ItemCurrent.InspectionDate = Item.InspectionDate;
                 ItemCurrent.Alt = Item.Alt;
@@ -290,8 +281,7 @@ namespace Cemetery.Views
                     await SaveAsync();
                 }
                 // Loads the record one position earlier in the map.
-                ItemPrevious = await ds.GetItemAsync(dicItem.ElementAt(currentindex - 1).Key);
-                Item = ItemPrevious;
+                Item = await ds.GetItemAsync(dicItem.ElementAt(currentindex - 1).Key);
                 SetImageButtons();
                 BindingContext = new AllotmentItemDetailViewModel(Item);
                 LoadData();

@@ -221,35 +221,35 @@ namespace Cemetery.Views
                     }
                 };
 
-                foreach (AllotmentControls C in GetPageControl())
+                foreach (AllotmentControls control in GetPageControl())
                 {
                     // Ids "1", "2" and "3" route entries to Condition, Cultivation and Inspector.
                     // Any other id is ignored.
-                    switch (C.Id)
+                    switch (control.Id)
                     {
                         case "1":
-                            Condition.Items.Add(C.Value);
+                            Condition.Items.Add(control.Value);
                             // Keys combine id and description, and only the first value for a key
                             // is kept. The picker itself still receives every value, including
                             // duplicates.
-                            if (!controlItem.ContainsKey((C.Id + "_" + C.Description)))
+                            if (!controlItem.ContainsKey((control.Id + "_" + control.Description)))
                             {
-                                controlItem.Add(C.Id + "_" + C.Description, C.Value);
+                                controlItem.Add(control.Id + "_" + control.Description, control.Value);
                             }
                             
                             break;
                         case "2":
-                            Cultivation.Items.Add(C.Value);
-                            if (!controlItem.ContainsKey((C.Id + "_" + C.Description)))
+                            Cultivation.Items.Add(control.Value);
+                            if (!controlItem.ContainsKey((control.Id + "_" + control.Description)))
                             {
-                                controlItem.Add(C.Id + "_" + C.Description, C.Value);
+                                controlItem.Add(control.Id + "_" + control.Description, control.Value);
                             }
                             break;
                         case "3":
-                            Inspector.Items.Add(C.Value);
-                            if (!controlItem.ContainsKey((C.Id + "_" + C.Description)))
+                            Inspector.Items.Add(control.Value);
+                            if (!controlItem.ContainsKey((control.Id + "_" + control.Description)))
                             {
-                                controlItem.Add(C.Id + "_" + C.Description, C.Value);
+                                controlItem.Add(control.Id + "_" + control.Description, control.Value);
                             }
                             break;
                     }
@@ -419,9 +419,7 @@ namespace Cemetery.Views
                                                      Description = clsHelper.GetElement(xml, "description")
                                                  };
 
-            List<AllotmentControls> lstClean = lst.ToList<AllotmentControls>();
-
-            return lstClean;
+            return lst.ToList<AllotmentControls>();
         }
 
         AllotmentItem NewItem()

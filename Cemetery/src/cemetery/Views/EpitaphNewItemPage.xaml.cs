@@ -205,26 +205,26 @@ namespace Cemetery.Views
                                ControlId = cemetery.clsHelper.GetElement(xml, "ControlId")
                            };
 
-            foreach (EpitaphControls C in controls)
+            foreach (EpitaphControls control in controls)
             {
-                switch (C.Id)
+                switch (control.Id)
                 {
                     case "1":
-                        Cemetery.Items.Add(C.Value);
+                        Cemetery.Items.Add(control.Value);
                         break;
                     case "2":
-                        PrimaryMaterial.Items.Add(C.Value);
+                        PrimaryMaterial.Items.Add(control.Value);
                         // SaveAsync maps the picked material to its id through this key.
-                        if (!controlItem.ContainsKey(C.Id + "_" + C.Value))
+                        if (!controlItem.ContainsKey(control.Id + "_" + control.Value))
                         {
-                            controlItem.Add(C.Id + "_" + C.Value, C.ControlId);
+                            controlItem.Add(control.Id + "_" + control.Value, control.ControlId);
                         }
                         break;
                     case "3":
-                        Inspector.Items.Add(C.Value);
+                        Inspector.Items.Add(control.Value);
                         break;
                     case "4":
-                        Action.Items.Add(C.Value);
+                        Action.Items.Add(control.Value);
                         break;
                 }
             }
