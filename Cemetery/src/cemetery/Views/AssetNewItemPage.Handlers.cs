@@ -55,10 +55,7 @@ namespace Cemetery.Views
             if (currentindex != 0)
             {
                 SaveData();
-                string CurrentTag = dicItem.ElementAt(currentindex).Key;
-
-                AssetItem item = await dataStore.GetItemAsync(dicItem.ElementAt(currentindex).Key);
-                ItemCurrent = item;
+                ItemCurrent = await dataStore.GetItemAsync(dicItem.ElementAt(currentindex).Key);
 
                 // Location timestamp, inspection date, altitude and accuracy are copied from the
                 // displayed record onto the stored one before the comparison.
@@ -85,16 +82,15 @@ namespace Cemetery.Views
 
                 // Both records are serialized and compared as JSON so that a save happens only
                 // when some field differs.
-                string serializedItemCurrent_A = JsonConvert.SerializeObject(ItemCurrent);
-                string serializedItemCurrent_B = JsonConvert.SerializeObject(Item);
-                if (serializedItemCurrent_A != serializedItemCurrent_B)
+                string ItemCurrentString = JsonConvert.SerializeObject(ItemCurrent);
+                string ItemString = JsonConvert.SerializeObject(Item);
+                if (ItemCurrentString != ItemString)
                 {
                     await SaveAsync();
                 }
                 // Only after any save does the page move one position back and rebind to that
                 // record.
-                item = await dataStore.GetItemAsync(dicItem.ElementAt(currentindex - 1).Key);
-                Item = item;
+                Item = await dataStore.GetItemAsync(dicItem.ElementAt(currentindex - 1).Key);
                 SetImageButtons();
                 BindingContext = new AssetItemDetailViewModel(Item);
                 LoadData();

@@ -223,8 +223,8 @@ namespace Cemetery.Views
         {
             var myServices = DependencyService.Get<StorageManager.IStorage>();
 
-            XDocument x = myServices.GetControlsFile((int)StorageManager.Products.AssetManagement);
-            var children = x.Elements("root").Elements("control");
+            XDocument xdoc = myServices.GetControlsFile((int)StorageManager.Products.AssetManagement);
+            var children = xdoc.Elements("root").Elements("control");
 
             // Sorts controls by id, then value, as strings. Picker order follows this, so "10"
             // sorts before "2". Single() throws if a control lacks exactly one id or value.
@@ -536,9 +536,9 @@ namespace Cemetery.Views
                     dicItem.Clear();
                     IEnumerable<AssetItem> items = await ds.GetItemsAsync(true);
                     int i = 0;
-                    foreach (AssetItem itms in items)
+                    foreach (AssetItem item in items)
                     {
-                        dicItem.Add(itms.Id.ToString(),i);
+                        dicItem.Add(item.Id.ToString(),i);
                         i++;
                     }
                   
@@ -557,8 +557,7 @@ namespace Cemetery.Views
                 SaveData();
                 // Reloads the stored copy of the current item. It is then compared with the edited
                 // copy, so an unchanged item is not written again.
-                AssetItem iCurrent = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
-                ItemCurrent = iCurrent;
+                ItemCurrent = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
                 // Location, timestamp and altitude fields are copied from the edited item before
                 // comparing. A difference only in these fields does not count as a change on its
                 // own.
@@ -595,8 +594,7 @@ namespace Cemetery.Views
                 }
                     // Loads the next item by position, currentindex + 1. The check above ensures
                     // that position exists.
-                    iCurrent = await ds.GetItemAsync(dicItem.ElementAt(currentindex+1).Key);
-                Item = iCurrent;
+                    Item = await ds.GetItemAsync(dicItem.ElementAt(currentindex+1).Key);
                 SetImageButtons();
 
 
