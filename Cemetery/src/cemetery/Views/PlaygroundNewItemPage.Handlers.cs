@@ -103,8 +103,6 @@ namespace Cemetery.Views
 
         private void Image1PhotoDelete_Clicked(object sender, EventArgs e)
         {
-            string filepath = Image1.Text;
-
             Image1.Text = "";
 
             imgImage1.Source = "";
@@ -115,8 +113,6 @@ namespace Cemetery.Views
 
         private void Image2PhotoDelete_Clicked(object sender, EventArgs e)
         {
-            string filepath = Image2.Text;
-
             Image2.Text = "";
 
             Image2PhotoAdd.IsVisible = true;
@@ -127,8 +123,6 @@ namespace Cemetery.Views
 
         private void Image3PhotoDelete_Clicked(object sender, EventArgs e)
         {
-            string filepath = Image3.Text;
-
             Image3.Text = "";
 
             Image3PhotoAdd.IsVisible = true;
@@ -139,8 +133,6 @@ namespace Cemetery.Views
 
         private void Image4PhotoDelete_Clicked(object sender, EventArgs e)
         {
-            string filepath = Image4.Text;
-
             Image4.Text = "";
 
             Image4PhotoAdd.IsVisible = true;
@@ -221,9 +213,7 @@ namespace Cemetery.Views
             {
                 SaveData();
 
-                var key = dicItem.ElementAt(currentindex).Key;
-                var item = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
-                ItemCurrent = item;
+                ItemCurrent = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
                 ItemCurrent.LocationTimeStamp = Item.LocationTimeStamp;
                 ItemCurrent.InspectionDate = Item.InspectionDate;
                 ItemCurrent.Alt = Item.Alt;
@@ -263,8 +253,7 @@ namespace Cemetery.Views
 
                 // Item is replaced only after the save above, because SaveAsync writes whatever
                 // Item holds at that moment.
-                item = await ds.GetItemAsync(dicItem.ElementAt(currentindex + 1).Key);
-                Item = item;
+                Item = await ds.GetItemAsync(dicItem.ElementAt(currentindex + 1).Key);
 
                 SetImageButtons();
                 BindingContext = new PlaygroundItemDetailViewModel(Item);
@@ -298,9 +287,7 @@ namespace Cemetery.Views
             {
                 SaveData();
 
-                var key = dicItem.ElementAt(currentindex).Key;
-                var item = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
-                ItemCurrent = item;
+                ItemCurrent = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
                 ItemCurrent.LocationTimeStamp = Item.LocationTimeStamp;
                 ItemCurrent.InspectionDate = Item.InspectionDate;
                 ItemCurrent.Alt = Item.Alt;
@@ -335,8 +322,7 @@ namespace Cemetery.Views
                 }
 
                 // Moves back one position in the order of dicItem.
-                item = await ds.GetItemAsync(dicItem.ElementAt(currentindex - 1).Key);
-                Item = item;
+                Item = await ds.GetItemAsync(dicItem.ElementAt(currentindex - 1).Key);
 
                 SetImageButtons();
 
@@ -495,7 +481,7 @@ namespace Cemetery.Views
                         }
                         var store = new PlaygroundDataStore();
 
-                        var resultID = await store.AddItemAsync(Item);
+                        await store.AddItemAsync(Item);
 
                         // These values are remembered as settings after every successful save, so
                         // they can later be read back as defaults.

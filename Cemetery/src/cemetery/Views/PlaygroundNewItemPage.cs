@@ -319,11 +319,10 @@ namespace Cemetery.Views
 
         private void UpdateRiskScore()
         {
-            var rScor = "";
+            var riskScore = "";
             if (cemetery.clsHelper.GetDropDownList(Likelihood) != "" && cemetery.clsHelper.GetDropDownList(Severity) != "")
             {
                 var intR = 0;
-                var Likeli = cemetery.clsHelper.GetDropDownList(Likelihood);
                 string ltag = "1_" + cemetery.clsHelper.GetDropDownList(Likelihood);
                 // Risk score is likelihood times severity, e.g. Value 3 and Value 4 give 12. An
                 // entry with no key, or a Value that is not a positive integer, yields 0 and
@@ -339,10 +338,10 @@ namespace Cemetery.Views
 
                 if (intR > 0)
                 {
-                    rScor = intR.ToString();
+                    riskScore = intR.ToString();
                 }
             }
-            lblRisk.Text = rScor;
+            lblRisk.Text = riskScore;
         }
 
         protected void Likelihood_Unfocused(Object sender, FocusEventArgs e)
@@ -361,11 +360,11 @@ namespace Cemetery.Views
 
             if (Item.Likelihood.Contains(" "))
             {
-                var sX1 = Item.Likelihood.Split(' ');
+                var words = Item.Likelihood.Split(' ');
                 // Picker text is "<value> <description>", so the first word is dropped to keep
                 // only the description, e.g. "3 Likely" stores "Likely" while the Value goes to
                 // LikelihoodId.
-                Item.Likelihood = Item.Likelihood.Substring(sX1[0].Length).Trim();
+                Item.Likelihood = Item.Likelihood.Substring(words[0].Length).Trim();
             }
 
             //SEVDY
@@ -376,8 +375,8 @@ namespace Cemetery.Views
 
             if (Item.Severity.Contains(" "))
             {
-                var sX2 = Item.Severity.Split(' ');
-                Item.Severity = Item.Severity.Substring(sX2[0].Length).Trim();
+                var words = Item.Severity.Split(' ');
+                Item.Severity = Item.Severity.Substring(words[0].Length).Trim();
             }
 
             //OVERK
