@@ -84,12 +84,12 @@ namespace Cemetery.Views
                 try
                 {
                     dicItem.Clear();
-                    var myList = await ds.GetItemsAsync(true);
-                    int a = 0;
-                    foreach (var o in myList)
+                    var items = await ds.GetItemsAsync(true);
+                    int i = 0;
+                    foreach (var item in items)
                     {
-                        dicItem.Add(o.Id.ToString(), a);
-                        a += 1;
+                        dicItem.Add(item.Id.ToString(), i);
+                        i += 1;
                     }
 
                 }
@@ -109,8 +109,7 @@ namespace Cemetery.Views
 
                 // Re-reads the stored copy of the current record so it can be compared with the
                 // form's Item before moving away.
-                var myItems = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
-                ItemCurrent = myItems;
+                ItemCurrent = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
 
                 // The stored copy gets the form's location timestamp, date, altitude and accuracy,
                 // so these fields never cause a mismatch in the comparison below.
@@ -144,9 +143,8 @@ namespace Cemetery.Views
                     await SaveAsync();
                 }
 
-                myItems = await ds.GetItemAsync(dicItem.ElementAt(currentindex + 1).Key);
 
-                Item = (EpitaphItem)myItems;
+                Item = await ds.GetItemAsync(dicItem.ElementAt(currentindex + 1).Key);
                 SetImageButtons();
                 // The binding context is the view model of the record now shown, as PrepareNew binds
                 // it.
@@ -161,12 +159,12 @@ namespace Cemetery.Views
             if (!dicItem.ContainsKey(Item.Id.ToString()))
             {
                 dicItem.Clear();
-                var myList = await ds.GetItemsAsync(true);
-                int a = 0;
-                foreach (var o in myList)
+                var items = await ds.GetItemsAsync(true);
+                int i = 0;
+                foreach (var item in items)
                 {
-                    dicItem.Add(o.Id.ToString(), a);
-                    a += 1;
+                    dicItem.Add(item.Id.ToString(), i);
+                    i += 1;
                 }
             }
             // Same lookup as in Next_Clicked. Unlike Next_Clicked, loading the list here has no
@@ -178,8 +176,7 @@ namespace Cemetery.Views
             {
                 SaveData();
 
-                var myItems = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
-                ItemCurrent = myItems;
+                ItemCurrent = await ds.GetItemAsync(dicItem.ElementAt(currentindex).Key);
 
                 ItemCurrent.LocationTimeStamp = Item.LocationTimeStamp;
                 ItemCurrent.InspectionDate = Item.InspectionDate;
@@ -205,11 +202,10 @@ namespace Cemetery.Views
                 }
 
 
-                myItems = await ds.GetItemAsync(dicItem.ElementAt(currentindex - 1).Key);
 
 
 
-                Item = (EpitaphItem)myItems;
+                Item = await ds.GetItemAsync(dicItem.ElementAt(currentindex - 1).Key);
                 SetImageButtons();
                  BindingContext = new global::Cemetery.ViewModels.EpitaphItemDetailViewModel(this.Item);
                 LoadData();
@@ -496,14 +492,14 @@ namespace Cemetery.Views
             var ds = new EpitaphDataStore();
             MyList = new ObservableCollection<EpitaphInterment>();
             var intermentList = ds.GetIntermentAsync(Item.Id);
-            foreach (var o1 in intermentList)
+            foreach (var interment in intermentList)
             {
                 MyList.Add(new EpitaphInterment()
                 {
-                    Intermentno = o1.Intermentno,
-                    Forenames = o1.Forenames,
-                    Surname = o1.Surname,
-                    DisplayName = o1.Forenames + " " + o1.Surname
+                    Intermentno = interment.Intermentno,
+                    Forenames = interment.Forenames,
+                    Surname = interment.Surname,
+                    DisplayName = interment.Forenames + " " + interment.Surname
                 });
 
 
