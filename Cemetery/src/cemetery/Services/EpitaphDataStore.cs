@@ -17,7 +17,7 @@ namespace Cemetery.Services
 
         public async Task<EpitaphItem> GetItemAsync(string id) => Find(id);
 
-        public IEnumerable<EpitaphIntermentItem> GetIntermentAsync(string id)
+        public IEnumerable<EpitaphIntermentItem> GetInterments(string id)
         {
             XElement node = Load()?.Root.Elements("Item").FirstOrDefault(i => (string)i.Attribute("Id") == id);
             if (node == null)

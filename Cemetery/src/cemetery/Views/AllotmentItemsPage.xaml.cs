@@ -17,7 +17,7 @@ namespace Cemetery.Views
     public partial class AllotmentItemsPage : ContentPage
     {
         AllotmentItemsViewModel viewModel;
-        IStorage downloader = DependencyService.Get<IStorage>();
+        IStorage storage = DependencyService.Get<IStorage>();
         IAllotmentDataStore<AllotmentItem> DataStore => DependencyService.Get<IAllotmentDataStore<AllotmentItem>>() ?? new AllotmentDataStore();
 
         public AllotmentItemsPage()
@@ -197,12 +197,12 @@ namespace Cemetery.Views
 
         async void ResetData_Clicked(object sender, EventArgs e)
         {
-            IStorage downloader = DependencyService.Get<IStorage>();
+            IStorage storage = DependencyService.Get<IStorage>();
 
             if (await DisplayAlert("Reset", "Reset Data?", "Ok", "Cancel"))
             {
 
-                string[] jpgFiles = Directory.GetFiles(downloader.GetExternalPictureDirectory((int)StorageManager.Products.Allotments), "*.jpg",
+                string[] jpgFiles = Directory.GetFiles(storage.GetExternalPictureDirectory((int)StorageManager.Products.Allotments), "*.jpg",
                     SearchOption.TopDirectoryOnly);
                 foreach (string jpgFile in jpgFiles)
                 {
@@ -217,7 +217,7 @@ namespace Cemetery.Views
                 }
 
 
-                var storageFile = downloader.StorageFile((int)StorageManager.Products.Allotments);
+                var storageFile = storage.StorageFile((int)StorageManager.Products.Allotments);
 
                 try
                 {

@@ -20,7 +20,7 @@ namespace Cemetery.Views
         /// fresh AssetDataStore, so state held by one instance is not seen through the next.
         /// </summary>
         private IAssetDataStore<AssetItem> DataStore => DependencyService.Get<IAssetDataStore<AssetItem>>() ?? new AssetDataStore();
-        StorageManager.IStorage downloader = DependencyService.Get<StorageManager.IStorage>();
+        StorageManager.IStorage storage = DependencyService.Get<StorageManager.IStorage>();
 
         public AssetItemsPage()
         {
@@ -227,13 +227,13 @@ namespace Cemetery.Views
         /// </summary>
         async void ResetData_Clicked(object sender, EventArgs e)
         {
-            StorageManager.IStorage downloader = DependencyService.Get<StorageManager.IStorage>();
+            StorageManager.IStorage storage = DependencyService.Get<StorageManager.IStorage>();
 
             if (await DisplayAlert("Reset", "Reset Data?", "Ok", "Cancel"))
             {
                 // Only top-level .jpg files are removed; other files and subfolders in the picture
                 // directory remain.
-                string[] files = Directory.GetFiles(downloader.GetExternalPictureDirectory((int)StorageManager.Products.AssetManagement), "*.jpg", System.IO.SearchOption.TopDirectoryOnly);
+                string[] files = Directory.GetFiles(storage.GetExternalPictureDirectory((int)StorageManager.Products.AssetManagement), "*.jpg", System.IO.SearchOption.TopDirectoryOnly);
                 foreach (string file in files)
                 {
                     //
@@ -253,7 +253,7 @@ namespace Cemetery.Views
                 //
                 // delete the storage file
                 //
-                string storageFile = downloader.StorageFile((int)StorageManager.Products.AssetManagement);
+                string storageFile = storage.StorageFile((int)StorageManager.Products.AssetManagement);
                 //
                 // attempt to remove file
                 //

@@ -24,7 +24,7 @@ namespace Cemetery.Views
         /// </summary>
         IEpitaphDataStore<EpitaphItem> DataStore => DependencyService.Get<IEpitaphDataStore<EpitaphItem>>() ?? new EpitaphDataStore();
 
-        private IStorage downloader = DependencyService.Get<IStorage>();
+        private IStorage storage = DependencyService.Get<IStorage>();
 
         protected override void OnAppearing()
         {
@@ -192,12 +192,12 @@ namespace Cemetery.Views
 
         async void ResetData_Clicked(object sender, EventArgs e)
         {
-            IStorage downloader = DependencyService.Get<IStorage>();
+            IStorage storage = DependencyService.Get<IStorage>();
             if (await DisplayAlert("Reset", "Reset Data?", "Ok", "Cancel"))
             {
                 // Only .jpg files at the top level of the "EP" picture folder are removed.
                 // Subfolders and other file types stay.
-                string[] files = Directory.GetFiles(downloader.GetExternalPictureDirectory("EP"), "*.jpg", SearchOption.TopDirectoryOnly);
+                string[] files = Directory.GetFiles(storage.GetExternalPictureDirectory("EP"), "*.jpg", SearchOption.TopDirectoryOnly);
                 foreach (string path in files)
                 {
                     try
@@ -210,7 +210,7 @@ namespace Cemetery.Views
                     {
                     }
                 }
-                string storageFile = downloader.StorageFile("EP");
+                string storageFile = storage.StorageFile("EP");
                 try
                 {
                     System.IO.File.Delete(storageFile);

@@ -491,7 +491,7 @@ namespace Cemetery.Views
         {
             var ds = new EpitaphDataStore();
             MyList = new ObservableCollection<EpitaphInterment>();
-            var intermentList = ds.GetIntermentAsync(Item.Id);
+            var intermentList = ds.GetInterments(Item.Id);
             foreach (var interment in intermentList)
             {
                 MyList.Add(new EpitaphInterment()

@@ -29,7 +29,7 @@ namespace Cemetery.Views
 		/// </summary>
 		IPlaygroundDataStore<PlaygroundItem> DataStore => DependencyService.Get<IPlaygroundDataStore<PlaygroundItem>>() ?? new PlaygroundDataStore();
 
-		IStorage downloader = Xamarin.Forms.DependencyService.Get<IStorage>();
+		IStorage storage = Xamarin.Forms.DependencyService.Get<IStorage>();
 		
 		public PlaygroundItemsPage()
 		{
@@ -260,14 +260,14 @@ namespace Cemetery.Views
 		//***********************************************
 		async void ResetData_Clicked(object sender, EventArgs e)
 		{
-			IStorage downloader = DependencyService.Get<IStorage>();
+			IStorage storage = DependencyService.Get<IStorage>();
 
 			// Ask if the user wants to reset the database
 			if (!await DisplayAlert("Reset", "Reset Data?", "Ok", "Cancel"))
 				return;
 
 			// Delete all Picture files
-			string[] jpgFiles = System.IO.Directory.GetFiles(downloader.GetExternalPictureDirectory((int)StorageManager.Products.Playgrounds), "*.jpg", SearchOption.TopDirectoryOnly);
+			string[] jpgFiles = System.IO.Directory.GetFiles(storage.GetExternalPictureDirectory((int)StorageManager.Products.Playgrounds), "*.jpg", SearchOption.TopDirectoryOnly);
 			foreach (string jpgFile in jpgFiles)
 			{
 				try
@@ -278,7 +278,7 @@ namespace Cemetery.Views
 			}
 
 			// Delete the root file
-			var storageFile = downloader.StorageFile((int)StorageManager.Products.Playgrounds);
+			var storageFile = storage.StorageFile((int)StorageManager.Products.Playgrounds);
 			try 
 			{
 				// File.Delete does not throw when the file is absent, so a reset with no stored
