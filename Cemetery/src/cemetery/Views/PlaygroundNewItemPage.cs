@@ -42,7 +42,7 @@ namespace Cemetery.Views
                 PrepareNew();
             }
 
-            // BindingContext is this page, so XAML bindings resolve against Item and ItemCurrent.
+            // BindingContext is this page, so the layout's bindings resolve against Item and ItemCurrent.
             BindingContext = this;
 
             // Each slot passes its own image, button pair and field name into TakePhoto, so the
